@@ -1,0 +1,12 @@
+namespace L200XLibrary.Interfaces
+{
+    /// <summary>
+    /// Holds open instrument connections addressed by index.
+    /// </summary>
+    public interface IConnectionRepository
+    {
+        void Add();
+        IInstrumentConnection Get(int index);
+        void Remove(int index);
+    }
+}

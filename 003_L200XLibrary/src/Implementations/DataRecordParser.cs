@@ -338,6 +338,53 @@ namespace L200XLibrary.Implementations
         }
 
         /// <summary>
+        /// Parses the text form of a data record: one field per carriage-return-separated line, in
+        /// the order of the binary words, as ParseBackgroundRecord(string) reads a background.
+        /// </summary>
+        public L200XRawDataModel ParseDataRecord(string stringRecord)
+        {
+            string[] fields = stringRecord.Trim().Split('\r');
+
+            if (fields.Length < 59)
+            {
+                throw new Exception("Cannot parse incomplete L200X data record");
+            }
+
+            L200XRawDataModel result = new L200XRawDataModel();
+
+            int j = 0; //Data word index
+
+            for (int i = 0; i < result.DetectorCounts.Length; i++, j++)
+                result.DetectorCounts[i] = Double.TryParse(fields[j], NumberStyles.Any, CultureInfo.InvariantCulture, out double temp) ? temp : 0;
+
+            result.TransmittedPower = Double.TryParse(fields[j++], NumberStyles.Any, CultureInfo.InvariantCulture, out double pwr) ? pwr : 0;
+            result.SupplyVoltage = UInt16.TryParse(fields[j++], out ushort sup) ? sup : (ushort)0;
+            result.AnalogInput1 = UInt16.TryParse(fields[j++], out ushort a1) ? a1 : (ushort)0;
+            result.ReferencePower = Double.TryParse(fields[j++], NumberStyles.Any, CultureInfo.InvariantCulture, out double refe) ? refe : 0;
+            result.Depth = UInt16.TryParse(fields[j++], out ushort depth) ? depth : (ushort)0;
+            result.Temperature = UInt16.TryParse(fields[j++], out ushort tmp) ? tmp : (ushort)0;
+            result.Year = UInt16.TryParse(fields[j++], out ushort year) ? year : (ushort)0;
+            result.Month = UInt16.TryParse(fields[j++], out ushort month) ? month : (ushort)0;
+            result.Day = UInt16.TryParse(fields[j++], out ushort day) ? day : (ushort)0;
+            result.Hour = UInt16.TryParse(fields[j++], out ushort hour) ? hour : (ushort)0;
+            result.Minute = UInt16.TryParse(fields[j++], out ushort minute) ? minute : (ushort)0;
+            result.Second = UInt16.TryParse(fields[j++], out ushort second) ? second : (ushort)0;
+            result.AnalogInput2 = UInt16.TryParse(fields[j++], out ushort a2) ? a2 : (ushort)0;
+            result.EstimatedMeanDiameter = UInt16.TryParse(fields[j++], out ushort d) ? d : (ushort)0;
+            result.EstimatedConcentration = UInt16.TryParse(fields[j++], out ushort c) ? c : (ushort)0;
+            result.Humidity = UInt16.TryParse(fields[j++], out ushort h) ? h : (ushort)0;
+            result.AccelerometerX = UInt16.TryParse(fields[j++], out ushort x) ? x : (ushort)0;
+            result.AccelerometerY = UInt16.TryParse(fields[j++], out ushort y) ? y : (ushort)0;
+            result.AccelerometerZ = UInt16.TryParse(fields[j++], out ushort z) ? z : (ushort)0;
+            result.RawPressure_msw = UInt16.TryParse(fields[j++], out ushort msw) ? msw : (ushort)0;
+            result.RawPressure_lsw = UInt16.TryParse(fields[j++], out ushort lsw) ? lsw : (ushort)0;
+            result.AmbientLight = UInt16.TryParse(fields[j++], out ushort al) ? al : (ushort)0;
+            result.AnalogInput3 = UInt16.TryParse(fields[j++], out ushort a3) ? a3 : (ushort)0;
+
+            return result;
+        }
+
+        /// <summary>
         /// Parses the input string containing a background record to an L200 background scatter record object
         /// </summary>
         /// <param name="byteRecord">Background Record</param>

@@ -6,7 +6,7 @@ namespace L200XLibrary.Interfaces
     public interface IConnectionRepository
     {
         void Add();
-        IInstrumentConnection Get(int index);
+        IInstrumentConnection Get(int index = 0);
         void Remove(int index);
     }
 }

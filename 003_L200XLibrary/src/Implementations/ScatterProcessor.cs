@@ -3,6 +3,9 @@ using L200XLibrary.Models;
 using System;
 using System.Linq;
 using System.Numerics;
+using System.Runtime.CompilerServices;
+
+[assembly: InternalsVisibleTo("L200X.Tests")]
 
 namespace L200XLibrary.Implementations
 {
@@ -68,7 +71,7 @@ namespace L200XLibrary.Implementations
         /// </summary>
         public double[] InvertCorrectedScatterToPSD(double[] cscat, ParticleInversionType inversionModel, int iterations)
         {
-            double[,] kernel = inversionModel == ParticleInversionType.IrregularShape ? IrregularKernel.Value : SphericalKernel.Value;
+            double[,] kernel = Kernel(inversionModel);
             double[] scatter = cscat.Select(x => Math.Max(x, 0.0)).ToArray();
             double[] columnSums = new double[Count];
             for (int j = 0; j < Count; j++)
@@ -197,6 +200,11 @@ namespace L200XLibrary.Implementations
             return (double[])MedianBins.Clone();
         }
 
+        internal static double[,] Kernel(ParticleInversionType inversionModel)
+        {
+            return inversionModel == ParticleInversionType.IrregularShape ? IrregularKernel.Value : SphericalKernel.Value;
+        }
+
         private static double[,] ComputeKernel(Func<double, double[]> ringCrossSections)
         {
             double[,] kernel = new double[Count, Count];
@@ -263,8 +271,9 @@ namespace L200XLibrary.Implementations
             double step = Math.Log(BinRatio) / SubAngles;
             double[] angles = Enumerable.Range(0, Count * SubAngles).Select(p => EdgeAngles[0] * Math.Exp((p + 0.5) * step)).ToArray();
             double[] mu = angles.Select(Math.Cos).ToArray();
-            Complex[] s1 = new Complex[angles.Length];
-            Complex[] s2 = new Complex[angles.Length];
+            // Real and imaginary parts of the amplitudes S1 and S2, kept apart for speed.
+            double[] s1Re = new double[angles.Length], s1Im = new double[angles.Length];
+            double[] s2Re = new double[angles.Length], s2Im = new double[angles.Length];
             double[] piPrevious = new double[angles.Length];
             double[] piCurrent = Enumerable.Repeat(1.0, angles.Length).ToArray();
 
@@ -288,15 +297,18 @@ namespace L200XLibrary.Implementations
                 Complex xi = new Complex(psi, -chi);
                 Complex da = d[n] / RelativeIndex + n / x;
                 Complex db = d[n] * RelativeIndex + n / x;
-                Complex an = (da * psi - psi1) / (da * xi - xi1);
-                Complex bn = (db * psi - psi1) / (db * xi - xi1);
                 double fn = (2.0 * n + 1) / (n * (n + 1.0));
+                Complex an = fn * (da * psi - psi1) / (da * xi - xi1);
+                Complex bn = fn * (db * psi - psi1) / (db * xi - xi1);
+                double anRe = an.Real, anIm = an.Imaginary, bnRe = bn.Real, bnIm = bn.Imaginary;
                 for (int p = 0; p < angles.Length; p++)
                 {
                     double pi = piCurrent[p];
                     double tau = n * mu[p] * pi - (n + 1) * piPrevious[p];
-                    s1[p] += fn * (an * pi + bn * tau);
-                    s2[p] += fn * (an * tau + bn * pi);
+                    s1Re[p] += anRe * pi + bnRe * tau;
+                    s1Im[p] += anIm * pi + bnIm * tau;
+                    s2Re[p] += anRe * tau + bnRe * pi;
+                    s2Im[p] += anIm * tau + bnIm * pi;
                     piCurrent[p] = ((2 * n + 1) * mu[p] * pi - (n + 1) * piPrevious[p]) / n;
                     piPrevious[p] = pi;
                 }
@@ -310,7 +322,7 @@ namespace L200XLibrary.Implementations
             double[] rings = new double[Count];
             for (int p = 0; p < angles.Length; p++)
             {
-                double dCdOmega = (s1[p].Magnitude * s1[p].Magnitude + s2[p].Magnitude * s2[p].Magnitude) / (2 * WaveNumber * WaveNumber);
+                double dCdOmega = (s1Re[p] * s1Re[p] + s1Im[p] * s1Im[p] + s2Re[p] * s2Re[p] + s2Im[p] * s2Im[p]) / (2 * WaveNumber * WaveNumber);
                 rings[p / SubAngles] += dCdOmega * 2 * Math.PI * Math.Sin(angles[p]) * angles[p] * step;
             }
             return rings;

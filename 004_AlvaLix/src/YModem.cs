@@ -666,7 +666,7 @@ namespace AlvaLix
 
             // Delete the incomplete file
             fileWriter.Close();
-            File.Delete(offDir + "\\" + file);
+            File.Delete(Path.Combine(offDir, file));
             return false;
         }
 

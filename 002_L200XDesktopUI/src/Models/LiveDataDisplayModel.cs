@@ -1,8 +1,6 @@
-using AlvaLix.SQComms;
 using System.ComponentModel;
 using System.IO;
 using System.Windows.Media;
-using AlvaLix.SQComms.LISST;
 
 namespace L200XDesktopUI.Models
 {

@@ -1,4 +1,3 @@
-using AlvaLix.SQComms.LISST;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;

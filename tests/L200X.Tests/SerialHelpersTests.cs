@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading;
+using AlvaLix;
+using Xunit;
+
+namespace L200X.Tests
+{
+    public class SQCommsTests : IDisposable
+    {
+        // What SerialPortConnection passes from L200XConfigurationSettings.
+        internal static readonly string[] Prompts = { "L200x:>", "LDeep:>" };
+        internal static readonly string[] SleepingStrings = { "zzz...Press Stop or <Ctrl>C to wake up." };
+
+        private readonly InstrumentLink link = new InstrumentLink();
+        private SerialPort port;
+
+        public void Dispose()
+        {
+            port?.Dispose();
+            link.Dispose();
+        }
+
+        /// <summary>
+        /// Connects as SerialPortConnection.Initialize does with auto search off.
+        /// </summary>
+        internal static SerialPort Connect(InstrumentLink link)
+        {
+            string portName = link.PortName;
+            Assert.True(SQComms.SearchForInstrument(out SerialPort port, new[] { 9600 }, ref portName, false, Prompts, SleepingStrings));
+            port.ReadTimeout = 4000;
+            return port;
+        }
+
+        [Fact]
+        public void SearchFindsTheInstrumentOnTheSetPortAndReportsItsPrompt()
+        {
+            string portName = link.PortName;
+
+            Assert.True(SQComms.SearchForInstrument(out port, new[] { 9600 }, ref portName, false, Prompts, SleepingStrings));
+
+            Assert.True(port.IsOpen);
+            Assert.Equal(link.PortName, portName);
+            Assert.Equal("L200x:>", SQComms.LastPromptFound);
+        }
+
+        [Fact]
+        public void SearchGivesFalseOnAPortWithNoInstrumentAndLeavesASleepingOneAsleep()
+        {
+            using (var empty = new InstrumentLink(withInstrument: false))
+            {
+                string emptyName = empty.PortName;
+                Assert.False(SQComms.SearchForInstrument(out port, new[] { 9600 }, ref emptyName, false, Prompts, SleepingStrings));
+                Assert.Null(port);
+            }
+
+            link.Instrument.Asleep = true;
+            string portName = link.PortName;
+            Assert.False(SQComms.SearchForInstrument(out port, new[] { 9600 }, ref portName, false, Prompts, SleepingStrings));
+            Assert.Null(port);
+            Assert.True(link.Instrument.Asleep);
+        }
+
+        [Fact]
+        public void SleepingInstrumentAnswersCheckForPromptOnlyAfterCtrlC()
+        {
+            port = Connect(link);
+            link.Instrument.Asleep = true;
+            port.ReadTimeout = 1000;
+            string[] responseLines = { "empty" };
+
+            Assert.False(SQComms.checkForPrompt(port, Prompts, responseLines));
+            Assert.Contains(SleepingStrings[0], responseLines[0]);
+
+            // The bytes WakeFromSleep sends before it listens.
+            for (int i = 0; i < 3; i++)
+            {
+                port.Write(new byte[] { 3 }, 0, 1);
+                Thread.Sleep(500);
+            }
+            Assert.True(SQComms.checkForPrompt(port, Prompts, responseLines));
+            Assert.False(link.Instrument.Asleep);
+        }
+
+        [Fact]
+        public void ListingGivesTheFilesWithSizesDatesAndCount()
+        {
+            port = Connect(link);
+            int counted = -1;
+            SQComms.numFiles = n => counted = n;
+
+            Assert.True(SQComms.getFileNames(port, out List<SQComms.FileStats> files, ""));
+
+            var stored = link.Instrument.State.Files.OrderBy(f => f.Key).ToList();
+            Assert.Equal(stored.Select(f => f.Key), files.Select(f => f.Name));
+            // Parsed as FileOffloadViewModel parses them.
+            Assert.Equal(stored.Select(f => f.Value.Bytes.Length), files.Select(f => int.Parse(f.Size, NumberStyles.AllowThousands, CultureInfo.InvariantCulture)));
+            Assert.Equal(stored.Select(f => f.Value.Date.ToString("yyyy-MM-dd HH:mm:ss")),
+                files.Select(f => DateTime.ParseExact(f.Date, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss")));
+            Assert.Equal(3, counted);
+        }
+
+        [Fact]
+        public void DeletingByWildcardAndByNameRemovesTheFilesWithProgress()
+        {
+            port = Connect(link);
+            var progress = new List<int>();
+            SQComms.numFilesDeleted = n => progress.Add(n);
+
+            SQComms.DeleteFilesWithWildcard(port, "L0001*.RBN");
+            Assert.Equal(new[] { 2 }, progress);
+            Assert.Equal(new[] { "L0002001.RBN" }, link.Instrument.State.Files.Keys);
+
+            progress.Clear();
+            SQComms.deleteFiles(port, new[] { "L0002001.RBN" });
+            Assert.Equal(new[] { 1 }, progress);
+            Assert.True(SQComms.getFileNames(port, out List<SQComms.FileStats> files, ""));
+            Assert.Empty(files);
+        }
+    }
+
+    public class YModemTests : IDisposable
+    {
+        private readonly InstrumentLink link = new InstrumentLink();
+        private readonly SerialPort port;
+        private readonly string dir = Directory.CreateTempSubdirectory("ymodem").FullName;
+
+        public YModemTests()
+        {
+            port = SQCommsTests.Connect(link);
+        }
+
+        public void Dispose()
+        {
+            port.Dispose();
+            link.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void GetFileDownloadsAFileByteForByteWithItsCreationDate()
+        {
+            var created = new DateTime(2024, 3, 1, 12, 30, 0);
+
+            Assert.True(new YModem(port).GetFile("L0001001.RBN", dir, 4, created));
+
+            string path = Path.Combine(dir, "L0001001.RBN");
+            Assert.Equal(link.Instrument.State.Files["L0001001.RBN"].Bytes, File.ReadAllBytes(path));
+            Assert.Equal(created, File.GetCreationTime(path));
+        }
+
+        [Fact]
+        public void CancelledDownloadReturnsFalseAndLeavesNoPartialFile()
+        {
+            var ymodem = new YModem(port);
+            ymodem.BytesTransfered += (s, e) =>
+            {
+                if (ymodem.filePosition > 0)
+                    ymodem.CancelOffload();
+            };
+
+            Assert.False(ymodem.GetFile("L0001002.RBN", dir, 4, null));
+
+            Assert.Empty(Directory.GetFiles(dir));
+        }
+
+        [Fact]
+        public void SendFileDeliversTheFileByteForByte()
+        {
+            string path = Path.Combine(dir, "SETUP.TXT");
+            byte[] bytes = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
+            File.WriteAllBytes(path, bytes);
+
+            Assert.True(new FirmwareLoader(port).UploadFile_PR1(path, "sys"));
+
+            Assert.Equal(bytes, link.Instrument.State.Files["sys/SETUP.TXT"].Bytes);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void UploadFirmwareDeliversTheImageAndTheInstrumentStartsAgain(bool useFwloadCommand)
+        {
+            string path = Path.Combine(dir, "L200X.HEX");
+            byte[] bytes = Enumerable.Range(0, 2100).Select(i => (byte)(i * 13)).ToArray();
+            File.WriteAllBytes(path, bytes);
+
+            Assert.True(new FirmwareLoader(port).UploadFirmware(path, useFwloadCommand));
+
+            Assert.Equal(bytes, link.Instrument.State.Firmware);
+            Assert.True(SQComms.checkForPrompt(port, SQCommsTests.Prompts, new string[1]));
+        }
+    }
+
+    public class FtdiLatencyTests
+    {
+        [Fact]
+        public void PortWithoutFtdiEntryHasNoLatencyTimerAndNeedsNoPrompt()
+        {
+            Assert.Equal(-1, FtdiLatency.GetLatencyTimer("COM14"));
+            Assert.False(FtdiLatency.ShouldPrompt("COM14", 1));
+        }
+    }
+}

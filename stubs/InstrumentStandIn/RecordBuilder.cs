@@ -93,8 +93,10 @@ namespace Stubs.InstrumentStandIn
             var records = new List<byte[]>();
             // The ID bytes "LI" are the start of the 20-character instrument type.
             records.Add(new RecordBuilder(CONFIG).Text("SST-200X", 18).Word(state.SerialNumber).Word(state.FirmwareVersion)
-                .Long(1000000).Word(2500).Word(2500).Bool(false).Bool(false).Word(100).Word(0)
-                .Word(2).Text("", 20).Word(7).Text("", 20).Word(50).Word(1).Word(0).Word(1).Word(0).Word(0)
+                .Long(1000000).Word(state.FullPathlength).Word(state.EffectivePathlength).Bool(state.BioBlock).Bool(false).Word(100)
+                .Word(state.EndcapConfiguration).Word(state.StartCondition).Text(state.StartConditionData, 20).Word(state.StopCondition)
+                .Text(state.StopConditionData, 20).Word(state.MeasurementsPerAverage).Word(state.SampleInterval).Word(state.SampleMode)
+                .Word(state.SamplesPerBurst).Word(state.BurstInterval).Word(state.TransmitData)
                 .Long(0).Long(0).Word(0).Word(0).ToArray());
 
             var coefficients = new RecordBuilder(HOUSEK);

@@ -40,9 +40,10 @@ namespace L200XLibrary.Implementations
             status.BioBlock = config.BioBlock;
             status.SettlingColumn = config.SettlingColumn;
             status.StartCondition = config.StartCondition;
-            status.StartConditionData = config.StartConditionData;
+            // The record pads the condition data to 20 characters with zero bytes.
+            status.StartConditionData = config.StartConditionData.TrimEnd('\0');
             status.StopCondition = config.StopCondition;
-            status.StopConditionData = config.StopConditionData;
+            status.StopConditionData = config.StopConditionData.TrimEnd('\0');
             status.MeasurementsPerAverage = config.MeasurementsPerAverage;
             status.SampleInterval = config.SampleInterval;
             status.SampleMode = config.SampleMode;

@@ -14,13 +14,9 @@ using Xunit;
 
 namespace L200X.Tests
 {
+    [Collection("L200XConfigurationSettings")]
     public class ConnectionTests
     {
-        /// <summary>
-        /// Guards L200XConfigurationSettings, which every connection reads.
-        /// </summary>
-        internal static readonly object Settings = new object();
-
         /// <summary>
         /// Makes the connection as the program does and initializes it on the link's port, with
         /// auto search off.
@@ -31,14 +27,11 @@ namespace L200X.Tests
             repository.Add();
             IInstrumentConnection connection = repository.Get();
             connection.StatusChanged += (s, e) => seen?.Add(connection.Status);
-            lock (Settings)
-            {
-                L200XConfigurationSettings.AutoSearch = false;
-                L200XConfigurationSettings.UserSetCom = link.PortName;
-                L200XConfigurationSettings.LastComPort = "";
-                connection.Initialize();
-                lastComPort = L200XConfigurationSettings.LastComPort;
-            }
+            L200XConfigurationSettings.AutoSearch = false;
+            L200XConfigurationSettings.UserSetCom = link.PortName;
+            L200XConfigurationSettings.LastComPort = "";
+            connection.Initialize();
+            lastComPort = L200XConfigurationSettings.LastComPort;
             return connection;
         }
 
@@ -68,6 +61,7 @@ namespace L200X.Tests
         }
     }
 
+    [Collection("L200XConfigurationSettings")]
     public class CommandSenderTests : IDisposable
     {
         private readonly InstrumentLink link = new InstrumentLink();

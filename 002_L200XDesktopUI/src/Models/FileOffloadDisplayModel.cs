@@ -1,4 +1,4 @@
-using AlvaLix.SQComms;
+using static AlvaLix.SQComms;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

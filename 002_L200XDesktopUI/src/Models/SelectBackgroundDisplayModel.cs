@@ -1,6 +1,5 @@
 using Caliburn.Micro;
 using L200XDesktopUI.Helpers;
-using L200XLibrary.Clients;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;

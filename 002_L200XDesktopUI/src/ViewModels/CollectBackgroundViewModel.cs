@@ -326,10 +326,12 @@ namespace L200XDesktopUI.ViewModels
             {
                 MessageBoxResult result = MessageBoxResult.No;
                 System.Windows.Application.Current.Dispatcher.Invoke(delegate { result = System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, Global.GetString("CollectBackground_SaveConfirmation"), Global.GetString("CollectBackground_SaveConfirmationTitle"), MessageBoxButton.YesNo, MessageBoxImage.Question); });
-                // Declining the confirmation returns without writing Y or N.
-                if (result == MessageBoxResult.No)
-                    return;
-
+                // Declining the confirmation discards the background, so N still reaches the
+                // instrument.
+                _backgroundAccepted = result == MessageBoxResult.Yes;
+            }
+            if (_backgroundAccepted)
+            {
                 // The user backgrounds are reloaded only after the instrument has been told to
                 // keep the new background, so the plot shows the stored one.
                 _instrumentConnection.Write("Y\r");

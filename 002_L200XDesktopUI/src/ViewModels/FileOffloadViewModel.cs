@@ -39,7 +39,7 @@ namespace L200XDesktopUI.ViewModels
         L200XLibrary.Interfaces.IInstrumentStatusReader _instrumentStatusReader;
 
         string _numFilesFound;
-        List<FileStats> _selectedLisstFiles;        
+        List<FileStats> _selectedLisstFiles = new List<FileStats>();
 
         /// <summary>
         /// Two slots per array, but only index 0 is read or written; it holds the last clicked
@@ -98,10 +98,8 @@ namespace L200XDesktopUI.ViewModels
             _displayedData.ControlButtonsEnabled = true;
 
             string lastDir = Properties.Settings.Default.DefaultOffloadDir;
-            // Splitting on invalid file name characters also replaces ':' and '\', so a saved full
-            // path such as "C:\Data" becomes "C__Data", which usually fails Directory.Exists and
-            // falls back to Personal.
-            string sanitizedPath = string.Join("_", lastDir.Split(Path.GetInvalidFileNameChars()));
+            // A saved folder that no longer exists falls back to Personal.
+            string sanitizedPath = lastDir;
             if (!string.IsNullOrEmpty(sanitizedPath) && Directory.Exists(sanitizedPath))
             {
                 updateDir(sanitizedPath);
@@ -692,7 +690,7 @@ namespace L200XDesktopUI.ViewModels
                 dialog.Question.Content = Global.GetString("FileOffload_NewFolderText");
                 dialog.Title = Global.GetString("FileOffload_NewFolderTitle");
                 dialog.ShowDialog();
-                if (dialog.DialogResult.Value && !string.IsNullOrEmpty(dialog.Answer))
+                if (dialog.DialogResult == true && !string.IsNullOrEmpty(dialog.Answer))
                 {
                     string dir = Path.Combine(currentDir, dialog.Answer);
                     if (!Directory.Exists(dir))
@@ -755,14 +753,13 @@ namespace L200XDesktopUI.ViewModels
                     theSortedFiles = new ObservableCollection<FileStats>(from p in _displayedData.LISSTDataFiles orderby p.Name select p);
                     break;
                 // Sizes are zero-padded to 15 characters so that a string sort orders them by
-                // number, then the padding is stripped. A size of "0" becomes empty after
-                // trimming.
+                // number, then the padding is stripped, keeping one digit of a size of "0".
                 case ("Size"):              
                     foreach (var p in _displayedData.LISSTDataFiles)
                         p.Size = p.Size.PadLeft(15, '0');
                     theSortedFiles = new ObservableCollection<FileStats>(from p in _displayedData.LISSTDataFiles orderby p.Size select p);
                     foreach (var p in theSortedFiles) //remove leading zeroes
-                        p.Size = p.Size.TrimStart('0');
+                        p.Size = p.Size.TrimStart('0').PadLeft(1, '0');
                     break;
                 case ("Date"):
                     // Dates are sorted as text, which follows time order only for the "yyyy-MM-dd

@@ -1,5 +1,6 @@
 using Caliburn.Micro;
 using L200XDesktopUI.Models;
+using L200XLibrary;
 using L200XLibrary.Interfaces;
 using L200XLibrary.Models;
 using Microsoft.Win32;

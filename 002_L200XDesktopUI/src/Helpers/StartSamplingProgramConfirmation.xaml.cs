@@ -84,17 +84,17 @@ namespace L200XDesktopUI.Helpers
 
             switch (status.StartCondition)
             {
-                case StartConditionType.Date:
+                case StartConditionType.Depth:
                     startConditionString = string.Format(Global.GetString("StatusBarConnected_StartCondition_1"), status.StartConditionData);
                     break;
-                case StartConditionType.Special:
-                    // Special shows StartConditionData as it is, with no localised template.
+                case StartConditionType.Time:
+                    // Time shows StartConditionData as it is, with no localised template.
                     startConditionString = status.StartConditionData;
                     break;
-                case StartConditionType.Immediate:
+                case StartConditionType.Switch:
                     startConditionString = Global.GetString("StatusBarConnected_StartCondition_3");
                     break;
-                case StartConditionType.WhenOffloaded:
+                case StartConditionType.Digital:
                     startConditionString = Global.GetString("StatusBarConnected_StartCondition_4");
                     break;
                 case StartConditionType.Delay:
@@ -109,26 +109,26 @@ namespace L200XDesktopUI.Helpers
             var stopConditionString = "";
             switch (status.StopCondition)
             {
-                case StopConditionType.Date:
+                case StopConditionType.Depth:
                     stopConditionString = string.Format(Global.GetString("StatusBarConnected_StopCondition_1"), status.StopConditionData);
                     break;
-                case StopConditionType.Special:
-                    // Special shows StopConditionData as it is, with no localised template.
+                case StopConditionType.Time:
+                    // Time shows StopConditionData as it is, with no localised template.
                     stopConditionString = status.StopConditionData;
                     break;
-                case StopConditionType.NumFiles:
+                case StopConditionType.SampleNumber:
                     stopConditionString = string.Format(Global.GetString("StatusBarConnected_StopCondition_5"), status.StopConditionData);
                     break;
-                case StopConditionType.NormalFull:
+                case StopConditionType.Switch:
                     stopConditionString = Global.GetString("StatusBarConnected_StopCondition_3");
                     break;
-                case StopConditionType.NormalZero:
+                case StopConditionType.Digital:
                     stopConditionString = Global.GetString("StatusBarConnected_StopCondition_4");
                     break;
-                case StopConditionType.NextFile:
+                case StopConditionType.MaxMemBatt:
                     stopConditionString = Global.GetString("StatusBarConnected_StopCondition_6");
                     break;
-                case StopConditionType.Never:
+                case StopConditionType.Command:
                     stopConditionString = Global.GetString("StatusBarConnected_StopCondition_7");
                     break;
             }

@@ -35,7 +35,7 @@ namespace L200XDesktopUI.ViewModels
             L200XLibrary.Interfaces.IInstrumentConnection connection = sender as L200XLibrary.Interfaces.IInstrumentConnection;
             // Assumes the sender is an IInstrumentConnection; any other sender leaves connection
             // null.
-            IsInstrumentConnected = connection.Status == L200XLibrary.Interfaces.ConnectionStatus.Connected;
+            IsInstrumentConnected = connection.Status == L200XLibrary.Interfaces.ConnectionStatus.Open;
         }
     }
 }

@@ -222,7 +222,7 @@ namespace L200XDesktopUI.ViewModels
         private async Task InitializeInstrumentConnection()
         {
 			//if not connected or connecting currently
-			if (_connectionRepository.Get().Status == ConnectionStatus.NotConnected)
+			if (_connectionRepository.Get().Status == ConnectionStatus.Closed)
 			{
 				// Initialize may block while it scans serial ports, so it runs off the UI thread.
 				await Task.Run(() =>
@@ -232,7 +232,7 @@ namespace L200XDesktopUI.ViewModels
 				});
 
 				//remember the COM port of a successful connection
-				if (_connectionRepository.Get().Status == ConnectionStatus.Connected)
+				if (_connectionRepository.Get().Status == ConnectionStatus.Open)
 				{
 					// LastComPort is copied back from L200XConfigurationSettings, which Initialize
 					// presumably updates with the port it found. Saving persists it for the next
@@ -247,7 +247,7 @@ namespace L200XDesktopUI.ViewModels
         {
             // Ports are only searched when nothing is connected or connecting, so plugging in a
             // second device does not disturb an active connection.
-            if (e.EventType == EventType.Insertion && _connectionRepository.Get().Status == ConnectionStatus.NotConnected)
+            if (e.EventType == EventType.Insertion && _connectionRepository.Get().Status == ConnectionStatus.Closed)
             {
                 // Wait a few seconds until new serial port is available
                 Thread.Sleep(6000);
@@ -259,7 +259,7 @@ namespace L200XDesktopUI.ViewModels
             {
                 // A removal only matters while a connection exists. If the port was already
                 // closed, no disconnect message is raised.
-                if (_connectionRepository.Get().Status == ConnectionStatus.Connected || _connectionRepository.Get().Status == ConnectionStatus.Connecting)
+                if (_connectionRepository.Get().Status == ConnectionStatus.Open || _connectionRepository.Get().Status == ConnectionStatus.Initializing || _connectionRepository.Get().Status == ConnectionStatus.SampleProgramRunning)
                 {
                     // The connection counts as lost only if its port name is missing from the
                     // remaining port list. Removing some other device leaves it alone.
@@ -466,8 +466,8 @@ namespace L200XDesktopUI.ViewModels
             // leave the user stuck after the device is gone.
             EnableHomeButton(true);
 
-            // Only disconnect if connected or connecting
-            if (message.Connection.Status == ConnectionStatus.Connected || message.Connection.Status == ConnectionStatus.Connecting)
+            // Only disconnect if connected, connecting or running a sampling program
+            if (message.Connection.Status == ConnectionStatus.Open || message.Connection.Status == ConnectionStatus.Initializing || message.Connection.Status == ConnectionStatus.SampleProgramRunning)
             {
                 // The connection is closed before the message box, so nothing keeps using the lost
                 // port while the dialog waits for the user.

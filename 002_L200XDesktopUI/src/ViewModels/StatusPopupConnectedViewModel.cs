@@ -75,11 +75,11 @@ namespace L200XDesktopUI.ViewModels
                 return;
             }
             _LISSTType = status.InstrumentType;
-            if(status.InstrumentType==LISSTInstrumentType.LISST200X)
+            if(status.InstrumentType==LISSTInstrumentType.L200X)
             {
                 DisplayedData.LISSTInstrumentThumbnailSource = "/L200XDesktopUI;component/Resources/Images/200X_Head.jpg";
             }
-            else if (status.InstrumentType == LISSTInstrumentType.LISSTDeep)
+            else if (status.InstrumentType == LISSTInstrumentType.LDeep)
             {
                 DisplayedData.LISSTInstrumentThumbnailSource = "/L200XDesktopUI;component/Resources/Images/Deep_Detail.jpg";
             }
@@ -245,23 +245,23 @@ namespace L200XDesktopUI.ViewModels
         private string GenerateStartConditionString(L200XStatusModel status)
         {
             string startCondition = "";
-            // Start conditions not listed here produce an empty string. For Function, the
+            // Start conditions not listed here produce an empty string. For Time, the
             // instrument's data text is shown as it stands.
             switch (status.StartCondition)
             {
-                case StartConditionType.Time:
+                case StartConditionType.Depth:
                     startCondition = string.Format(Global.GetString("StatusBarConnected_StartCondition_1"), status.StartConditionData);
                     break;
-                case StartConditionType.Function:
+                case StartConditionType.Time:
                     startCondition = status.StartConditionData;
                     break;
-                case StartConditionType.DepthRising:
+                case StartConditionType.Switch:
                     startCondition = Global.GetString("StatusBarConnected_StartCondition_3");
                     break;
-                case StartConditionType.DepthFalling:
+                case StartConditionType.Digital:
                     startCondition = Global.GetString("StatusBarConnected_StartCondition_4");
                     break;
-                case StartConditionType.DepthPressure:
+                case StartConditionType.Delay:
                     startCondition = string.Format(Global.GetString("StatusBarConnected_StartCondition_5"), status.StartConditionData);
                     break;
             }
@@ -274,25 +274,25 @@ namespace L200XDesktopUI.ViewModels
             string stopCondition = "";
             switch (status.StopCondition)
             {
-                case StopConditionType.Time:
+                case StopConditionType.Depth:
                     stopCondition = string.Format(Global.GetString("StatusBarConnected_StopCondition_1"), status.StopConditionData);
                     break;
-                case StopConditionType.Function:
+                case StopConditionType.Time:
                     stopCondition = status.StopConditionData;
                     break;
-                case StopConditionType.DepthRising:
+                case StopConditionType.Switch:
                     stopCondition = Global.GetString("StatusBarConnected_StopCondition_3");
                     break;
-                case StopConditionType.DepthFalling:
+                case StopConditionType.Digital:
                     stopCondition = Global.GetString("StatusBarConnected_StopCondition_4");
                     break;
-                case StopConditionType.DepthPressure:
+                case StopConditionType.SampleNumber:
                     stopCondition = string.Format(Global.GetString("StatusBarConnected_StopCondition_5"), status.StopConditionData);
                     break;
-                case StopConditionType.All:
+                case StopConditionType.MaxMemBatt:
                     stopCondition = Global.GetString("StatusBarConnected_StopCondition_6");
                     break;
-                case StopConditionType.Any:
+                case StopConditionType.Command:
                     stopCondition = Global.GetString("StatusBarConnected_StopCondition_7");
                     break;
             }
@@ -336,7 +336,7 @@ namespace L200XDesktopUI.ViewModels
             {
                 // With no connection the instrument is not polled again until UpdateDisplayedData
                 // restarts the timer.
-                if (InstrumentConnection == null || InstrumentConnection.Status == ConnectionStatus.Connected)
+                if (InstrumentConnection == null || InstrumentConnection.Status == ConnectionStatus.Open)
                 {
                     DisplayedData.SupplyVolts = _instrumentStatusReader.GetSupplyVoltage(InstrumentConnection);
                     supplyVoltageTimer.Start();
@@ -497,11 +497,11 @@ namespace L200XDesktopUI.ViewModels
         private async void OpenTerminal(object sender, System.Windows.RoutedEventArgs e)
         {
             string typeText;
-            if (_LISSTType == LISSTInstrumentType.LISST200X)
+            if (_LISSTType == LISSTInstrumentType.L200X)
             {
                 typeText = "LISST-200X";
             }
-            else if (_LISSTType == LISSTInstrumentType.LISSTDeep)
+            else if (_LISSTType == LISSTInstrumentType.LDeep)
             {
                 typeText = "LISST-Deep";
             }
@@ -543,11 +543,11 @@ namespace L200XDesktopUI.ViewModels
         {
             string fileToFindString;
             // Instrument types other than these two have no manual, and the user is told so.
-            if (_LISSTType == LISSTInstrumentType.LISST200X)
+            if (_LISSTType == LISSTInstrumentType.L200X)
             {
                 fileToFindString = "*LISST-200X_Users_Manual*.pdf";
             }
-            else if (_LISSTType == LISSTInstrumentType.LISSTDeep)
+            else if (_LISSTType == LISSTInstrumentType.LDeep)
             {
                 fileToFindString = "*LISST-Deep_Users_Manual*.pdf";
             }
@@ -580,7 +580,7 @@ namespace L200XDesktopUI.ViewModels
             ComSettingsWindow.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
             bool? isok = ComSettingsWindow.ShowDialog();
 
-            //Once the dialog is accepted update the apps settings.
+            //Once the dialog is accepted update the apps settings and the library, so the choice takes effect now.
             if ((bool)isok)
             {
                 ComSettingsWindow.getComSelection(ref autoSearch, ref userSetCom);
@@ -588,6 +588,8 @@ namespace L200XDesktopUI.ViewModels
                 Properties.Settings.Default.AutoSearch = autoSearch;
                 Properties.Settings.Default.UserSetCom = userSetCom;
                 Properties.Settings.Default.Save();
+                L200XConfigurationSettings.UserSetCom = userSetCom;
+                L200XConfigurationSettings.AutoSearch = autoSearch;
             }
         }
 

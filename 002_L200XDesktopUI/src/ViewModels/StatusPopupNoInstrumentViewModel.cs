@@ -79,7 +79,7 @@ namespace L200XDesktopUI.ViewModels
         {
             // Unlike the running popup, this wake dialog receives a baud rate rather than an open
             // port, because no connection exists in this state.
-            WakeFromSleep wakeInstrument = new(L200XConfigurationSettings.CompatableInstrumentCommandPrompts, L200XConfigurationSettings.BaudRate)
+            WakeFromSleep wakeInstrument = new(L200XConfigurationSettings.CompatableInstrumentCommandPrompts, new[] { L200XConfigurationSettings.BaudRate })
             { Owner = Application.Current.MainWindow, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             
             var wakeWindowResult = wakeInstrument.ShowDialog();  //Open the wake window and check the result.

@@ -104,10 +104,10 @@ namespace L200XDesktopUI.ViewModels
                 string status = "";
                 switch (_instrumentConnection.Status)
                 {
-                    case ConnectionStatus.NoConnection:
+                    case ConnectionStatus.Closed:
                         status = Global.GetString("StatusPopUp_NoInstrumentConnected");
                         break;
-                    case ConnectionStatus.Connected:
+                    case ConnectionStatus.Open:
 
                         // FirstOrDefault on a dictionary with no match returns a default pair, so
                         // the key is the enum's default value. If that value is neither type,
@@ -115,16 +115,16 @@ namespace L200XDesktopUI.ViewModels
                         var kvp = L200XConfigurationSettings.LISSTInstrumentData.FirstOrDefault(x => (string)x.Value.CommandPrompt == (string)_instrumentConnection.CommandPrompt);
                         var instrumentType = kvp.Key;
 
-                        if (instrumentType == LISSTInstrumentType.LISST_200X)
+                        if (instrumentType == LISSTInstrumentType.L200X)
                         {
                             status = Global.GetString("StatusPopUp_L200X");
                         }
-                        else if (instrumentType == LISSTInstrumentType.LISST_200X_Deep)
+                        else if (instrumentType == LISSTInstrumentType.LDeep)
                         {
                             status = Global.GetString("StatusPopUp_LDeep");
                         }
                         break;
-                    case ConnectionStatus.Searching:
+                    case ConnectionStatus.Initializing:
                         status = Global.GetString("StatusPopUp_SearchingForInstrument");
                         break;
                     case ConnectionStatus.SampleProgramRunning:
@@ -139,7 +139,7 @@ namespace L200XDesktopUI.ViewModels
             get
             {
                 string status = "";
-                if (_instrumentConnection.Status == ConnectionStatus.Connected)
+                if (_instrumentConnection.Status == ConnectionStatus.Open)
                 {
                     status = Global.GetString("StatusPopUp_ConnectedOn");
                 }
@@ -155,7 +155,7 @@ namespace L200XDesktopUI.ViewModels
             get
             {
                 string status = "";
-                if (_instrumentConnection.Status == ConnectionStatus.Connected)
+                if (_instrumentConnection.Status == ConnectionStatus.Open)
                 {
                     status = _instrumentConnection.GetName();
                 }
@@ -197,21 +197,21 @@ namespace L200XDesktopUI.ViewModels
             {
                 // Every getter here reads _instrumentConnection, so AttachConnection must run
                 // before the view binds them, or they throw NullReferenceException.
-                return _instrumentConnection.Status == ConnectionStatus.Searching ? true : false;
+                return _instrumentConnection.Status == ConnectionStatus.Initializing ? true : false;
             }
         }
         public bool NoConnectionIconIsVisible
         {
             get
             {
-                return _instrumentConnection.Status == ConnectionStatus.NoConnection ? true : false;
+                return _instrumentConnection.Status == ConnectionStatus.Closed ? true : false;
             }
         }
         public bool ConnectedIconIsVisible
         {
             get
             {
-                return _instrumentConnection.Status == ConnectionStatus.Connected ? true : false;
+                return _instrumentConnection.Status == ConnectionStatus.Open ? true : false;
             }
         }
         public bool RunningIconIsVisible
@@ -230,6 +230,8 @@ namespace L200XDesktopUI.ViewModels
             _statusPopupNoInstrumentViewModel = statusPopupNoInstrumentViewModel;
             _statusPopupConnectedViewModel = statusPopupConnectedViewModel;
             _statusPopupProgramRunningViewModel = statusPopupProgramRunningViewModel;
+            // The status bar sits at the bottom of the shell, so the popup opens above its button.
+            PopupBelowTarget = false;
         }
 
         public void InstrumentStatusPopupButton()
@@ -257,25 +259,25 @@ namespace L200XDesktopUI.ViewModels
             IInstrumentConnection connection = sender as IInstrumentConnection;
             switch (connection.Status)
             {
-                case ConnectionStatus.NoConnection:
+                case ConnectionStatus.Closed:
                     // The popup is closed before its content is swapped, so a stale view is never
                     // shown in the popup.
                     IsStatusPopupOpen = false;
                     _statusPopupNoInstrumentViewModel.InstrumentConnection = connection;
                     StatusPopupContent = _statusPopupNoInstrumentViewModel;
                     break;
-                case ConnectionStatus.Connected:
+                case ConnectionStatus.Open:
                     IsStatusPopupOpen = false;
                     _statusPopupConnectedViewModel.InstrumentConnection = connection;
                     // Status can change while the data update is awaited. The recheck stops a
                     // stale Connected view from replacing content set by a later event.
                     await _statusPopupConnectedViewModel.UpdateDisplayedData();
-                    if (connection.Status == ConnectionStatus.Connected)  //check that the connection is still active.
+                    if (connection.Status == ConnectionStatus.Open)  //check that the connection is still active.
                     {
                         StatusPopupContent = _statusPopupConnectedViewModel;
                     }
                     break;
-                case ConnectionStatus.Searching:
+                case ConnectionStatus.Initializing:
                     IsStatusPopupOpen = false;
                     StatusPopupContent = null;
                     break;

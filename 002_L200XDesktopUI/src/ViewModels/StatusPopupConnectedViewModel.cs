@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using L200XDesktopUI.Models;
 using L200XDesktopUI.Helpers;
+using Action = System.Action;
 
 
 namespace L200XDesktopUI.ViewModels

@@ -1,8 +1,6 @@
-using L200XLibrary.InterProcessAndSQL;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using AlvaLix.Services.Sequoia;
 using System;
 using System.Linq;
 using System.Windows;

@@ -1,5 +1,4 @@
 using L200XDesktopUI.Helpers;
-using L200XLibrary.Clients;
 using System;
 using System.CodeDom;
 using System.Collections.Generic;

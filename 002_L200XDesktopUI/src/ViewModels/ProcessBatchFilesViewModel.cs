@@ -186,7 +186,7 @@ namespace L200XDesktopUI.ViewModels
                     // summarised as a count.
                     if (count > 8)
                     {
-                        fileListString += "\n\n+ " + (overwrittenFiles.Count - 8) + " " + Global.GetString("ProcessBatchFiles_OtherFiles");
+                        fileListString += "\n\n+ " + (overwrittenFiles.Count - count) + " " + Global.GetString("ProcessBatchFiles_OtherFiles");
                         break;
                     }
 

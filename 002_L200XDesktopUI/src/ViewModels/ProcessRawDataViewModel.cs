@@ -135,20 +135,20 @@ namespace L200XDesktopUI.ViewModels {
             DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_SupplyVoltage"));
 
             switch (endcapType) {
-                case EndcapConfigurationType.ExtraSensor:
+                case EndcapConfigurationType.DigitalAnalogInput:
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor1"));
                     break;
-                case EndcapConfigurationType.ExtraTwoSensors:
+                case EndcapConfigurationType.DualAnalogInput:
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor1"));
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor2"));
                     break;
-                case EndcapConfigurationType.ExtraThreeSensors:
+                case EndcapConfigurationType.TripleAnalogInput:
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor1"));
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor2"));
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor3"));
                     break;
-                case EndcapConfigurationType.BurstModeLogger:
-                    // Burst-mode files drop two entries. After RemoveAt(0) removes Depth, the list
+                case EndcapConfigurationType.SettlingColumn:
+                    // Settling-column files drop two entries. After RemoveAt(0) removes Depth, the list
                     // shifts, so RemoveAt(1) removes Temperature (originally index 2). This leaves
                     // Transmission and SupplyVoltage. LoadAccordionData must remove the same
                     // positions to stay aligned.
@@ -170,19 +170,19 @@ namespace L200XDesktopUI.ViewModels {
             DisplayedData.AccordionData.Add(processedRecords.Select(x => x.SupplyVoltage_volts).ToArray());
 
             switch (endcapType) {
-                case EndcapConfigurationType.ExtraSensor:
+                case EndcapConfigurationType.DigitalAnalogInput:
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput1_volts).ToArray());
                     break;
-                case EndcapConfigurationType.ExtraTwoSensors:
+                case EndcapConfigurationType.DualAnalogInput:
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput1_volts).ToArray());
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput2_volts).ToArray());
                     break;
-                case EndcapConfigurationType.ExtraThreeSensors:
+                case EndcapConfigurationType.TripleAnalogInput:
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput1_volts).ToArray());
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput2_volts).ToArray());
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput3_volts).ToArray());
                     break;
-                case EndcapConfigurationType.BurstModeLogger:
+                case EndcapConfigurationType.SettlingColumn:
                     // Mirrors the removals in LoadAccordionHeaders: Depth first, then Temperature
                     // after the shift. Keep both switch statements in step or headers and series
                     // will mismatch.
@@ -215,7 +215,7 @@ namespace L200XDesktopUI.ViewModels {
 
             // Modes other than Fixed and Burst yield an empty schedule string.
             switch (status.SampleMode) {
-                case SamplingModeType.Fixed:
+                case SamplingModeType.FixedRate:
                     schedule = string.Format(Global.GetString("ProcessFiles_FixedSamplingString"), status.SampleInterval);
                     break;
                 case SamplingModeType.Burst:

@@ -149,7 +149,7 @@ namespace L200XDesktopUI.ViewModels
         {
             if (e.PropertyName == nameof(LiveDataDisplayModel.SphericalInversionModelSelected))
             {
-                _selectedInversionModel = DisplayedData.SphericalInversionModelSelected ? ParticleInversionType.Spherical : ParticleInversionType.QSpheroidRodModelSet;
+                _selectedInversionModel = DisplayedData.SphericalInversionModelSelected ? ParticleInversionType.Spherical : ParticleInversionType.IrregularShape;
                 // The count follows the selected model: 50 for spherical and 150 for the rod model
                 // set.
                 _numInversions = DisplayedData.SphericalInversionModelSelected ? 50 : 150;
@@ -166,7 +166,7 @@ namespace L200XDesktopUI.ViewModels
                 {
                     DisplayedData.MeasurementAverage = 1;
                 }
-                double averageTime = L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(DisplayedData.MeasurementAverage, ParticleInversionType.Undefined, TransmittedDataType.Processed, false);
+                double averageTime = L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(DisplayedData.MeasurementAverage, ParticleInversionType.Undefined, TransmittedDataType.PSD, false);
                 // The flag is set when acquiring the average takes longer than the sample
                 // interval. The time is rounded to 2 decimals first, so a difference under 0.005 s
                 // is not flagged.
@@ -395,11 +395,9 @@ namespace L200XDesktopUI.ViewModels
                     return;
                 }
 
-                _instrumentProgrammer.SetExternalSensorPower(_instrumentConnection, true);
-
                 // Without a user background, transmission and scatter correction cannot be
-                // computed. The view returns to Home before streaming starts. The external sensors
-                // were powered on just before this and stay on.
+                // computed. The view returns to Home before streaming starts, with the external
+                // sensors not yet powered on.
                 if (UserBackground == null)
                 {
                     System.Windows.MessageBox.Show(Global.GetString("ViewLiveData_InvalidBackgroundText"), Global.GetString("ViewLiveData_InvalidBackgroundTitle"), MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -407,6 +405,8 @@ namespace L200XDesktopUI.ViewModels
                     _events.PublishOnUIThread(changeViewEvent);
                     return;
                 }
+
+                _instrumentProgrammer.SetExternalSensorPower(_instrumentConnection, true);
 
                 DateTime backgroundDate = _instrumentStatusReader.GetUserBackgroundDate(_instrumentConnection);
                 DisplayedData.BackgroundDate = Global.DateTimeToString(backgroundDate);
@@ -442,7 +442,7 @@ namespace L200XDesktopUI.ViewModels
                         // The timeout is the firmware's time to acquire the requested average plus
                         // one extra second. For example, if 32 measurements take 2.5 s, the
                         // timeout is 3500 ms.
-                        int milisecondsToAverageForDataInputPeriod = (int)(L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(DisplayedData.MeasurementAverage, ParticleInversionType.Undefined, TransmittedDataType.Processed, false) * 1000) + 1000;
+                        int milisecondsToAverageForDataInputPeriod = (int)(L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(DisplayedData.MeasurementAverage, ParticleInversionType.Undefined, TransmittedDataType.PSD, false) * 1000) + 1000;
                         byte[] rawRecordBytes = _commandSender.SendBinaryResponseCommand(_instrumentConnection, string.Format("xbdata {0}", DisplayedData.MeasurementAverage), milisecondsToAverageForDataInputPeriod);
                         sampleRecord = _dataRecordParser.ParseDataRecord(rawRecordBytes);
                     }
@@ -509,7 +509,7 @@ namespace L200XDesktopUI.ViewModels
                     // The same processedRecord object is reused. Transmission, attenuation, VSF
                     // and metadata carry over, and only the PSD, total concentration and mean
                     // diameter are replaced.
-                    processedRecord.ParticleSizeDistribution = _scatterProcessor.InvertCorrectedScatterToPSD(correctedScatter, ParticleInversionType.QSpheroidRodModelSet, 150);
+                    processedRecord.ParticleSizeDistribution = _scatterProcessor.InvertCorrectedScatterToPSD(correctedScatter, ParticleInversionType.IrregularShape, 150);
                     processedRecord.TotalConcentration = processedRecord.ParticleSizeDistribution.Sum();
                     processedRecord.MeanDiameter = _scatterProcessor.ComputeMeanSize(processedRecord.ParticleSizeDistribution);
 

@@ -234,10 +234,10 @@ namespace L200XDesktopUI.ViewModels
             DisplayedData.Filename = Path.GetFileName(_filepath);
             try
             {
-                // The count comes from a separate read of the file, so it need not match the
-                // number of parsed records.
-                DisplayedData.NumberOfSamples = _textFileReader.GetNumberOfRecordsInFile(_filepath);
-                _processedRecords = _textFileReader.ReadProcessedDataRecords(_filepath);
+                // Reading stops at the first empty line, so the slider's count is the number of
+                // records read, not the file's line count.
+                _processedRecords = _textFileReader.ReadProcessedDataRecords(_filepath, 0, _textFileReader.GetNumberOfRecordsInFile(_filepath));
+                DisplayedData.NumberOfSamples = _processedRecords.Count;
                 _processedRecords.ForEach(x => DisplayedData.TimeStamps.Add(x.ToDateTime()));
                 // An empty record list throws here and is reported as an unrecognized format.
                 DisplayedData.StartDate = Global.DateTimeToString(DisplayedData.TimeStamps[0]);

@@ -61,7 +61,7 @@ namespace L200XDesktopUI.ViewModels
         {
             // Removal is deferred through the dispatcher, because changing an ObservableCollection
             // inside its own CollectionChanged handler throws.
-            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            Application.Current.Dispatcher.BeginInvoke((System.Action)(() =>
             {
                 CheckForNulls();
             }));

@@ -88,7 +88,7 @@ namespace OxyPlot.Series
             {
                 // Markers are always drawn as size-2 circles, whatever marker type is set, as long
                 // as it is not None.
-                rc.DrawMarkers(pointsToRender, newClipping, MarkerType.Circle, null, 2, OxyColors.LightGray, OxyColors.LightGray);
+                rc.DrawMarkers(pointsToRender, newClipping, MarkerType.Circle, null, 2, OxyColors.LightGray, OxyColors.LightGray, 1);
             }
 
             // Example: plot from 50 to 450 with limits mapping to 100 and 300 gives a coloured
@@ -106,7 +106,7 @@ namespace OxyPlot.Series
 
             if (MarkerType != MarkerType.None)
             {
-                rc.DrawMarkers(pointsToRender, newClipping, MarkerType.Circle, null, 2, Color, Color);
+                rc.DrawMarkers(pointsToRender, newClipping, MarkerType.Circle, null, 2, Color, Color, 1);
             }
 
             newClipping = new OxyRect(max, clippingRect.Top, clippingRect.Right - max, clippingRect.Height);
@@ -122,7 +122,7 @@ namespace OxyPlot.Series
 
             if (MarkerType != MarkerType.None)
             {
-                rc.DrawMarkers(pointsToRender, newClipping, MarkerType.Circle, null, 2, OxyColors.LightGray, OxyColors.LightGray);
+                rc.DrawMarkers(pointsToRender, newClipping, MarkerType.Circle, null, 2, OxyColors.LightGray, OxyColors.LightGray, 1);
             }
         }
     }

@@ -34,9 +34,9 @@ namespace L200XDesktopUI.ViewModels
         /// </summary>
         public Dictionary<EndcapConfigurationType, string> EndcapIOComboBoxOptions { get; } = new Dictionary<EndcapConfigurationType, string>
         {
-            { EndcapConfigurationType.ULTRASONIC,           Global.GetString("EndcapConfig_5") },
-            { EndcapConfigurationType.ULTRASONIC_STANDALONE,Global.GetString("EndcapConfig_6") },
-            { EndcapConfigurationType.SINGLEPORT,           Global.GetString("EndcapConfig_9") },
+            { EndcapConfigurationType.TripleAnalogInput_SoftwareConfigurable, Global.GetString("EndcapConfig_5") },
+            { EndcapConfigurationType.DualAnalogOutput_SoftwareConfigurable, Global.GetString("EndcapConfig_6") },
+            { EndcapConfigurationType.DualAnalogInputWithTrigger_SoftwareConfigurable, Global.GetString("EndcapConfig_9") },
         };
 
         public List<L200XFirmwareConstants.PinoutTableRow> PinoutTable

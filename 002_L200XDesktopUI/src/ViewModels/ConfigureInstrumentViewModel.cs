@@ -35,7 +35,7 @@ namespace L200XDesktopUI.ViewModels
         private IInstrumentConnection _instrumentConnection;
         private IWindowManager _windowManager;
         private int _maxMAValue = 65535;
-        private EndcapConfigurationType _endcapConfiguration = EndcapConfigurationType.Unknown;
+        private EndcapConfigurationType _endcapConfiguration = EndcapConfigurationType.Undefined;
         private AccessoryNumberType _accessory;
         private bool _transmitPSD;
         private int _startDelayMinutes;
@@ -91,7 +91,7 @@ namespace L200XDesktopUI.ViewModels
                 // None. Other transmit modes are handled in UpdateDataOutput.
                 if (_transmitPSD)
                 {
-                    TransmittedData.CurrentValue = TransmittedDataType.Psd;
+                    TransmittedData.CurrentValue = TransmittedDataType.PSD;
                 }
                 else
                 {
@@ -277,9 +277,11 @@ namespace L200XDesktopUI.ViewModels
             {
                 var status = _instrumentStatusReader.GetStatus(_instrumentConnection);
                 SetupAvailableConfigurations(status);
-                // The status object is cast to the sampling configuration model here, so the
-                // status reader is expected to return that derived type.
-                config = (L200XSamplingConfigurationModel)status;
+                // The status's sampling settings are copied into a plain sampling configuration
+                // model: Settings.LastConfiguration serializes only that type.
+                config = new L200XSamplingConfigurationModel();
+                foreach (var property in typeof(L200XSamplingConfigurationModel).GetProperties().Where(p => p.CanRead && p.CanWrite))
+                    property.SetValue(config, property.GetValue(status));
             }
             catch
             {
@@ -325,7 +327,7 @@ namespace L200XDesktopUI.ViewModels
 
             // Only the LISST200X has accessories and a small battery pack. Other types are forced
             // to no accessory and are labelled with the deep battery pack.
-            if (((L200XSamplingConfigurationModel)status).InstrumentType == LISSTInstrumentType.LISST200X)
+            if (((L200XSamplingConfigurationModel)status).InstrumentType == LISSTInstrumentType.L200X)
             {
                 DisplayedData.ShowInstrumentAccessories = true;
                 DisplayedData.ShowSmallBatteryPackEndurance = true;
@@ -340,8 +342,8 @@ namespace L200XDesktopUI.ViewModels
             }
 
             //Handle multiparameter sensor options
-            if ((status.EndcapConfiguration == EndcapConfigurationType.Aux6PinNormal) //standard aux connector
-                ||(status.EndcapConfiguration == EndcapConfigurationType.Aux6PinExternalSensors)) //connector withn auxiliary power
+            if ((status.EndcapConfiguration == EndcapConfigurationType.DigitalAnalogInput) //standard aux connector
+                ||(status.EndcapConfiguration == EndcapConfigurationType.DualAnalogInputWithTrigger_SoftwareConfigurable)) //connector withn auxiliary power
             {
                 DisplayedData.ShowExternalDigitalInputOption = true;
             }
@@ -350,11 +352,11 @@ namespace L200XDesktopUI.ViewModels
                 DisplayedData.ShowExternalDigitalInputOption = false;
                 // Without a 6-pin aux connector there is no digital input, so a start or stop
                 // condition set to DigitalInput falls back to Switch.
-                if (StartCondition.CurrentValue == StartConditionType.DigitalInput)
+                if (StartCondition.CurrentValue == StartConditionType.Digital)
                 {
                     StartCondition.CurrentValue = StartConditionType.Switch;
                 }
-                if (StopCondition.CurrentValue == StopConditionType.DigitalInput)
+                if (StopCondition.CurrentValue == StopConditionType.Digital)
                 {
                     StopCondition.CurrentValue = StopConditionType.Switch;
                 }
@@ -375,8 +377,8 @@ namespace L200XDesktopUI.ViewModels
                 config = new L200XSamplingConfigurationModel
                 {
                     //Device
-                    InstrumentType = LISSTInstrumentType.LISST200X,
-                    SampleMode = SamplingModeType.FixedInterval,
+                    InstrumentType = LISSTInstrumentType.L200X,
+                    SampleMode = SamplingModeType.FixedRate,
                     StartCondition = StartConditionType.Switch,
                     StopCondition = StopConditionType.Switch,
                     StopConditionData = "",
@@ -394,7 +396,7 @@ namespace L200XDesktopUI.ViewModels
                     ExternalSensorWarmup = 0,
 
                     //Accessories
-                    EffectivePathlength_mm = L200XConfigurationSettings.LISSTInstrumentData[LISSTInstrumentType.LISST200X].FullPathlength_mm,
+                    EffectivePathlength_mm = L200XConfigurationSettings.LISSTInstrumentData[LISSTInstrumentType.L200X].FullPathlength_mm,
                     BioBlock = false,
 
                     //Settling Column
@@ -402,7 +404,7 @@ namespace L200XDesktopUI.ViewModels
 
                     //Data Output
                     SavePSDFiles = false,
-                    PSDModel = ParticleInversionType.StaticRatioInversion,
+                    PSDModel = ParticleInversionType.IrregularShape,
                     TransmitData = TransmittedDataType.None
                 };
             }
@@ -505,7 +507,7 @@ namespace L200XDesktopUI.ViewModels
                 case StartConditionType.Depth:
                     newConfig.StartConditionData = StartConditionDepth.CurrentValue.ToString();
                     break;
-                case StartConditionType.Date:
+                case StartConditionType.Time:
                     // With no date chosen, the default DateTime (year 1) is written.
                     var dateTime = new DateTime();
                     if (StartConditionDateValue.CurrentValue != null)
@@ -526,7 +528,7 @@ namespace L200XDesktopUI.ViewModels
                 case StopConditionType.Depth:
                     newConfig.StopConditionData = StopConditionDepth.CurrentValue.ToString();
                     break;
-                case StopConditionType.Date:
+                case StopConditionType.Time:
                     var dateTime = new DateTime();
                     if (StopConditionDateValue.CurrentValue != null)
                     {
@@ -536,7 +538,7 @@ namespace L200XDesktopUI.ViewModels
                     newConfig.StopConditionData = Global.DateTimeToString(dateTime, L200XConfigurationSettings.TimeFormat);
 
                     break;
-                case StopConditionType.NumberOfSamples:
+                case StopConditionType.SampleNumber:
                     newConfig.StopConditionData = StopConditionNumberOfSamples.CurrentValue.ToString();
                     break;
             }
@@ -553,7 +555,7 @@ namespace L200XDesktopUI.ViewModels
                     // A depth that is not a whole number becomes 0.
                     StartConditionDepth.CurrentValue = int.TryParse(startConditionData, out var depthVal) ? depthVal : 0;
                     break;
-                case StartConditionType.Date:
+                case StartConditionType.Time:
                     DateTime? date = null;
                     if (DateTime.TryParseExact(startConditionData, L200XConfigurationSettings.TimeFormat,
                         CultureInfo.InvariantCulture, DateTimeStyles.None, out var outVal))
@@ -584,7 +586,7 @@ namespace L200XDesktopUI.ViewModels
                     }
                     break;
                 case StartConditionType.Switch: break;
-                case StartConditionType.DigitalInput: break;
+                case StartConditionType.Digital: break;
             }
         }
 
@@ -595,7 +597,7 @@ namespace L200XDesktopUI.ViewModels
                 case StopConditionType.Depth:
                     StopConditionDepth.CurrentValue = int.TryParse(stopConditionData, out var depthVal) ? depthVal : 0;
                     break;
-                case StopConditionType.Date:
+                case StopConditionType.Time:
                     DateTime? date = null;
                     if (DateTime.TryParseExact(stopConditionData, L200XConfigurationSettings.TimeFormat,
                         CultureInfo.InvariantCulture, DateTimeStyles.None, out var outVal))
@@ -606,11 +608,11 @@ namespace L200XDesktopUI.ViewModels
                     StopConditionDateValue.CurrentValue = date;
                     StopConditionDateValue.CurrentValue = date;
                     break;
-                case StopConditionType.NumberOfSamples:
+                case StopConditionType.SampleNumber:
                     StopConditionNumberOfSamples.CurrentValue = int.TryParse(stopConditionData, out var numSamples) ? numSamples : 0;
                     break;
                 case StopConditionType.Switch: break;
-                case StopConditionType.DigitalInput: break;
+                case StopConditionType.Digital: break;
             }
         }
 
@@ -637,7 +639,7 @@ namespace L200XDesktopUI.ViewModels
 
         public void UpdateDataOutput(TransmittedDataType transmittedData)
         {
-            if (transmittedData == TransmittedDataType.Psd)
+            if (transmittedData == TransmittedDataType.PSD)
             {
                 TransmitPSD = true;
             }
@@ -678,7 +680,7 @@ namespace L200XDesktopUI.ViewModels
                 case StartConditionType.Depth:
                     DisplayedData.StartConditionHeader = Global.GetString("Configure_DepthStartAt") + " " + StartConditionDepth.CurrentValue + " " + Global.GetString("Configure_StartDepthUnits");
                     break;
-                case StartConditionType.Date:
+                case StartConditionType.Time:
                     try
                     {
                         // If no date is set, .Value throws and the catch shows the "no date set"
@@ -694,7 +696,7 @@ namespace L200XDesktopUI.ViewModels
                 case StartConditionType.Switch:
                     DisplayedData.StartConditionHeader = Global.GetString("Configure_StartSwitchHeader");
                     break;
-                case StartConditionType.DigitalInput:
+                case StartConditionType.Digital:
                     DisplayedData.StartConditionHeader = Global.GetString("Configure_StartDigitalInputHeader");
                     break;
                 case StartConditionType.Delay:
@@ -715,7 +717,7 @@ namespace L200XDesktopUI.ViewModels
         {
             switch (SamplingMode.CurrentValue)
             {
-                case SamplingModeType.FixedInterval:
+                case SamplingModeType.FixedRate:
                     DisplayedData.SamplingScheduleHeader = Global.GetString("Configure_FixedRateButton") + " - " + Global.GetString("Configure_OneSampleEvery") + " " + SampleInterval.CurrentValue + " " + Global.GetString("Configure_SampleIntervalUnits");
                     break;
                 case SamplingModeType.Burst:
@@ -731,7 +733,7 @@ namespace L200XDesktopUI.ViewModels
                 case StopConditionType.Depth:
                     DisplayedData.StopConditionHeader = Global.GetString("Configure_DepthStopAt") + " " + StopConditionDepth.CurrentValue + " " + Global.GetString("Configure_StopDepthUnits");
                     break;
-                case StopConditionType.Date:
+                case StopConditionType.Time:
                     try
                     {
                         DisplayedData.StopConditionHeader = Global.GetString("Configure_Date") + " - " + Global.DateTimeToString(StopConditionDateValue.CurrentValue.Value);
@@ -744,13 +746,13 @@ namespace L200XDesktopUI.ViewModels
                 case StopConditionType.Switch:
                     DisplayedData.StopConditionHeader = Global.GetString("Configure_StopSwitchHeader");
                     break;
-                case StopConditionType.DigitalInput:
-                    DisplayedData.StopConditionHeader = Global.GetString("Configure_StartDigitalInputHeader");
+                case StopConditionType.Digital:
+                    DisplayedData.StopConditionHeader = Global.GetString("Configure_StopDigitalInputHeader");
                     break;
-                case StopConditionType.NumberOfSamples:
+                case StopConditionType.SampleNumber:
                     DisplayedData.StopConditionHeader = Global.GetString("Configure_After") + " " + StopConditionNumberOfSamples.CurrentValue + " " + Global.GetString("Configure_StopNumberOfSamplesUnits");
                     break;
-                case StopConditionType.MemoryFull:
+                case StopConditionType.MaxMemBatt:
                     DisplayedData.StopConditionHeader = Global.GetString("Configure_StopMemoryFullHeader");
                     break;
             }
@@ -799,7 +801,7 @@ namespace L200XDesktopUI.ViewModels
 
             // Only the LISST200X header lists both packs; other types show only the deep pack
             // figure.
-            if (_instrumentType == LISSTInstrumentType.LISST200X)
+            if (_instrumentType == LISSTInstrumentType.L200X)
             {
                 DisplayedData.BatteryLifeHeader = Global.GetString("Configure_SmallBatteryLabel") +
                                              ": " + smallBatterystr + ";     " +
@@ -830,10 +832,10 @@ namespace L200XDesktopUI.ViewModels
             switch (TransmittedData.CurrentValue)
             {
                 case TransmittedDataType.None: DisplayedData.DataOutputHeader += Global.GetString("Configure_DataOutputTransmitNone"); break;
-                case TransmittedDataType.RawDataBurst: DisplayedData.DataOutputHeader += Global.GetString("Configure_DataOutputTransmitRaw"); break;
+                case TransmittedDataType.RawSingleLine: DisplayedData.DataOutputHeader += Global.GetString("Configure_DataOutputTransmitRaw"); break;
                 case TransmittedDataType.NMEA: DisplayedData.DataOutputHeader += Global.GetString("Configure_DataOutputTransmitNMEA"); break;
-                case TransmittedDataType.Psd: DisplayedData.DataOutputHeader += Global.GetString("Configure_DataOutputTransmitPSD"); break;
-                case TransmittedDataType.RawDataBurstMultiline: DisplayedData.DataOutputHeader += Global.GetString("Configure_DataOutputTransmitRawMultiline"); break;
+                case TransmittedDataType.PSD: DisplayedData.DataOutputHeader += Global.GetString("Configure_DataOutputTransmitPSD"); break;
+                case TransmittedDataType.RawMultiline: DisplayedData.DataOutputHeader += Global.GetString("Configure_DataOutputTransmitRawMultiline"); break;
             }
         }
         public void BatteryAssumptionsLockedClicked()
@@ -872,7 +874,7 @@ namespace L200XDesktopUI.ViewModels
                                         // their condition type.
                                         success = success && ConfigParams["StartConditionDepth"].UploadParameter(_instrumentConnection, true);
                                         break;
-                                    case StartConditionType.Date:
+                                    case StartConditionType.Time:
                                         success = success && ConfigParams["StartConditionDateValue"].UploadParameter(_instrumentConnection, true);
                                         break;
                                     case StartConditionType.Delay:
@@ -886,10 +888,10 @@ namespace L200XDesktopUI.ViewModels
                                     case StopConditionType.Depth:
                                         success = success && ConfigParams["StopConditionDepth"].UploadParameter(_instrumentConnection, true);
                                         break;
-                                    case StopConditionType.Date:
+                                    case StopConditionType.Time:
                                         success = success && ConfigParams["StopConditionDateValue"].UploadParameter(_instrumentConnection, true);
                                         break;
-                                    case StopConditionType.NumberOfSamples:
+                                    case StopConditionType.SampleNumber:
                                         success = success && ConfigParams["StopConditionNumberOfSamples"].UploadParameter(_instrumentConnection, true);
                                         break;
                                 }

@@ -100,9 +100,10 @@ namespace Stubs.InstrumentStandIn
             {
                 handler(words[1..]);
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is OverflowException)
+            catch (Exception e)
             {
-                WriteLine("Bad argument: " + text);
+                // A missing or malformed argument is refused as the instrument would.
+                WriteLine("Error: " + e.Message);
             }
         }
 

@@ -49,8 +49,8 @@ namespace L200XLibrary.Implementations
         }
 
         /// <summary>
-        /// Starts the sampling program. The instrument goes to sleep and says so instead of
-        /// returning to its prompt, so only that one line is read.
+        /// Starts the sampling program. The instrument answers by going to sleep and saying so,
+        /// so only that one line is read.
         /// </summary>
         public bool RunSampleProgram(IInstrumentConnection connection)
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using L200XLibrary;
 using L200XLibrary.Implementations;
 using L200XLibrary.Interfaces;
@@ -73,11 +74,16 @@ namespace L200X.Tests
         [Fact]
         public void ZeroingDepthZeroesTheDepthReported()
         {
-            Assert.NotEqual(0, State.Depth);
+            Assert.Equal(State.PressureDepth, DepthRecorded());
 
             Assert.True(programmer.SetZeroDepth(connection));
 
-            Assert.Equal(0, State.Depth);
+            Assert.Equal(0, DepthRecorded());
+        }
+
+        private int DepthRecorded()
+        {
+            return new DataRecordParser().ParseDataRecord(commandSender.SendBinaryResponseCommand(connection, "xbdata 1")).Depth;
         }
 
         [Fact]
@@ -174,6 +180,12 @@ namespace L200X.Tests
 
             Assert.Equal(11.87, reader.GetSupplyVoltage(connection));
             Assert.Equal(State.FirmwareVersion / 1000.0, reader.GetFirmwareVersion(connection));
+
+            var date = new DateTime(2033, 4, 5, 6, 7, 8);
+            int[] counts = RecordBuilder.Scatter(31);
+            State.UserBackground = RecordBuilder.ScatterRecord(RecordBuilder.ZSCAT, counts, 2900, 3000, date, 0, 2000, 1200, 2500);
+            Assert.Equal(counts.Select(x => (double)x), reader.GetUserBackground(connection).DetectorCounts);
+            Assert.Equal(date, reader.GetUserBackgroundDate(connection));
         }
     }
 }

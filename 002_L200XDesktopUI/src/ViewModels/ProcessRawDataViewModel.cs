@@ -148,7 +148,7 @@ namespace L200XDesktopUI.ViewModels {
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor3"));
                     break;
                 case EndcapConfigurationType.SettlingColumn:
-                    // Settling-column files drop two entries. After RemoveAt(0) removes Depth, the list
+                    // Settling-column files drop two. After RemoveAt(0) removes Depth, the list
                     // shifts, so RemoveAt(1) removes Temperature (originally index 2). This leaves
                     // Transmission and SupplyVoltage. LoadAccordionData must remove the same
                     // positions to stay aligned.

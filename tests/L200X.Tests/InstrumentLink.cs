@@ -4,6 +4,9 @@ using System.IO;
 using System.Threading;
 using Stubs.InstrumentStandIn;
 
+// The serial tests share L200XConfigurationSettings and the machine's two cores: they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace L200X.Tests
 {
     /// <summary>

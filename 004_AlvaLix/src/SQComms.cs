@@ -162,14 +162,15 @@ namespace AlvaLix
 
         /// <summary>
         /// Sends one command and returns the reply's lines up to the prompt, without the echoed
-        /// command.
+        /// command. Reading up to the echo first passes over a prompt left from before.
         /// </summary>
         private static List<string> SendCommand(SerialPort port, string command)
         {
             port.DiscardInBuffer();
             port.Write(command + "\r");
+            port.ReadTo(command);
             string reply = port.ReadTo(LastPromptFound);
-            return reply.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).ToList();
+            return reply.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
     }
 }

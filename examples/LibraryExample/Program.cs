@@ -24,8 +24,6 @@ var parser = new DataRecordParser();
 L200XStatusModel status = new InstrumentStatusReader(new CommandSender(parser), parser).GetStatus(connection);
 Console.WriteLine($"Serial number {status.SerialNumber}, firmware {status.FirmwareVersionDouble}, clock {status.CurrentTime}, supply {status.SupplyVoltage_volts} V");
 
-// The listing discards what is waiting before it asks; let the last reply finish first.
-System.Threading.Thread.Sleep(500);
 SQComms.getFileNames(connection.Port, out var files, "");
 foreach (var file in files)
 {

@@ -83,7 +83,9 @@ namespace Stubs.InstrumentStandIn
                 WriteLine(text);
                 if (text.Length > 0)
                     Dispatch(text);
-                Write(Prompt);
+                // A command that put it to sleep (run) leaves it without a prompt.
+                if (!Asleep)
+                    Write(Prompt);
             }
         }
 

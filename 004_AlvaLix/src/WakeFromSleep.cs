@@ -36,13 +36,14 @@ namespace AlvaLix
         }
 
         /// <summary>
-        /// This constructor leaves BaudRates null, so the wake loop will throw at BaudRates.Length;
-        /// the exception is swallowed in Wake_Clicked and the dialog then ends with a false result.
+        /// Wakes the instrument on the caller's port; the wake loop checks for the prompt at that
+        /// port's own baud rate.
         /// </summary>
         public WakeFromSleep(string[] promptIn, SerialPort portIn)
         {
             prompt = promptIn;
             ProvidedPort = portIn;
+            BaudRates = new[] { portIn.BaudRate };
             LoadWindow();
             OK.Visibility = Visibility.Hidden;
             Grid.SetColumn(Cancel, 0);

@@ -54,7 +54,8 @@ namespace Stubs.InstrumentStandIn
             while (running)
             {
                 int b = ReadByte(200);
-                if (b < 0 || b == '\n')
+                // The CANs that end a cancelled transfer are not a command.
+                if (b < 0 || b == '\n' || b == CAN)
                     continue;
                 if (b == CtrlC)
                 {
@@ -154,16 +155,6 @@ namespace Stubs.InstrumentStandIn
                     line.Append((char)b);
             }
             return null;
-        }
-
-        /// <summary>
-        /// Reads and drops bytes until none has come for quiet_ms.
-        /// </summary>
-        public void Drain(int quiet_ms)
-        {
-            while (ReadByte(quiet_ms) >= 0)
-            {
-            }
         }
 
         public void Dispose()

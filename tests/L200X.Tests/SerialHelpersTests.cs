@@ -142,15 +142,22 @@ namespace L200X.Tests
         }
 
         [Fact]
-        public void GetFileDownloadsAFileByteForByteWithItsCreationDate()
+        public void GetFileDownloadsFilesOneAfterAnotherByteForByteWithTheirCreationDate()
         {
             var created = new DateTime(2024, 3, 1, 12, 30, 0);
+            var ymodem = new YModem(port);
+            string[] names = { "L0001001.RBN", "L0002001.RBN" };
 
-            Assert.True(new YModem(port).GetFile("L0001001.RBN", dir, 4, created));
+            // As the offload screen does: one YModem, the next file as soon as the last one ends.
+            foreach (string name in names)
+                Assert.True(ymodem.GetFile(name, dir, 4, created));
 
-            string path = Path.Combine(dir, "L0001001.RBN");
-            Assert.Equal(link.Instrument.State.Files["L0001001.RBN"].Bytes, File.ReadAllBytes(path));
-            Assert.Equal(created, File.GetCreationTime(path));
+            foreach (string name in names)
+            {
+                string path = Path.Combine(dir, name);
+                Assert.Equal(link.Instrument.State.Files[name].Bytes, File.ReadAllBytes(path));
+                Assert.Equal(created, File.GetCreationTime(path));
+            }
         }
 
         [Fact]

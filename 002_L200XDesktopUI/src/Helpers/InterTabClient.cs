@@ -1,4 +1,5 @@
 using Dragablz;
+using L200XDesktopUI.ViewModels;
 using L200XDesktopUI.Views;
 using System.Linq;
 using System.Windows;
@@ -28,8 +29,9 @@ namespace L200XDesktopUI.Helpers
 		public INewTabHost<Window> GetNewHost(IInterTabClient interTabClient, object partition, 
 			TabablzControl source)
         {
-			// Create a new tabbed control container and add the tab
-			TearableTabsView view = new TearableTabsView();
+			// Create a new tabbed control container, with its own tabs and close button as the
+			// shell's tab windows have, and add the tab
+			TearableTabsView view = new TearableTabsView() { DataContext = new TearableTabsViewModel() { ShowCloseButton = true } };
 
 			// Create a new tab window with a default title
 			Window window = new Window()

@@ -139,10 +139,12 @@ namespace L200XDesktopUI.ViewModels {
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor1"));
                     break;
                 case EndcapConfigurationType.DualAnalogInput:
+                case EndcapConfigurationType.DualAnalogInputWithTrigger_SoftwareConfigurable:
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor1"));
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor2"));
                     break;
                 case EndcapConfigurationType.TripleAnalogInput:
+                case EndcapConfigurationType.TripleAnalogInput_SoftwareConfigurable:
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor1"));
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor2"));
                     DisplayedData.AccordionHeaders.Add(Global.GetString("ProcessFiles_AccordionHeader_ExternalSensor3"));
@@ -174,10 +176,12 @@ namespace L200XDesktopUI.ViewModels {
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput1_volts).ToArray());
                     break;
                 case EndcapConfigurationType.DualAnalogInput:
+                case EndcapConfigurationType.DualAnalogInputWithTrigger_SoftwareConfigurable:
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput1_volts).ToArray());
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput2_volts).ToArray());
                     break;
                 case EndcapConfigurationType.TripleAnalogInput:
+                case EndcapConfigurationType.TripleAnalogInput_SoftwareConfigurable:
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput1_volts).ToArray());
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput2_volts).ToArray());
                     DisplayedData.AccordionData.Add(processedRecords.Select(x => x.AnalogInput3_volts).ToArray());
@@ -409,10 +413,10 @@ namespace L200XDesktopUI.ViewModels {
                     transmissionArray[i] = _scatterProcessor.ComputeOpticalTransmission(_selectBackgroundViewModel.RawDataRecords[i],
                         AlternateBackgroundSelection) * 100;
                 }
-                // Replaces the series at index 1 with transmission recomputed against the accepted
-                // background. It is scaled by 100 to match the percent values built in
-                // LoadAccordionData.
-                DisplayedData.AccordionData[1] = transmissionArray;
+                // Replaces the Transmission row (index 1, or 0 for a settling column) with
+                // transmission recomputed against the accepted background. It is scaled by 100 to
+                // match the percent values built in LoadAccordionData.
+                DisplayedData.AccordionData[DisplayedData.AccordionHeaders.IndexOf(Global.GetString("ProcessFiles_AccordionHeader_Transmission"))] = transmissionArray;
             } else {
                 // On cancel, the dialog's own state is restored, so the previously accepted
                 // background stays in effect.

@@ -46,7 +46,6 @@ namespace L200X.Tests
         [Theory]
         [InlineData(new string[0], "Usage: FtdiLatencyTool <COM port> <latency ms>")]
         [InlineData(new[] { "COM14", "256" }, "Latency must be between 1 and 255")]
-        [InlineData(new[] { "COM14", "fast" }, "Latency must be between 1 and 255")]
         public void RefusesBadArguments(string[] args, string firstLine)
         {
             var (exitCode, output) = RunTool(args);

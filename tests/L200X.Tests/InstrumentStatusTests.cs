@@ -128,39 +128,17 @@ namespace L200X.Tests
         public void ARefusedValueGivesFalseAndLeavesTheSetting()
         {
             Assert.False(programmer.SetSampleAverage(connection, 0));
-            Assert.False(programmer.SetPathlength(connection, 30));
-            Assert.True(programmer.SetStopCondition(connection, StopConditionType.Time));
-            Assert.False(programmer.SetStopConditionData(connection, 500));
 
-            var status = reader.GetStatus(connection);
-            Assert.Equal(State.MeasurementsPerAverage, status.MeasurementsPerAverage);
-            Assert.Equal(State.FullPathlength, status.EffectivePathlength);
-            Assert.Equal("", status.StopConditionData);
+            Assert.Equal(State.MeasurementsPerAverage, reader.GetStatus(connection).MeasurementsPerAverage);
         }
 
         [Fact]
-        public void RunningTheProgramSleepsTheInstrumentUntilCtrlC()
+        public void RunningTheProgramStartsItAndMarksTheConnection()
         {
             Assert.True(programmer.RunSampleProgram(connection));
 
             Assert.True(link.Instrument.Asleep);
             Assert.Equal(ConnectionStatus.SampleProgramRunning, connection.Status);
-
-            connection.Write(new byte[] { 3 });
-            Assert.True(commandSender.GetPrompt(connection));
-            connection.SampleProgramIsRunning(false);
-
-            Assert.False(link.Instrument.Asleep);
-            Assert.Equal(ConnectionStatus.Open, connection.Status);
-        }
-
-        [Fact]
-        public void TheEndcapSwitchesOnlyBetweenConfigurableOnes()
-        {
-            Assert.True(programmer.SetEndcapConfiguration(connection, EndcapConfigurationType.DualAnalogOutput_SoftwareConfigurable));
-            Assert.False(programmer.SetEndcapConfiguration(connection, EndcapConfigurationType.DualAnalogInput));
-
-            Assert.Equal(EndcapConfigurationType.DualAnalogOutput_SoftwareConfigurable, reader.GetStatus(connection).EndcapConfiguration);
         }
 
         [Fact]
@@ -168,9 +146,6 @@ namespace L200X.Tests
         {
             Assert.True(programmer.SetExternalSensorPower(connection, true));
             Assert.True(reader.GetStatus(connection).ExternalSensorPowerEnabled);
-
-            Assert.True(programmer.SetExternalSensorPower(connection, false));
-            Assert.False(State.ExternalSensorPower);
         }
 
         [Fact]

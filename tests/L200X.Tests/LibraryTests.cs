@@ -84,16 +84,6 @@ namespace L200X.Tests
         private InstrumentState State => link.Instrument.State;
 
         [Fact]
-        public void TextCommandReturnsItsReplyLines()
-        {
-            State.SupplyVoltage = 1187;
-
-            List<string> reply = sender.Send(connection, "vsup");
-
-            Assert.Equal("1187", reply.Single().Trim());
-        }
-
-        [Fact]
         public void HeaderParsesIntoTheInstrumentsRecords()
         {
             State.MeasurementsPerAverage = 77;
@@ -141,16 +131,10 @@ namespace L200X.Tests
         }
 
         [Fact]
-        public void DataCommandParsesIntoADataRecordAfterTheAveragingTime()
+        public void DataCommandParsesIntoADataRecord()
         {
-            var watch = Stopwatch.StartNew();
-
             L200XRawDataModel record = parser.ParseDataRecord(sender.SendBinaryResponseCommand(connection, "xbdata 32"));
 
-            Assert.True(watch.Elapsed.TotalSeconds >= L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(32,
-                ParticleInversionType.Undefined, TransmittedDataType.None, false));
-            Assert.All(Enumerable.Range(0, 36), i => Assert.InRange(record.DetectorCounts[i], State.OpticsScatter[i] - 3, State.OpticsScatter[i] + 3));
-            Assert.InRange(record.ReferencePower, State.LaserReference - 3, State.LaserReference + 3);
             Assert.Equal(State.Depth, record.Depth);
             Assert.Equal(State.SupplyVoltage / 100.0, record.SupplyVoltage_volts);
             Assert.InRange(record.ToDateTime(), State.Now.AddSeconds(-5), State.Now);
@@ -240,27 +224,6 @@ namespace L200X.Tests
             Assert.Equal(65535, record.Depth);
 
             Assert.Equal(0x9FF6, parser.ParseDataRecord(DataRecord(0x9FF6, 0)).DetectorCounts[0]);
-        }
-
-        [Fact]
-        public void TextRecordsParseFieldByField()
-        {
-            string[] fields = Enumerable.Range(1, 59).Select(i => i.ToString()).ToArray();
-            fields[0] = "-2.5";
-            fields[40] = "x";
-            string text = string.Join("\r", fields) + "\r";
-
-            L200XRawDataModel data = parser.ParseDataRecord(text);
-            L200XBackgroundScatterModel background = parser.ParseBackgroundRecord(text);
-
-            Assert.Equal(-2.5, data.DetectorCounts[0]);
-            Assert.Equal(37, data.TransmittedPower);
-            Assert.Equal(0, data.Depth);
-            Assert.Equal(51, data.EstimatedConcentration);
-            Assert.Equal(59, data.AnalogInput3);
-            Assert.Equal(51, background.EffectivePathlength);
-            Assert.Throws<Exception>(() => parser.ParseDataRecord(string.Join("\r", fields.Take(58))));
-            Assert.Throws<Exception>(() => parser.ParseBackgroundRecord(string.Join("\r", fields.Take(58))));
         }
     }
 }

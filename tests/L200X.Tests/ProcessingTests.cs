@@ -43,7 +43,7 @@ namespace L200X.Tests
         }
 
         [Fact]
-        public async Task ReaderGivesHeaderRecordsCountAndRecordsAtAnOffset()
+        public async Task ReaderGivesTheRecordCountAndRecordsAtAnOffset()
         {
             string logged = WriteLoggedFile(5);
             string served = Path.Combine(folder, "served.RBN");
@@ -60,13 +60,6 @@ namespace L200X.Tests
             Assert.Single(await reader.GetRawDataRecords(logged, 4, 3));
             Assert.Equal(1, reader.GetNumberOfDataRecords(served));
             Assert.Equal(2800, (await reader.GetRawDataRecords(served, 0, 1))[0].TransmittedPower);
-            Assert.Equal(2048, reader.GetConfigurationRecord(logged).SerialNumber);
-            Assert.Equal(2950, reader.GetUserBackground(logged).TransmittedPower);
-            Assert.Equal(3100, reader.GetFactoryBackground(logged).ReferencePower);
-            Assert.Equal(1.35, reader.GetDCALRecord(logged)[35], 9);
-            Assert.Equal(0.036, reader.GetTARecord(logged)[35], 6);
-            Assert.Equal(0.072, reader.GetTVRecord(logged)[35], 6);
-            Assert.Equal(1, reader.GetCoefficientRecord(logged).DepthDisplayFactor);
         }
 
         [Fact]

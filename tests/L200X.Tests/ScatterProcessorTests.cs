@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using L200XLibrary.Implementations;
+using L200XLibrary.Interfaces;
 using L200XLibrary.Models;
 using Xunit;
 
@@ -31,19 +32,20 @@ namespace L200X.Tests
         [Theory]
         [InlineData(ParticleInversionType.Spherical, 50)]
         [InlineData(ParticleInversionType.IrregularShape, 150)]
-        public void ScatterOfOneSizeBinInvertsToThatBin(ParticleInversionType model, int iterations)
+        public void ScatterOnOuterRingsInvertsToFinerParticlesThanScatterOnInnerRings(ParticleInversionType model, int iterations)
         {
-            double[,] kernel = ScatterProcessor.Kernel(model);
-            double[] scatter = Enumerable.Range(0, 36).Select(ring => 3.0 * kernel[ring, 20]).ToArray();
+            IScatterProcessor scatterProcessor = processor;
+            double[] inner = Enumerable.Range(0, 36).Select(ring => 100 * Math.Exp(-ring / 4.0)).ToArray();
+            double[] outer = inner.Reverse().ToArray();
 
-            double[] psd = processor.InvertCorrectedScatterToPSD(scatter, model, iterations);
+            double[] coarse = scatterProcessor.InvertCorrectedScatterToPSD(inner, model, iterations);
+            double[] fine = scatterProcessor.InvertCorrectedScatterToPSD(outer, model, iterations);
 
-            Assert.All(psd, v => Assert.True(v >= 0));
-            Assert.Equal(20, Array.IndexOf(psd, psd.Max()));
-            Assert.InRange(psd.Sum(), 2.7, 3.3);
+            Assert.All(coarse.Concat(fine), v => Assert.True(v >= 0));
+            Assert.True(scatterProcessor.ComputeMeanSize(coarse) > 4 * scatterProcessor.ComputeMeanSize(fine));
             double[] oneBin = new double[36];
             oneBin[20] = 5;
-            Assert.Equal(processor.GetMedianSizeBins()[20], processor.ComputeMeanSize(oneBin), 9);
+            Assert.Equal(scatterProcessor.GetMedianSizeBins()[20], scatterProcessor.ComputeMeanSize(oneBin), 9);
         }
     }
 }

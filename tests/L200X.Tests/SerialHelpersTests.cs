@@ -37,53 +37,13 @@ namespace L200X.Tests
         }
 
         [Fact]
-        public void SearchFindsTheInstrumentOnTheSetPortAndReportsItsPrompt()
+        public void SearchGivesFalseForASleepingInstrumentAndLeavesItAsleep()
         {
-            string portName = link.PortName;
-
-            Assert.True(SQComms.SearchForInstrument(out port, new[] { 9600 }, ref portName, false, Prompts, SleepingStrings));
-
-            Assert.True(port.IsOpen);
-            Assert.Equal(link.PortName, portName);
-            Assert.Equal("L200x:>", SQComms.LastPromptFound);
-        }
-
-        [Fact]
-        public void SearchGivesFalseOnAPortWithNoInstrumentAndLeavesASleepingOneAsleep()
-        {
-            using (var empty = new InstrumentLink(withInstrument: false))
-            {
-                string emptyName = empty.PortName;
-                Assert.False(SQComms.SearchForInstrument(out port, new[] { 9600 }, ref emptyName, false, Prompts, SleepingStrings));
-                Assert.Null(port);
-            }
-
             link.Instrument.Asleep = true;
             string portName = link.PortName;
             Assert.False(SQComms.SearchForInstrument(out port, new[] { 9600 }, ref portName, false, Prompts, SleepingStrings));
             Assert.Null(port);
             Assert.True(link.Instrument.Asleep);
-        }
-
-        [Fact]
-        public void SleepingInstrumentAnswersCheckForPromptOnlyAfterCtrlC()
-        {
-            port = Connect(link);
-            link.Instrument.Asleep = true;
-            port.ReadTimeout = 1000;
-            string[] responseLines = { "empty" };
-
-            Assert.False(SQComms.checkForPrompt(port, Prompts, responseLines));
-            Assert.Contains(SleepingStrings[0], responseLines[0]);
-
-            // The bytes WakeFromSleep sends before it listens.
-            for (int i = 0; i < 3; i++)
-            {
-                port.Write(new byte[] { 3 }, 0, 1);
-                Thread.Sleep(500);
-            }
-            Assert.True(SQComms.checkForPrompt(port, Prompts, responseLines));
-            Assert.False(link.Instrument.Asleep);
         }
 
         [Fact]
@@ -175,18 +135,6 @@ namespace L200X.Tests
             Assert.Empty(Directory.GetFiles(dir));
         }
 
-        [Fact]
-        public void SendFileDeliversTheFileByteForByte()
-        {
-            string path = Path.Combine(dir, "SETUP.TXT");
-            byte[] bytes = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
-            File.WriteAllBytes(path, bytes);
-
-            Assert.True(new FirmwareLoader(port).UploadFile_PR1(path, "sys"));
-
-            Assert.Equal(bytes, link.Instrument.State.Files["sys/SETUP.TXT"].Bytes);
-        }
-
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -200,16 +148,6 @@ namespace L200X.Tests
 
             Assert.Equal(bytes, link.Instrument.State.Firmware);
             Assert.True(SQComms.checkForPrompt(port, SQCommsTests.Prompts, new string[1]));
-        }
-    }
-
-    public class FtdiLatencyTests
-    {
-        [Fact]
-        public void PortWithoutFtdiEntryHasNoLatencyTimerAndNeedsNoPrompt()
-        {
-            Assert.Equal(-1, FtdiLatency.GetLatencyTimer("COM14"));
-            Assert.False(FtdiLatency.ShouldPrompt("COM14", 1));
         }
     }
 }

@@ -3,9 +3,6 @@ using L200XLibrary.Models;
 using System;
 using System.Linq;
 using System.Numerics;
-using System.Runtime.CompilerServices;
-
-[assembly: InternalsVisibleTo("L200X.Tests")]
 
 namespace L200XLibrary.Implementations
 {
@@ -200,7 +197,7 @@ namespace L200XLibrary.Implementations
             return (double[])MedianBins.Clone();
         }
 
-        internal static double[,] Kernel(ParticleInversionType inversionModel)
+        private static double[,] Kernel(ParticleInversionType inversionModel)
         {
             return inversionModel == ParticleInversionType.IrregularShape ? IrregularKernel.Value : SphericalKernel.Value;
         }

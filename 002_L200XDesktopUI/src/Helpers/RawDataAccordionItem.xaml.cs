@@ -114,9 +114,10 @@ namespace L200XDesktopUI.Helpers
 
 		public int LowerIndex
 		{
-			// The getter returns one less than the stored value, while the setter stores the value
-			// as given. Setting 5 reads back as 4, and the default of 0 reads back as -1.
-			get { return (int)GetValue(LowerIndexProperty) - 1; }
+			// The stored value is a 1-based position (SelectedMin) and the getter returns the
+			// 0-based index of the point drawn there. Setting 5 reads back as 4, and the default of
+			// 0 reads back as 0.
+			get { return Math.Max(0, (int)GetValue(LowerIndexProperty) - 1); }
 			set { SetValue(LowerIndexProperty, value); }
 		}
 

@@ -46,7 +46,8 @@ namespace L200XDesktopUI.ViewModels
         private L200XBackgroundScatterModel currentBackground;
         /// <summary>
         /// These two flags hand the user's Save or Discard choice from the UI thread to the thread
-        /// waiting in AcceptDiscardBackground.
+        /// waiting in AcceptDiscardBackground. The choice is written before the evaluated flag, so
+        /// the waiting thread reads it once it sees the flag.
         /// </summary>
         private volatile bool _backgroundEvaluated;
         private volatile bool _backgroundAccepted;
@@ -200,7 +201,8 @@ namespace L200XDesktopUI.ViewModels
             }
 
             // Polling runs on a worker thread so the blocking instrument reads do not stall the
-            // UI.
+            // UI. The flag is set before the task is queued, so a stop that comes first holds.
+            _readContinuousData = true;
             Task.Run(() => { ReadContinuousData(); });
         }
 
@@ -229,7 +231,6 @@ namespace L200XDesktopUI.ViewModels
             DisplayedData.SaveBackgroundVisible = false;
             DisplayedData.NewBackgroundButtonVisible = true;
             DisplayedData.RingColumnSeries.FillColor = OxyColors.LightBlue;
-            _readContinuousData = true;
 
             // The count is never reset by a successful read. The loop ends at the third failed
             // read in a run, whether or not those failures are consecutive.
@@ -345,6 +346,7 @@ namespace L200XDesktopUI.ViewModels
                 // The candidate series is removed and live polling restarts, which restores the
                 // state from before the collection.
                 DisplayedData.BackgroundPlot.Series.Remove(DisplayedData.CandidateBackground);
+                _readContinuousData = true;
                 Task.Run(() => { ReadContinuousData(); });
             }
         }
@@ -384,14 +386,14 @@ namespace L200XDesktopUI.ViewModels
 
         public void DiscardBackgroundButton()
         {
-            _backgroundEvaluated = true;
             _backgroundAccepted = false;
+            _backgroundEvaluated = true;
         }
 
         public void SaveBackgroundButton()
         {
-            _backgroundEvaluated = true;
             _backgroundAccepted = true;
+            _backgroundEvaluated = true;
         }
 
         public void BackgroundHelpButton()

@@ -169,6 +169,7 @@ namespace L200XDesktopUI.ViewModels
                 catch
                 {
                     HandleConnectionLost();
+                    return;
                 }
             }
 
@@ -449,22 +450,30 @@ namespace L200XDesktopUI.ViewModels
                 if (serialConnection == null)
                     return;
 
-                lock (serialConnection)
+                try
                 {
-                    foreach (var wildcard in wildcardPatterns)
+                    lock (serialConnection)
                     {
-                        SQComms.DeleteFilesWithWildcard(serialConnection.Port, wildcard);
-                        deletedBase += wildcardFileCounts[wildcard];
+                        foreach (var wildcard in wildcardPatterns)
+                        {
+                            SQComms.DeleteFilesWithWildcard(serialConnection.Port, wildcard);
+                            deletedBase += wildcardFileCounts[wildcard];
+                        }
+                        if (filesToDeleteIndividually.Count > 0)
+                        {
+                            var fileNames = filesToDeleteIndividually.Select(f => f.Name).ToArray();
+                            SQComms.deleteFiles(serialConnection.Port, fileNames);
+                            deletedBase += filesToDeleteIndividually.Count;
+                        }
+                        // The one-second pause before RefreshInstrFiles relists is kept inside the
+                        // lock.
+                        System.Threading.Thread.Sleep(1000);
                     }
-                    if (filesToDeleteIndividually.Count > 0)
-                    {
-                        var fileNames = filesToDeleteIndividually.Select(f => f.Name).ToArray();
-                        SQComms.deleteFiles(serialConnection.Port, fileNames);
-                        deletedBase += filesToDeleteIndividually.Count;
-                    }
-                    // The one-second pause before RefreshInstrFiles relists is kept inside the
-                    // lock.
-                    System.Threading.Thread.Sleep(1000);
+                }
+                catch
+                {
+                    HandleConnectionLost();
+                    return;
                 }
 
                 _displayedData.OverallProgressBar = 0;
@@ -762,9 +771,10 @@ namespace L200XDesktopUI.ViewModels
                         p.Size = p.Size.TrimStart('0').PadLeft(1, '0');
                     break;
                 case ("Date"):
-                    // Dates are sorted as text, which follows time order only for the "yyyy-MM-dd
-                    // HH:mm:ss" form.
-                    theSortedFiles = new ObservableCollection<FileStats>(from p in _displayedData.LISSTDataFiles orderby p.Date select p);
+                    // Dates are sorted by time, read in the two forms the offload accepts; any other
+                    // text sorts first.
+                    theSortedFiles = new ObservableCollection<FileStats>(_displayedData.LISSTDataFiles.OrderBy(p =>
+                        DateTime.TryParseExact(p.Date.ToUpper(), new[] { "MM-dd-yy h:mmt", "yyyy-MM-dd HH:mm:ss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date) ? date : DateTime.MinValue));
                     break;
                 default:
                     return;

@@ -119,6 +119,10 @@ namespace L200XDesktopUI.ViewModels
 
                 }
                 catch (OperationCanceledException) { }
+                catch (Exception ex)
+                {
+                    System.Windows.MessageBox.Show(ex.Message, string.Empty, MessageBoxButton.OK, MessageBoxImage.Error);
+                }
 
                 DisplayedData.WaitingOnProcessing = false;
                 DisplayedData.ConfigOptionsEnabled = true;

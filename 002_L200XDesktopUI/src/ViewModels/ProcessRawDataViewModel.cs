@@ -292,11 +292,14 @@ namespace L200XDesktopUI.ViewModels {
             bool operationCanceled = false;
 
             try {
-                // Processing runs on a worker thread. Only cancellation is caught here, so other
-                // exceptions propagate out of this async void handler.
+                // Processing runs on a worker thread. A failure other than cancellation is shown
+                // and, like a cancellation, opens no output.
                 await Task.Run(() => _rawFileProcessor.ProcessFile(procConfig));
             } catch (OperationCanceledException) {
                 operationCanceled = true;
+            } catch (Exception ex) {
+                operationCanceled = true;
+                MessageBox.Show(ex.Message, string.Empty, MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
             if (!operationCanceled) {

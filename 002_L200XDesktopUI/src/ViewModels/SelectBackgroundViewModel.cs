@@ -359,10 +359,11 @@ namespace L200XDesktopUI.ViewModels
         private StairStepSeries savedCurrentBackgroundSeries;
         private BackgroundType savedBackgroundSelectionType;
         private string savedBackgroundString;
+        private L200XBackgroundScatterModel savedUnsavedBackgroundSelection;
 
         /// <summary>
-        /// Stores references to the plot objects, not copies. The date/time fields and the chosen
-        /// background itself are not part of this state.
+        /// Stores references to the plot objects, not copies, and the pending background choice.
+        /// The date/time fields are not part of this state.
         /// </summary>
         private void SaveState()
         {
@@ -378,6 +379,7 @@ namespace L200XDesktopUI.ViewModels
             savedCurrentBackgroundSeries= currentBackgroundSeries;
             savedBackgroundString = BackgroundString;
             savedBackgroundSelectionType = BackgroundSelectionType;
+            savedUnsavedBackgroundSelection = UnsavedBackgroundSelection;
         }
         
         /// <summary>
@@ -393,12 +395,14 @@ namespace L200XDesktopUI.ViewModels
             DisplayedData.SelectedSample= savedDisplayedData.SelectedSample;
             DisplayedData.SelectedTau= savedDisplayedData.SelectedTau;
             DisplayedData.FileBackgroundSelectedVisibility= savedDisplayedData.FileBackgroundSelectedVisibility;
-            // The in-situ panel visibility is taken from the restored column series, so the panel
-            // and the columns always agree.
-            DisplayedData.InSituBackgroundVisiblity = DisplayedData.RingColumnSeries.IsVisible;
+            // The column series is shared with the saved state, so its visibility is set back from
+            // the saved panel visibility, and the panel and the columns always agree.
+            DisplayedData.InSituBackgroundVisiblity = savedDisplayedData.InSituBackgroundVisiblity;
+            DisplayedData.RingColumnSeries.IsVisible = DisplayedData.InSituBackgroundVisiblity;
             currentBackgroundSeries = savedCurrentBackgroundSeries;
             BackgroundString = savedBackgroundString;
             BackgroundSelectionType = savedBackgroundSelectionType;
+            UnsavedBackgroundSelection = savedUnsavedBackgroundSelection;
         }
     }
 }

@@ -131,8 +131,8 @@ namespace L200XDesktopUI.ViewModels
                 try
                 {
                     // Check for software updates
-                    WebClient client = new WebClient();
-                    StreamReader reader =
+                    using WebClient client = new WebClient();
+                    using StreamReader reader =
                         new StreamReader(
                             client.OpenRead(
                                 @"https://updates.example/downloads/Software/LISST-200X/LISST-200X_BroadcastUpdate.txt"));

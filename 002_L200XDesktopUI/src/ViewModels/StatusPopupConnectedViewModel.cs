@@ -150,8 +150,8 @@ namespace L200XDesktopUI.ViewModels
             {
                 try
                 {
-                    System.Net.WebClient client = new System.Net.WebClient();
-                    System.IO.StreamReader file = new System.IO.StreamReader(client.OpenRead("https://updates.example/downloads/Software/LISST-200X/LISST-200X_LatestFirmwareVersion.txt"));
+                    using System.Net.WebClient client = new System.Net.WebClient();
+                    using System.IO.StreamReader file = new System.IO.StreamReader(client.OpenRead("https://updates.example/downloads/Software/LISST-200X/LISST-200X_LatestFirmwareVersion.txt"));
                     string lastStatusLine=string.Empty;
                     // Only the last non-empty line of the file is used, so later lines take
                     // precedence over earlier ones.
@@ -337,7 +337,7 @@ namespace L200XDesktopUI.ViewModels
             {
                 // With no connection the instrument is not polled again until UpdateDisplayedData
                 // restarts the timer.
-                if (InstrumentConnection == null || InstrumentConnection.Status == ConnectionStatus.Open)
+                if (InstrumentConnection != null && InstrumentConnection.Status == ConnectionStatus.Open)
                 {
                     DisplayedData.SupplyVolts = _instrumentStatusReader.GetSupplyVoltage(InstrumentConnection);
                     supplyVoltageTimer.Start();
@@ -429,17 +429,18 @@ namespace L200XDesktopUI.ViewModels
             if(msgBoxResult == System.Windows.MessageBoxResult.No) { return; }
 
             bool clockSetSuccesfull;
-            // The time is captured once, so the value sent to the instrument, the new offset and
-            // the confirmation text all agree.
+            // The time is captured once, so the value sent to the instrument and the confirmation
+            // text agree.
             DateTime currentDate = DateTime.Now;
             try
             {
                 clockSetSuccesfull = _instrumentProgrammer.SetClock(InstrumentConnection, currentDate);
                 // Gives the instrument a short pause to apply the new time before it is read back.
                 System.Threading.Thread.Sleep(300);
-                // The offset is computed from the time read back rather than assumed to be zero,
-                // so any transfer delay is included in the displayed clock.
-                _timeOffset = currentDate - this._instrumentStatusReader.GetTime(InstrumentConnection);
+                // The offset is computed from the time read back, against the PC time of the read,
+                // rather than assumed to be zero, so any transfer delay is included in the
+                // displayed clock.
+                _timeOffset = DateTime.Now - this._instrumentStatusReader.GetTime(InstrumentConnection);
             }
             catch
             {

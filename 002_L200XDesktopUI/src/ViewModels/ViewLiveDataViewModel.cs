@@ -394,6 +394,12 @@ namespace L200XDesktopUI.ViewModels
                     });
                     return;
                 }
+                else
+                {
+                    // Older firmware averages its own configured count, so the read timeout and
+                    // the timing check are worked out from that count.
+                    DisplayedData.MeasurementAverage = configVariables.MeasurementsPerAverage;
+                }
 
                 // Without a user background, transmission and scatter correction cannot be
                 // computed. The view returns to Home before streaming starts, with the external

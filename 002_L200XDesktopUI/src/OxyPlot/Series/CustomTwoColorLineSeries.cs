@@ -98,7 +98,7 @@ namespace OxyPlot.Series
                 newClipping,
                 pointsToRender,
                 MinimumSegmentLength * MinimumSegmentLength,
-                Color,
+                ActualColor,
                 StrokeThickness,
                 Dashes,
                 LineJoin,
@@ -106,7 +106,7 @@ namespace OxyPlot.Series
 
             if (MarkerType != MarkerType.None)
             {
-                rc.DrawMarkers(pointsToRender, newClipping, MarkerType.Circle, null, 2, Color, Color, 1);
+                rc.DrawMarkers(pointsToRender, newClipping, MarkerType.Circle, null, 2, ActualColor, ActualColor, 1);
             }
 
             newClipping = new OxyRect(max, clippingRect.Top, clippingRect.Right - max, clippingRect.Height);

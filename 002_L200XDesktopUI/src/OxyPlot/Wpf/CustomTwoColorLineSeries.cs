@@ -20,12 +20,12 @@ namespace OxyPlot.Wpf
         /// Identifies the <see cref="MinLimit" /> dependency property.
         /// </summary>
         public static readonly DependencyProperty MinLimitProperty = DependencyProperty.Register(
-            "MinLimit", typeof(double), typeof(CustomTwoColorLineSeries), new UIPropertyMetadata(0.0, Series.AppearanceChanged));
+            "MinLimit", typeof(double), typeof(CustomTwoColorLineSeries), new UIPropertyMetadata(double.NegativeInfinity, Series.AppearanceChanged));
         /// <summary>
         /// Identifies the <see cref="MaxLimit" /> dependency property.
         /// </summary>
         public static readonly DependencyProperty MaxLimitProperty = DependencyProperty.Register(
-            "MaxLimit", typeof(double), typeof(CustomTwoColorLineSeries), new UIPropertyMetadata(0.0, Series.AppearanceChanged));
+            "MaxLimit", typeof(double), typeof(CustomTwoColorLineSeries), new UIPropertyMetadata(double.PositiveInfinity, Series.AppearanceChanged));
 
         /// <summary>
         /// Gets or sets the minimum limit.
@@ -34,8 +34,8 @@ namespace OxyPlot.Wpf
         {
             get
             {
-                // Both limits default to 0.0 here, unlike the core series' infinities, so an unset
-                // limit pins that boundary at x = 0 once synchronized.
+                // Both limits default to the core series' infinities, so an unset limit leaves that
+                // side of the line in Color.
                 return (double)GetValue(MinLimitProperty);
             }
 

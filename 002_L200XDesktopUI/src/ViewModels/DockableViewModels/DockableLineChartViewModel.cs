@@ -91,10 +91,9 @@ namespace L200XDesktopUI.ViewModels.DockableViewModels
                 if (Plotmodel.Series.Count > 1)
                 {
                     ((Plotmodel.Series[1] as LineSeries).Points).Clear();
-                    ((Plotmodel.Series[1] as LineSeries).Points).Add(new DataPoint(_highlightedPoint, ((Plotmodel.Series[0] as LineSeries).Points[_highlightedPoint].Y)));
+                    ((Plotmodel.Series[1] as LineSeries).Points).Add((Plotmodel.Series[0] as LineSeries).Points[_highlightedPoint]);
                     // The index must be valid in the data series, or the point lookup throws. The
-                    // marker uses the index as its X value, which lines up only when the data uses
-                    // index-based X values.
+                    // marker is drawn at that point's own X and Y.
                     Plotmodel.InvalidatePlot(true);
                 }
             }

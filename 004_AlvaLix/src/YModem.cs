@@ -18,6 +18,8 @@ namespace AlvaLix
         private SerialPort Port;
         private bool cancel;
         private string offDir;
+        // The number of the last block ReadPacket read.
+        private byte blockNumber;
 
         public event EventHandler BytesTransfered;
 
@@ -571,6 +573,8 @@ namespace AlvaLix
             // offDir.
             file = Path.GetFileName(file);
             FileStream fileWriter = new FileStream(Path.Combine(offDir, file), FileMode.Create);
+            // Block 0 was the header, so the first data block is numbered 1.
+            byte lastBlockNumber = 0;
 
             // Send ACK and C to continue file transfer
             Port.WriteByte(ACK);
@@ -602,6 +606,13 @@ namespace AlvaLix
                         cancel = true;
                         break;
                     case 1:
+                        // A block sent again because its ACK was lost is ACKed, not written again.
+                        if (blockNumber == lastBlockNumber)
+                        {
+                            Port.WriteByte(ACK);
+                            break;
+                        }
+                        lastBlockNumber = blockNumber;
                         //write data
                         int trnc;
                         // The last block is cut to the size from block 0, so padding never reaches
@@ -671,8 +682,7 @@ namespace AlvaLix
         }
 
         /// <summary>
-        /// Block numbers are read and thrown away without a check, so a repeated block would be
-        /// written again.
+        /// The block number is kept in blockNumber; its complement is not checked.
         /// </summary>
         private int ReadPacket(out byte[] packetData, SerialPort Port)
         {
@@ -692,8 +702,12 @@ namespace AlvaLix
             switch (firstByte)
             {
                 case SOH:
-                    Port.ReadByte();
-                    Port.ReadByte();
+                    if (!ReadData(rv, 2))
+                    {
+                        WriteToLog("No Block Number");
+                        return 0;
+                    }
+                    blockNumber = rv[0];
 
                     Array.Resize<byte>(ref packetData, 128);
                     succeeded = ReadData(packetData, 128);
@@ -706,8 +720,12 @@ namespace AlvaLix
                     break;
 
                 case STX:
-                    Port.ReadByte();
-                    Port.ReadByte();
+                    if (!ReadData(rv, 2))
+                    {
+                        WriteToLog("No Block Number");
+                        return 0;
+                    }
+                    blockNumber = rv[0];
 
                     Array.Resize<byte>(ref packetData, 1024);
                     succeeded = ReadData(packetData, 1024);

@@ -135,6 +135,18 @@ namespace L200X.Tests
             Assert.Empty(Directory.GetFiles(dir));
         }
 
+        [Fact]
+        public void GetFileAsksAgainForACutBlockAndWritesARepeatedBlockOnce()
+        {
+            // Block 1 is lost after its start byte; the ACK of block 2 is lost, so block 2 comes twice.
+            link.Instrument.CutBlock = 1;
+            link.Instrument.LoseAckOfBlock = 2;
+
+            Assert.True(new YModem(port).GetFile("L0001002.RBN", dir, 4, null));
+
+            Assert.Equal(link.Instrument.State.Files["L0001002.RBN"].Bytes, File.ReadAllBytes(Path.Combine(dir, "L0001002.RBN")));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

@@ -185,14 +185,23 @@ namespace AlvaLix
             // while it writes to storage.
             Port.ReadTimeout = 10000;
 
-            bool success = TransmitYModemData(filepath);
-            if (!success)
+            bool success;
+            try
             {
-                // Four CAN bytes tell the receiver to stop the transfer after any failure.
-                Port.WriteByte(CAN);
-                Port.WriteByte(CAN);
-                Port.WriteByte(CAN);
-                Port.WriteByte(CAN);
+                success = TransmitYModemData(filepath);
+                if (!success)
+                {
+                    // Four CAN bytes tell the receiver to stop the transfer after any failure.
+                    Port.WriteByte(CAN);
+                    Port.WriteByte(CAN);
+                    Port.WriteByte(CAN);
+                    Port.WriteByte(CAN);
+                }
+            }
+            catch
+            {
+                Port.ReadTimeout = previousReadTimeout;
+                throw;
             }
 
             Port.ReadTimeout = previousReadTimeout;
@@ -429,43 +438,51 @@ namespace AlvaLix
             byte[] buffer;
 
             // The 3-second timeout covers each read of a block; the previous timeout is restored
-            // on every return.
+            // on every return, and when a read or write throws.
             int previousReadTimeout = Port.ReadTimeout;
             Port.ReadTimeout = 3000;
 
-            // Give time to buffer next block
-            Thread.Sleep(300);
-            Port.DiscardInBuffer();
-
-            // --- Block 0 handshake: retry 4 times for C/CRC block 0 ---
-            for (int i = 0; i < 4; i++)
+            try
             {
-                Port.WriteByte(C);
+                // Give time to buffer next block
+                Thread.Sleep(300);
+                Port.DiscardInBuffer();
 
-                if (ReadPacket(out buffer, Port) == 1)
+                // --- Block 0 handshake: retry 4 times for C/CRC block 0 ---
+                for (int i = 0; i < 4; i++)
                 {
-                    // With ReceiveFile, the saved file gets the current time as its creation time.
-                    if (!ProcessPackets(buffer, DateTime.Now))
+                    Port.WriteByte(C);
+
+                    if (ReadPacket(out buffer, Port) == 1)
                     {
-                        break;
+                        // With ReceiveFile, the saved file gets the current time as its creation time.
+                        if (!ProcessPackets(buffer, DateTime.Now))
+                        {
+                            break;
+                        }
+
+                        Port.ReadTimeout = previousReadTimeout;
+                        return true;
                     }
 
-                    Port.ReadTimeout = previousReadTimeout;
-                    return true;
+                    WriteToLog("start retry number: " + i.ToString());
+                    Thread.Sleep(500);
+                    Port.DiscardInBuffer();
                 }
 
-                WriteToLog("start retry number: " + i.ToString());
-                Thread.Sleep(500);
-                Port.DiscardInBuffer();
+                // --- If we reach here, handshake ultimately failed ---
+                Thread.Sleep(1000);
+                // Send cancel
+                Port.WriteByte(CAN);
+                Port.WriteByte(CAN);
+                Port.WriteByte(CAN);
+                Port.WriteByte(CAN);
             }
-
-            // --- If we reach here, handshake ultimately failed ---
-            Thread.Sleep(1000);
-            // Send cancel
-            Port.WriteByte(CAN);
-            Port.WriteByte(CAN);
-            Port.WriteByte(CAN);
-            Port.WriteByte(CAN);
+            catch
+            {
+                Port.ReadTimeout = previousReadTimeout;
+                throw;
+            }
             Port.ReadTimeout = previousReadTimeout;
             return false;
         }
@@ -500,45 +517,54 @@ namespace AlvaLix
             int retry;
 
             // The caller's baud rate and timeout are saved here and restored on both the success
-            // and the failure path.
+            // and the failure path, and when a read or write throws.
             int oldBaud = Port.BaudRate;
             int oldTimeout = Port.ReadTimeout;
 
             Port.BaudRate = baudRate;
             Port.ReadTimeout = 3000;
 
-            // Waits briefly after the baud change, then drops any bytes received at the old rate.
-            Thread.Sleep(150);
-            Port.DiscardInBuffer();
-
-            // --- Block 0 handshake: retry 4 times for C/CRC block 0 ---
-            for (retry = 0; retry < 4; retry++)
+            try
             {
-                Port.WriteByte(C);
+                // Waits briefly after the baud change, then drops any bytes received at the old rate.
+                Thread.Sleep(150);
+                Port.DiscardInBuffer();
 
-                if (ReadPacket(out buffer, Port) == 1)
+                // --- Block 0 handshake: retry 4 times for C/CRC block 0 ---
+                for (retry = 0; retry < 4; retry++)
                 {
-                    if (!ProcessPackets(buffer, creationDate))
+                    Port.WriteByte(C);
+
+                    if (ReadPacket(out buffer, Port) == 1)
                     {
-                        break;
+                        if (!ProcessPackets(buffer, creationDate))
+                        {
+                            break;
+                        }
+
+                        Port.BaudRate = oldBaud;
+                        Port.ReadTimeout = oldTimeout;
+                        return true; 
                     }
 
-                    Port.BaudRate = oldBaud;
-                    Port.ReadTimeout = oldTimeout;
-                    return true; 
+                    WriteToLog("start retry number: " + retry.ToString());
+                    Thread.Sleep(500);
+                    Port.DiscardInBuffer();
                 }
 
-                WriteToLog("start retry number: " + retry.ToString());
-                Thread.Sleep(500);
-                Port.DiscardInBuffer();
+                // --- If we reach here, handshake ultimately failed ---
+                Thread.Sleep(1000);
+                Port.WriteByte(CAN);
+                Port.WriteByte(CAN);
+                Port.WriteByte(CAN);
+                Port.WriteByte(CAN);
             }
-
-            // --- If we reach here, handshake ultimately failed ---
-            Thread.Sleep(1000);
-            Port.WriteByte(CAN);
-            Port.WriteByte(CAN);
-            Port.WriteByte(CAN);
-            Port.WriteByte(CAN);
+            catch
+            {
+                Port.BaudRate = oldBaud;
+                Port.ReadTimeout = oldTimeout;
+                throw;
+            }
 
             Port.BaudRate = oldBaud;
             Port.ReadTimeout = oldTimeout;
@@ -576,103 +602,113 @@ namespace AlvaLix
             // Block 0 was the header, so the first data block is numbered 1.
             byte lastBlockNumber = 0;
 
-            // Send ACK and C to continue file transfer
-            Port.WriteByte(ACK);
-            Port.WriteByte(C);
-
-            Stopwatch watch = Stopwatch.StartNew();
-
-            // Process next block
-            while (!cancel)
+            try
             {
-                // ReadPacket returns 1 for a block with a good CRC, 2 for EOT, and 0 for a missing
-                // or bad block.
-                int p = ReadPacket(out buffer, Port);
+                // Send ACK and C to continue file transfer
+                Port.WriteByte(ACK);
+                Port.WriteByte(C);
 
-                //retry packet 3 times on failure
-                for (int i = 0; i < 3 && p == 0; ++i)
-                {
-                    WriteToLog("retry number: " + i.ToString());
-                    Thread.Sleep(300);
-                    Port.DiscardInBuffer();
-                    //Send NAK
-                    Port.WriteByte(NAK);
-                    p = ReadPacket(out buffer, Port);
-                }
+                Stopwatch watch = Stopwatch.StartNew();
 
-                switch (p)
+                // Process next block
+                while (!cancel)
                 {
-                    case 0:
-                        cancel = true;
-                        break;
-                    case 1:
-                        // A block sent again because its ACK was lost is ACKed, not written again.
-                        if (blockNumber == lastBlockNumber)
-                        {
-                            Port.WriteByte(ACK);
-                            break;
-                        }
-                        lastBlockNumber = blockNumber;
-                        //write data
-                        int trnc;
-                        // The last block is cut to the size from block 0, so padding never reaches
-                        // the file.
-                        if (fileSize - filePosition > buffer.Length)
-                        {
-                            trnc = buffer.Length;
-                        }
-                        else
-                        {
-                            trnc = (int)(fileSize - filePosition);
-                        }
-                        fileWriter.Write(buffer, 0, trnc);
-                        filePosition += trnc;
-                        Port.WriteByte(ACK);
-                        break;
-                    case 2:
-                        // First get end of transmission (EOT)
-                        //Send ACK, C
-                        watch.Stop();
-                        double sec = watch.Elapsed.TotalSeconds;
-                        if (sec > 0)
-                        {
-                            double kbsec = (fileSize / 1024.0) / sec;
-                        }
-                        fileWriter.Close();
-                        // The EOT is ACKed, then C asks for the closing block 0 that ends the
-                        // batch. That block is ACKed even if it never arrives.
-                        Port.WriteByte(ACK);
-                        Port.WriteByte(C);
-                        // Second get blank file packet
-                        p = ReadPacket(out buffer, Port);
-                        
-                        // Retry if incomplete
-                        for (int i = 0; i < 3 && p == 0; ++i)
-                        {
-                            WriteToLog("retry final packet: " + i.ToString());
-                            Thread.Sleep(300);
-                            Port.DiscardInBuffer();
-                            //Send NAK
-                            Port.WriteByte(NAK);
-                            p = ReadPacket(out buffer, Port);
-                        }
-                        //Send ACK
-                        Port.WriteByte(ACK);
-                        Port.WriteByte(ACK);
+                    // ReadPacket returns 1 for a block with a good CRC, 2 for EOT, and 0 for a missing
+                    // or bad block.
+                    int p = ReadPacket(out buffer, Port);
+
+                    //retry packet 3 times on failure
+                    for (int i = 0; i < 3 && p == 0; ++i)
+                    {
+                        WriteToLog("retry number: " + i.ToString());
                         Thread.Sleep(300);
                         Port.DiscardInBuffer();
+                        //Send NAK
+                        Port.WriteByte(NAK);
+                        p = ReadPacket(out buffer, Port);
+                    }
 
-                        if (creationDate.HasValue)
-                        {
-                            File.SetCreationTime(Path.Combine(offDir, file), creationDate.Value);
-                        }
+                    switch (p)
+                    {
+                        case 0:
+                            cancel = true;
+                            break;
+                        case 1:
+                            // A block sent again because its ACK was lost is ACKed, not written again.
+                            if (blockNumber == lastBlockNumber)
+                            {
+                                Port.WriteByte(ACK);
+                                break;
+                            }
+                            lastBlockNumber = blockNumber;
+                            //write data
+                            int trnc;
+                            // The last block is cut to the size from block 0, so padding never reaches
+                            // the file.
+                            if (fileSize - filePosition > buffer.Length)
+                            {
+                                trnc = buffer.Length;
+                            }
+                            else
+                            {
+                                trnc = (int)(fileSize - filePosition);
+                            }
+                            fileWriter.Write(buffer, 0, trnc);
+                            filePosition += trnc;
+                            Port.WriteByte(ACK);
+                            break;
+                        case 2:
+                            // First get end of transmission (EOT)
+                            //Send ACK, C
+                            watch.Stop();
+                            double sec = watch.Elapsed.TotalSeconds;
+                            if (sec > 0)
+                            {
+                                double kbsec = (fileSize / 1024.0) / sec;
+                            }
+                            fileWriter.Close();
+                            // The EOT is ACKed, then C asks for the closing block 0 that ends the
+                            // batch. That block is ACKed even if it never arrives.
+                            Port.WriteByte(ACK);
+                            Port.WriteByte(C);
+                            // Second get blank file packet
+                            p = ReadPacket(out buffer, Port);
+                        
+                            // Retry if incomplete
+                            for (int i = 0; i < 3 && p == 0; ++i)
+                            {
+                                WriteToLog("retry final packet: " + i.ToString());
+                                Thread.Sleep(300);
+                                Port.DiscardInBuffer();
+                                //Send NAK
+                                Port.WriteByte(NAK);
+                                p = ReadPacket(out buffer, Port);
+                            }
+                            //Send ACK
+                            Port.WriteByte(ACK);
+                            Port.WriteByte(ACK);
+                            Thread.Sleep(300);
+                            Port.DiscardInBuffer();
 
-                        return true;
-                    // No match handler
-                    default:
-                        cancel = true;
-                        break;
+                            if (creationDate.HasValue)
+                            {
+                                File.SetCreationTime(Path.Combine(offDir, file), creationDate.Value);
+                            }
+
+                            return true;
+                        // No match handler
+                        default:
+                            cancel = true;
+                            break;
+                    }
                 }
+            }
+            catch
+            {
+                // A read or write that throws leaves no partial file behind.
+                fileWriter.Close();
+                File.Delete(Path.Combine(offDir, file));
+                throw;
             }
 
             // Delete the incomplete file

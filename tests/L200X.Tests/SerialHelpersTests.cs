@@ -147,6 +147,24 @@ namespace L200X.Tests
             Assert.Equal(link.Instrument.State.Files["L0001002.RBN"].Bytes, File.ReadAllBytes(Path.Combine(dir, "L0001002.RBN")));
         }
 
+        [Fact]
+        public void DownloadOnAPortThatClosesLeavesNoFileAndRestoresRateAndTimeout()
+        {
+            var ymodem = new YModem(port);
+            // The port goes, as when the cable is pulled, once the first block is in.
+            ymodem.BytesTransfered += (s, e) =>
+            {
+                if (ymodem.filePosition > 0)
+                    port.Close();
+            };
+
+            Assert.Throws<InvalidOperationException>(() => ymodem.GetFile("L0001002.RBN", dir, 4, null));
+
+            Assert.Empty(Directory.GetFiles(dir));
+            Assert.Equal(9600, port.BaudRate);
+            Assert.Equal(4000, port.ReadTimeout);
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

@@ -182,6 +182,8 @@ namespace AlvaLix
                 double totalFileTransferSize = 0;
                 double totalBytesUploaded = 0;
                 double LastFilePosition = 0;
+                // Any upload that fails makes the closing message a failure.
+                bool updated = true;
 
                 // This handler serves both the firmware upload and the file uploads. Progress is
                 // accumulated as the delta of filePosition, so LastFilePosition has to be reset to
@@ -220,7 +222,7 @@ namespace AlvaLix
                     totalFileTransferSize = new FileInfo(firmwarePath).Length;
 
                     totalBytesUploaded = 0;
-                    UploadFirmware(firmwarePath);
+                    updated &= UploadFirmware(firmwarePath);
                     // The device needs time to restart after the firmware is written, before it
                     // will accept file commands.
                     Thread.Sleep(6000); //wait 6 seconds before resuming file deletion on remote
@@ -286,15 +288,15 @@ namespace AlvaLix
                 }));
 
 
-                // File progress is measured against the combined size of all files. Failed uploads
-                // are skipped silently, so the bar may stop short of 100.
+                // File progress is measured against the combined size of all files. A failed upload
+                // is skipped, so the bar may stop short of 100, and the update is reported failed.
                 totalFileTransferSize = totalUploadFileSize;
                 foreach (FileUploadDirectories fileToUpload in filesToUpload)
                 {
                     if (microprocessorType == MicroprocessorType.PR1)
-                        UploadFile_PR1(fileToUpload.Source, fileToUpload.Destination);
+                        updated &= UploadFile_PR1(fileToUpload.Source, fileToUpload.Destination);
                     else if(microprocessorType == MicroprocessorType.CF2)
-                        UploadFile_CF2(fileToUpload.Source, fileToUpload.Destination);
+                        updated &= UploadFile_CF2(fileToUpload.Source, fileToUpload.Destination);
 
                     // Reset so the next file's first delta starts from 0 instead of going
                     // negative.
@@ -314,7 +316,7 @@ namespace AlvaLix
                     stackpanel.Visibility = Visibility.Collapsed;
                     transferCompletionStatus.Visibility = Visibility.Visible;
                     cancelButton.Visibility = Visibility.Visible;
-                    transferCompletionStatus.Content = "Update Complete";
+                    transferCompletionStatus.Content = updated ? "Update Complete" : "Update Failed";
                 }));
 
 
@@ -447,12 +449,12 @@ namespace AlvaLix
             Task.Factory.StartNew(() =>
             {
 
-                UploadFirmware(firmwarePath, UseFWLoadCommand);
+                bool updated = UploadFirmware(firmwarePath, UseFWLoadCommand);
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     stackpanel.Visibility = Visibility.Collapsed;
                     transferCompletionStatus.Visibility = Visibility.Visible;
-                    transferCompletionStatus.Content = "Update Complete";
+                    transferCompletionStatus.Content = updated ? "Update Complete" : "Update Failed";
                     cancelButton.Visibility = Visibility.Visible;
                 }));
 

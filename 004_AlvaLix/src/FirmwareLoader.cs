@@ -480,10 +480,10 @@ namespace AlvaLix
             if (UseFWLoadCommand)
             {
                 port.Write("fwload" + "\r");
-                // If the prompt never arrives, the timeout is swallowed and the sequence carries
-                // on regardless.
+                // If the prompt never arrives, the device is not in its loader and nothing more is
+                // sent.
                 try { port.ReadTo("Type SEQUOIA"); Thread.Sleep(1000);  port.Write("SEQUOIA" + "\r"); }
-                catch (TimeoutException){}
+                catch (TimeoutException){ return false; }
             }
             else
             {

@@ -187,8 +187,9 @@ namespace AlvaLix
 
                 // This handler serves both the firmware upload and the file uploads. Progress is
                 // accumulated as the delta of filePosition, so LastFilePosition has to be reset to
-                // 0 between files. With a zero total size the ratio becomes NaN or infinity.
-                ymodem.BytesTransfered += (o, a) =>
+                // 0 between files. With a zero total size the ratio becomes NaN or infinity. It is
+                // removed once the uploads end.
+                EventHandler progress = (o, a) =>
                  {
 
                      totalBytesUploaded += (ymodem.filePosition - LastFilePosition);
@@ -209,6 +210,7 @@ namespace AlvaLix
                      }));
 
                  };
+                ymodem.BytesTransfered += progress;
 
                 //Upload firmware
                 if (microprocessorType == MicroprocessorType.PR1 && File.Exists(firmwarePath))
@@ -302,6 +304,7 @@ namespace AlvaLix
                     // negative.
                     LastFilePosition = 0;
                 }
+                ymodem.BytesTransfered -= progress;
 
                 //Reset microprocessor
                 if(microprocessorType == MicroprocessorType.CF2)
@@ -428,9 +431,9 @@ namespace AlvaLix
             progressBarPopup.Title = "File Transmission Progress";
             progressBarPopup.ResizeMode = ResizeMode.NoResize;
 
-            // A new handler is added on each call and never removed. Percent is the position
-            // within this single file.
-            ymodem.BytesTransfered += (o, a) =>
+            // The handler is removed once the upload ends. Percent is the position within this
+            // single file.
+            EventHandler progress = (o, a) =>
             {
                 float overallRatio = (float)ymodem.filePosition / (float)ymodem.fileSize * 100.0f;
 
@@ -445,11 +448,13 @@ namespace AlvaLix
                 }));
 
             };
+            ymodem.BytesTransfered += progress;
 
             Task.Factory.StartNew(() =>
             {
 
                 bool updated = UploadFirmware(firmwarePath, UseFWLoadCommand);
+                ymodem.BytesTransfered -= progress;
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     stackpanel.Visibility = Visibility.Collapsed;

@@ -199,6 +199,13 @@ namespace AlvaLix
                 try
                 {
                     success = WakeOnCom(port);
+                }
+                catch
+                {
+                }
+                // A port opened here is closed even when waking throws.
+                try
+                {
                     if (ProvidedPort == null)
                     {
                         port.Close();

@@ -246,8 +246,8 @@ namespace AlvaLix
             btnLayout.HorizontalAlignment = HorizontalAlignment.Right;
             Button changeBaudRatebtn = new Button();
             changeBaudRatebtn.Click += (s, ee) => {
-                // SelectedValue is cast back to int. This relies on every item being an int.
-                port.BaudRate = (int)BaudSelectionComboBox.SelectedValue;
+                // Every item is an int; with nothing selected the rate is left as it is.
+                if (BaudSelectionComboBox.SelectedValue is int baud) { port.BaudRate = baud; }
                 BaudRate_Window.Close();
             };
             changeBaudRatebtn.Height = 22;
@@ -563,7 +563,7 @@ namespace AlvaLix
         private void Open_Clicked(object sender, EventArgs e)
         {
             // The setup dialog hides rather than closes. It stays alive to own port1 and is closed
-            // when the terminal it opened closes.
+            // when the terminal it opened closes; when no terminal opens, it shows again.
             Hide();
 			if (ComPortSelectionComboBox.SelectedItem != null)
 			{
@@ -596,9 +596,10 @@ namespace AlvaLix
 					port1.Close();
 					port1.Dispose();
 					MessageBox.Show(COM + " could not be opened. It may be in use by another program.", "Could Not Open COM Port", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+					Show();
 				}
 			}
-			else{ MessageBox.Show("You must select a port from the list of availible ports.", "Port Not Selected", MessageBoxButton.OK, MessageBoxImage.Exclamation);}
+			else{ MessageBox.Show("You must select a port from the list of availible ports.", "Port Not Selected", MessageBoxButton.OK, MessageBoxImage.Exclamation); Show();}
 			
 		}
 

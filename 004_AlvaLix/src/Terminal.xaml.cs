@@ -646,6 +646,8 @@ namespace AlvaLix
 					{
 						//We are recieving so much text so fast that we keep up by clipping off only the most recent MaxNumCharacters of new text
 						TermText.Text = newText.Substring(NumNewChars - MaxNumCharacters);
+						// That tail is the whole box now, so nothing is left to append.
+						newText = "";
 					}
 					else
 					{
@@ -708,9 +710,9 @@ namespace AlvaLix
 
 			//Settings Hotkeys
 			if (key.Key == Key.Up && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
-			{Increase_Click(null, EventArgs.Empty); key.Handled = true;}
+			{Increase_Click(null, EventArgs.Empty); key.Handled = true; return;}
 			if (key.Key == Key.Down && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
-			{Decrease_Click(null, EventArgs.Empty); key.Handled = true; }
+			{Decrease_Click(null, EventArgs.Empty); key.Handled = true; return; }
 			if (key.Key == Key.S && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
 			{Save_Click(null, EventArgs.Empty); key.Handled = true; }
 			if (key.Key == Key.L && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))

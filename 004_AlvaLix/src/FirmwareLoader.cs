@@ -182,11 +182,14 @@ namespace AlvaLix
                 double totalFileTransferSize = 0;
                 double totalBytesUploaded = 0;
                 double LastFilePosition = 0;
+                // Any upload that fails makes the closing message a failure.
+                bool updated = true;
 
                 // This handler serves both the firmware upload and the file uploads. Progress is
                 // accumulated as the delta of filePosition, so LastFilePosition has to be reset to
-                // 0 between files. With a zero total size the ratio becomes NaN or infinity.
-                ymodem.BytesTransfered += (o, a) =>
+                // 0 between files. With a zero total size the ratio becomes NaN or infinity. It is
+                // removed once the uploads end.
+                EventHandler progress = (o, a) =>
                  {
 
                      totalBytesUploaded += (ymodem.filePosition - LastFilePosition);
@@ -207,6 +210,7 @@ namespace AlvaLix
                      }));
 
                  };
+                ymodem.BytesTransfered += progress;
 
                 //Upload firmware
                 if (microprocessorType == MicroprocessorType.PR1 && File.Exists(firmwarePath))
@@ -220,7 +224,7 @@ namespace AlvaLix
                     totalFileTransferSize = new FileInfo(firmwarePath).Length;
 
                     totalBytesUploaded = 0;
-                    UploadFirmware(firmwarePath);
+                    updated &= UploadFirmware(firmwarePath);
                     // The device needs time to restart after the firmware is written, before it
                     // will accept file commands.
                     Thread.Sleep(6000); //wait 6 seconds before resuming file deletion on remote
@@ -286,20 +290,21 @@ namespace AlvaLix
                 }));
 
 
-                // File progress is measured against the combined size of all files. Failed uploads
-                // are skipped silently, so the bar may stop short of 100.
+                // File progress is measured against the combined size of all files. A failed upload
+                // is skipped, so the bar may stop short of 100, and the update is reported failed.
                 totalFileTransferSize = totalUploadFileSize;
                 foreach (FileUploadDirectories fileToUpload in filesToUpload)
                 {
                     if (microprocessorType == MicroprocessorType.PR1)
-                        UploadFile_PR1(fileToUpload.Source, fileToUpload.Destination);
+                        updated &= UploadFile_PR1(fileToUpload.Source, fileToUpload.Destination);
                     else if(microprocessorType == MicroprocessorType.CF2)
-                        UploadFile_CF2(fileToUpload.Source, fileToUpload.Destination);
+                        updated &= UploadFile_CF2(fileToUpload.Source, fileToUpload.Destination);
 
                     // Reset so the next file's first delta starts from 0 instead of going
                     // negative.
                     LastFilePosition = 0;
                 }
+                ymodem.BytesTransfered -= progress;
 
                 //Reset microprocessor
                 if(microprocessorType == MicroprocessorType.CF2)
@@ -314,7 +319,7 @@ namespace AlvaLix
                     stackpanel.Visibility = Visibility.Collapsed;
                     transferCompletionStatus.Visibility = Visibility.Visible;
                     cancelButton.Visibility = Visibility.Visible;
-                    transferCompletionStatus.Content = "Update Complete";
+                    transferCompletionStatus.Content = updated ? "Update Complete" : "Update Failed";
                 }));
 
 
@@ -426,9 +431,9 @@ namespace AlvaLix
             progressBarPopup.Title = "File Transmission Progress";
             progressBarPopup.ResizeMode = ResizeMode.NoResize;
 
-            // A new handler is added on each call and never removed. Percent is the position
-            // within this single file.
-            ymodem.BytesTransfered += (o, a) =>
+            // The handler is removed once the upload ends. Percent is the position within this
+            // single file.
+            EventHandler progress = (o, a) =>
             {
                 float overallRatio = (float)ymodem.filePosition / (float)ymodem.fileSize * 100.0f;
 
@@ -443,16 +448,18 @@ namespace AlvaLix
                 }));
 
             };
+            ymodem.BytesTransfered += progress;
 
             Task.Factory.StartNew(() =>
             {
 
-                UploadFirmware(firmwarePath, UseFWLoadCommand);
+                bool updated = UploadFirmware(firmwarePath, UseFWLoadCommand);
+                ymodem.BytesTransfered -= progress;
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     stackpanel.Visibility = Visibility.Collapsed;
                     transferCompletionStatus.Visibility = Visibility.Visible;
-                    transferCompletionStatus.Content = "Update Complete";
+                    transferCompletionStatus.Content = updated ? "Update Complete" : "Update Failed";
                     cancelButton.Visibility = Visibility.Visible;
                 }));
 
@@ -478,10 +485,10 @@ namespace AlvaLix
             if (UseFWLoadCommand)
             {
                 port.Write("fwload" + "\r");
-                // If the prompt never arrives, the timeout is swallowed and the sequence carries
-                // on regardless.
+                // If the prompt never arrives, the device is not in its loader and nothing more is
+                // sent.
                 try { port.ReadTo("Type SEQUOIA"); Thread.Sleep(1000);  port.Write("SEQUOIA" + "\r"); }
-                catch (TimeoutException){}
+                catch (TimeoutException){ return false; }
             }
             else
             {

@@ -246,8 +246,8 @@ namespace AlvaLix
             btnLayout.HorizontalAlignment = HorizontalAlignment.Right;
             Button changeBaudRatebtn = new Button();
             changeBaudRatebtn.Click += (s, ee) => {
-                // SelectedValue is cast back to int. This relies on every item being an int.
-                port.BaudRate = (int)BaudSelectionComboBox.SelectedValue;
+                // Every item is an int; with nothing selected the rate is left as it is.
+                if (BaudSelectionComboBox.SelectedValue is int baud) { port.BaudRate = baud; }
                 BaudRate_Window.Close();
             };
             changeBaudRatebtn.Height = 22;
@@ -563,7 +563,7 @@ namespace AlvaLix
         private void Open_Clicked(object sender, EventArgs e)
         {
             // The setup dialog hides rather than closes. It stays alive to own port1 and is closed
-            // when the terminal it opened closes.
+            // when the terminal it opened closes; when no terminal opens, it shows again.
             Hide();
 			if (ComPortSelectionComboBox.SelectedItem != null)
 			{
@@ -596,9 +596,10 @@ namespace AlvaLix
 					port1.Close();
 					port1.Dispose();
 					MessageBox.Show(COM + " could not be opened. It may be in use by another program.", "Could Not Open COM Port", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+					Show();
 				}
 			}
-			else{ MessageBox.Show("You must select a port from the list of availible ports.", "Port Not Selected", MessageBoxButton.OK, MessageBoxImage.Exclamation);}
+			else{ MessageBox.Show("You must select a port from the list of availible ports.", "Port Not Selected", MessageBoxButton.OK, MessageBoxImage.Exclamation); Show();}
 			
 		}
 
@@ -645,6 +646,8 @@ namespace AlvaLix
 					{
 						//We are recieving so much text so fast that we keep up by clipping off only the most recent MaxNumCharacters of new text
 						TermText.Text = newText.Substring(NumNewChars - MaxNumCharacters);
+						// That tail is the whole box now, so nothing is left to append.
+						newText = "";
 					}
 					else
 					{
@@ -707,9 +710,9 @@ namespace AlvaLix
 
 			//Settings Hotkeys
 			if (key.Key == Key.Up && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
-			{Increase_Click(null, EventArgs.Empty); key.Handled = true;}
+			{Increase_Click(null, EventArgs.Empty); key.Handled = true; return;}
 			if (key.Key == Key.Down && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
-			{Decrease_Click(null, EventArgs.Empty); key.Handled = true; }
+			{Decrease_Click(null, EventArgs.Empty); key.Handled = true; return; }
 			if (key.Key == Key.S && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
 			{Save_Click(null, EventArgs.Empty); key.Handled = true; }
 			if (key.Key == Key.L && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))

@@ -92,6 +92,12 @@ namespace L200X.Tests
             Assert.Equal(Math.Round(scatterProcessor.ComputeOpticalTransmission(record, userBackground), 3), row.OpticalTransmission);
             Assert.NotNull(row.VSF);
 
+            // An ending index past the last record stops at the end of the file.
+            options.EndingIndex = 9;
+            Task run = Task.Run(() => processor.ProcessFile(options));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
+            Assert.Equal(5, textReader.GetNumberOfRecordsInFile(output + ".rtx"));
+
             options.CancelToken = new CancellationToken(true);
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => processor.ProcessFile(options));
         }

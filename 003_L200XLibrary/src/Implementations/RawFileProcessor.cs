@@ -65,8 +65,8 @@ namespace L200XLibrary.Implementations
             // Initialize counter to track number of records processed
             long totalRecordsProcessed = 0;
 
-            // Progress is measured by records actually read. If a read returns no records, the
-            // count does not grow and the loop does not end.
+            // Progress is measured by records actually read. A read that returns no records ends
+            // the loop, as when EndingIndex lies past the last record in the file.
             while (totalRecordsProcessed < numDataRecordsToProcess)
             {
                 // Process the file in chunks of the specified buffer length
@@ -76,6 +76,7 @@ namespace L200XLibrary.Implementations
                 // Advance by the count actually returned rather than the count requested, so a
                 // short read moves the cursor only past the records that were received.
                 currentRecordIndex += rawDataBuffer.Count;
+                if (rawDataBuffer.Count == 0) { break; }
 
                 List<L200XProcessedDataModel> sphericalModelRecords = new List<L200XProcessedDataModel>();
                 List<L200XProcessedDataModel> randomShapeModelRecords = new List<L200XProcessedDataModel>();

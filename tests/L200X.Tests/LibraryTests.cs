@@ -140,19 +140,22 @@ namespace L200X.Tests
             Assert.InRange(record.ToDateTime(), State.Now.AddSeconds(-5), State.Now);
         }
 
-        [Fact]
-        public void BackgroundCommandDeliversEachRecordAndTheClosingLines()
+        [Theory]
+        [InlineData(20)]
+        [InlineData(3)]
+        [InlineData(25)]
+        public void BackgroundCommandDeliversEachRecordAndTheClosingLines(int count)
         {
             var records = new List<L200XBackgroundScatterModel>();
             List<string> closing = null;
 
-            sender.SendBackgroundCommand(connection, 20, records.Add, lines =>
+            sender.SendBackgroundCommand(connection, count, records.Add, lines =>
             {
                 closing = lines;
                 connection.Write("Y\r");
             });
 
-            Assert.Equal(20, records.Count);
+            Assert.Equal(count, records.Count);
             Assert.All(records, r => Assert.Equal(State.EffectivePathlength, r.EffectivePathlength));
             Assert.All(records, r => Assert.InRange(r.DetectorCounts[0], State.OpticsScatter[0] - 3, State.OpticsScatter[0] + 3));
             Assert.Contains(closing, line => line.StartsWith("C2"));

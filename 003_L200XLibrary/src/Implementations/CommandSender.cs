@@ -113,8 +113,8 @@ namespace L200XLibrary.Implementations
                 connection.Write($"zs {numMeasurements}{_lineEnding}");
                 connection.ReadLine(); //Read the command we just sent, should get echoed back in response
 
-                // The zs exchange always reads 20 records, whatever numMeasurements is.
-                for (int i = 0; i < 20; i++)
+                // The zs exchange reads the numMeasurements records it asked for.
+                for (int i = 0; i < numMeasurements; i++)
                 {
                     //First string ends in "Ring Values:{\r" which is annoying, read it until done
                     ReadStringsUntilToken(connection, "{", Int32.MaxValue);

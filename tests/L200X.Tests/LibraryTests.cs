@@ -211,6 +211,9 @@ namespace L200X.Tests
             var stream = new MemoryStream(junk.Concat(Enumerable.Repeat((byte)9, 120)).Concat(record).ToArray());
 
             Assert.Equal(record, parser.FindRecordBytes(stream, RecordBuilder.DATA));
+            // A false match one byte before the real record, from a repeated ID byte.
+            var repeated = new MemoryStream(new byte[] { 0xDA }.Concat(record).Concat(DataRecord(8, 3000)).ToArray());
+            Assert.Equal(record, parser.FindRecordBytes(repeated, RecordBuilder.DATA));
 
             Assert.Null(parser.FindRecordBytes(new MemoryStream(record.Take(119).ToArray()), RecordBuilder.DATA));
             Assert.Throws<Exception>(() => parser.ParseDataRecord(record.Take(100).ToArray()));

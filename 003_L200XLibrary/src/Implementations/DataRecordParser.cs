@@ -223,10 +223,10 @@ namespace L200XLibrary.Implementations
                     }
                     else //We found the magic number where we expected to find a new record, but we are probably just unlucky since there were other bytes there. 
                     {
-                        // Moving back 118 bytes from the end of the rejected 120 bytes puts the
+                        // Moving back 119 bytes from the end of the rejected 120 bytes puts the
                         // position one byte past the false match, so the search resumes there as a
                         // byte-by-byte scan.
-                        stream.Seek(-numRecordBytesMinusID, SeekOrigin.Current); //Move back to 2nd byte of the record we just read
+                        stream.Seek(-(numRecordBytesMinusID + 1), SeekOrigin.Current); //Move back to 2nd byte of the record we just read
                     }
                 }
                 else //This isn't a record of the right type so keep searching

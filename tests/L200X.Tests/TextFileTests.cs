@@ -58,6 +58,21 @@ namespace L200X.Tests
             }
         }
 
+        [Fact]
+        public void AFailedBGTOrLOPWriteLeavesTheCSVSeparator()
+        {
+            string locked = Path.Combine(folder, "locked"), file = Path.Combine(folder, "a.rtx");
+            using (File.Open(locked, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.ThrowsAny<IOException>(() => writer.WriteBGTFile(locked, new L200XBackgroundScatterModel()));
+                Assert.ThrowsAny<IOException>(() => writer.WriteLOPFile(locked, new L200XSamplingConfigurationModel()));
+            }
+
+            writer.WriteRawRecordCSV(file, new List<L200XRawDataModel> { new L200XRawDataModel() });
+
+            Assert.Single(File.ReadAllLines(file));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

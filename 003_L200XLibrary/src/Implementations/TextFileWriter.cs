@@ -155,48 +155,53 @@ namespace L200XLibrary.Implementations
             //Hyperterminal gets confused with decimal localization - force a period as the decimal separator
             NumberFormatInfo numberFormat = new NumberFormatInfo();
             numberFormat.NumberDecimalSeparator = ".";
-            using (StreamWriter sw = TryOpenFile(filename, false, 5))
+            try
             {
-                for (int j = 0; j < backgroundRecord.DetectorCounts.Length; j++)
+                using (StreamWriter sw = TryOpenFile(filename, false, 5))
                 {
-                    // Counts are stored divided by 10; ReadBGTFile multiplies by 10 again. For
-                    // example, 125 is written as 1.250000e+001.
-                    WriteToFile(sw, (backgroundRecord.DetectorCounts[j] / 10d).ToString("0.000000e+000", numberFormat));
+                    for (int j = 0; j < backgroundRecord.DetectorCounts.Length; j++)
+                    {
+                        // Counts are stored divided by 10; ReadBGTFile multiplies by 10 again. For
+                        // example, 125 is written as 1.250000e+001.
+                        WriteToFile(sw, (backgroundRecord.DetectorCounts[j] / 10d).ToString("0.000000e+000", numberFormat));
+                    }
+
+                    WriteToFile(sw, backgroundRecord.TransmittedPower.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.SupplyVoltage.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.AnalogInput1.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.ReferencePower.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.Depth.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.Temperature.ToString("0.000000e+000", numberFormat));
+
+                    WriteToFile(sw, backgroundRecord.Year.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.Month.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.Day.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.Hour.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.Minute.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.Second.ToString("0.000000e+000", numberFormat));
+
+                    WriteToFile(sw, backgroundRecord.AnalogInput2.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.EstimatedMeanDiameter.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.EffectivePathlength.ToString("0.000000e+000", numberFormat));
+
+                    WriteToFile(sw, backgroundRecord.Humidity.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.AccelerometerX.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.AccelerometerY.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.AccelerometerZ.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.RawPressure_msw.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.RawPressure_lsw.ToString("0.000000e+000", numberFormat));
+                    WriteToFile(sw, backgroundRecord.AmbientLight.ToString("0.000000e+000", numberFormat));
+
+                    // Leaves no comma after the last value. Trimming in ReadBGTFile handles both
+                    // cases.
+                    WriteToFile(sw, backgroundRecord.AnalogInput3.ToString("0.000000e+000", numberFormat), true);
+
+                    sw.WriteLine();
                 }
-
-                WriteToFile(sw, backgroundRecord.TransmittedPower.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.SupplyVoltage.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.AnalogInput1.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.ReferencePower.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.Depth.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.Temperature.ToString("0.000000e+000", numberFormat));
-
-                WriteToFile(sw, backgroundRecord.Year.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.Month.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.Day.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.Hour.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.Minute.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.Second.ToString("0.000000e+000", numberFormat));
-
-                WriteToFile(sw, backgroundRecord.AnalogInput2.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.EstimatedMeanDiameter.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.EffectivePathlength.ToString("0.000000e+000", numberFormat));
-
-                WriteToFile(sw, backgroundRecord.Humidity.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.AccelerometerX.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.AccelerometerY.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.AccelerometerZ.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.RawPressure_msw.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.RawPressure_lsw.ToString("0.000000e+000", numberFormat));
-                WriteToFile(sw, backgroundRecord.AmbientLight.ToString("0.000000e+000", numberFormat));
-
-                // Leaves no comma after the last value. Trimming in ReadBGTFile handles both
-                // cases.
-                WriteToFile(sw, backgroundRecord.AnalogInput3.ToString("0.000000e+000", numberFormat), true);
-
-                sw.WriteLine();
-
-                //restore the delimiter
+            }
+            finally
+            {
+                //restore the delimiter, also when the file cannot be opened or written
                 _delimiter = originalDelimiter;
             }
         }
@@ -210,39 +215,44 @@ namespace L200XLibrary.Implementations
             string originalDelimiter = _delimiter;
             _delimiter = "\r\n";
             //write configurations
-            using (StreamWriter sw = TryOpenFile(filename, false, 5))
+            try
             {
-                WriteToFile(sw, "Effective Pathlength: " + config.EffectivePathlength.ToString());
-                WriteToFile(sw, "BioBlock: " + config.BioBlock.ToString());
-                WriteToFile(sw, "Settling Column: " + config.SettlingColumn.ToString());
-                WriteToFile(sw, "Start Condition: " + config.StartCondition.ToString());
-                WriteToFile(sw, "Start Condition Data: " + config.StartConditionData);
-                WriteToFile(sw, "Stop Condition: " + config.StopCondition.ToString());
-                WriteToFile(sw, "Stop Condition Data: " + config.StopConditionData);
-                WriteToFile(sw, "Measurements Per Average: " + config.MeasurementsPerAverage.ToString());
-                WriteToFile(sw, "Sample Interval: " + config.SampleInterval.ToString());
-                WriteToFile(sw, "Sample Mode: " + config.SampleMode.ToString());
-                WriteToFile(sw, "Samples Per Burst: " + config.SamplesPerBurst.ToString());
-                WriteToFile(sw, "Burst Interval: " + config.BurstInterval.ToString());
-                WriteToFile(sw, "Transmit Data: " + config.TransmitData.ToString());
-                WriteToFile(sw, "AutoStart: " + config.AutoStart.ToString());
-                WriteToFile(sw, "External Sensor Power: " + config.ExternalSensorPowerEnabled.ToString());
-                WriteToFile(sw, "External Sensor Warmup: " + config.ExternalSensorWarmup.ToString());
-                WriteToFile(sw, "Save PSD Files: " + config.SavePSDFiles.ToString());
-                WriteToFile(sw, "Inversion Model: " + config.PSDModel.ToString());
+                using (StreamWriter sw = TryOpenFile(filename, false, 5))
+                {
+                    WriteToFile(sw, "Effective Pathlength: " + config.EffectivePathlength.ToString());
+                    WriteToFile(sw, "BioBlock: " + config.BioBlock.ToString());
+                    WriteToFile(sw, "Settling Column: " + config.SettlingColumn.ToString());
+                    WriteToFile(sw, "Start Condition: " + config.StartCondition.ToString());
+                    WriteToFile(sw, "Start Condition Data: " + config.StartConditionData);
+                    WriteToFile(sw, "Stop Condition: " + config.StopCondition.ToString());
+                    WriteToFile(sw, "Stop Condition Data: " + config.StopConditionData);
+                    WriteToFile(sw, "Measurements Per Average: " + config.MeasurementsPerAverage.ToString());
+                    WriteToFile(sw, "Sample Interval: " + config.SampleInterval.ToString());
+                    WriteToFile(sw, "Sample Mode: " + config.SampleMode.ToString());
+                    WriteToFile(sw, "Samples Per Burst: " + config.SamplesPerBurst.ToString());
+                    WriteToFile(sw, "Burst Interval: " + config.BurstInterval.ToString());
+                    WriteToFile(sw, "Transmit Data: " + config.TransmitData.ToString());
+                    WriteToFile(sw, "AutoStart: " + config.AutoStart.ToString());
+                    WriteToFile(sw, "External Sensor Power: " + config.ExternalSensorPowerEnabled.ToString());
+                    WriteToFile(sw, "External Sensor Warmup: " + config.ExternalSensorWarmup.ToString());
+                    WriteToFile(sw, "Save PSD Files: " + config.SavePSDFiles.ToString());
+                    WriteToFile(sw, "Inversion Model: " + config.PSDModel.ToString());
 
-                // This blank line marks the end of the settings for ReadLOPFile, so the save date
-                // after it is not read back.
-                sw.WriteLine();
+                    // This blank line marks the end of the settings for ReadLOPFile, so the save date
+                    // after it is not read back.
+                    sw.WriteLine();
 
-                //write the date the file was saved
-                string dateSaved = "Date Saved: " + DateTime.Now.ToString(L200XConfigurationSettings.TimeFormat, CultureInfo.InvariantCulture);
-                WriteToFile(sw, dateSaved);
+                    //write the date the file was saved
+                    string dateSaved = "Date Saved: " + DateTime.Now.ToString(L200XConfigurationSettings.TimeFormat, CultureInfo.InvariantCulture);
+                    WriteToFile(sw, dateSaved);
+                }
             }
-
-            // Runs only when writing succeeds. After an exception the next write on this instance
-            // uses line breaks as separators.
-            _delimiter = originalDelimiter;
+            finally
+            {
+                // Runs also when the file cannot be opened or written, so the next write on
+                // this instance keeps its separators.
+                _delimiter = originalDelimiter;
+            }
         }
 
         /// <summary>

@@ -259,10 +259,9 @@ namespace L200XLibrary.Implementations
                                 loggingConfig.PSDModel = (ParticleInversionType)Enum.Parse(typeof(ParticleInversionType), recordValue);
                                 break;
                         }
-                        // The next line is read only inside this branch. A non-empty line with no
-                        // colon is never moved past, so count rises to 50 and the loop ends there.
-                        line = sr.ReadLine();
                     }
+                    // A non-empty line with no colon, such as a title, is skipped.
+                    line = sr.ReadLine();
                 }
             }
             return loggingConfig;

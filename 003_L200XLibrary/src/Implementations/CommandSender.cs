@@ -279,6 +279,8 @@ namespace L200XLibrary.Implementations
                 }
 
                 connection.Read(currentByte, 0, 1);
+                bytesRead.Add(currentByte[0]);
+                i++;
 
                 //Check if we are at the end of the sequence
                 if (bytesRead.Count >= endSquence.Count)
@@ -288,14 +290,11 @@ namespace L200XLibrary.Implementations
                         break;
                     }
                 }
-
-                bytesRead.Add(currentByte[0]);
-                i++;
             }
 
             _cancelBinaryResponseCommand = false;
-            // The last endSquence.Count stored bytes are removed. The byte that ended the loop was
-            // never stored.
+            // The last endSquence.Count stored bytes, the end marker, are removed. Nothing after
+            // the marker is read.
             return bytesRead.Take(bytesRead.Count - endSquence.Count).ToArray(); //Dont include the end token
         }
     }

@@ -67,6 +67,9 @@ namespace L200XLibrary.Implementations
         public byte[] SendBinaryResponseCommand(IInstrumentConnection connection, string command, int timeout_ms = 4000)
         {
             byte[] results;
+            // Any cancel requested before this command began is cleared here; one requested
+            // while its echo is awaited stops the read that follows.
+            _cancelBinaryResponseCommand = false;
 
             lock (connection)
             {
@@ -102,6 +105,7 @@ namespace L200XLibrary.Implementations
         {
             L200XBackgroundScatterModel record;
             string result = "";
+            _cancelBinaryResponseCommand = false;
 
             lock (connection)
             {
@@ -218,9 +222,6 @@ namespace L200XLibrary.Implementations
             byte[] currentByte = new byte[1];
             int i = 0;
             var waitTimer = Stopwatch.StartNew();
-
-            // Any cancel requested before this read began is cleared here.
-            _cancelBinaryResponseCommand = false;
 
             while (i < maxBytes)
             {

@@ -140,19 +140,22 @@ namespace L200X.Tests
             Assert.InRange(record.ToDateTime(), State.Now.AddSeconds(-5), State.Now);
         }
 
-        [Fact]
-        public void BackgroundCommandDeliversEachRecordAndTheClosingLines()
+        [Theory]
+        [InlineData(20)]
+        [InlineData(3)]
+        [InlineData(25)]
+        public void BackgroundCommandDeliversEachRecordAndTheClosingLines(int count)
         {
             var records = new List<L200XBackgroundScatterModel>();
             List<string> closing = null;
 
-            sender.SendBackgroundCommand(connection, 20, records.Add, lines =>
+            sender.SendBackgroundCommand(connection, count, records.Add, lines =>
             {
                 closing = lines;
                 connection.Write("Y\r");
             });
 
-            Assert.Equal(20, records.Count);
+            Assert.Equal(count, records.Count);
             Assert.All(records, r => Assert.Equal(State.EffectivePathlength, r.EffectivePathlength));
             Assert.All(records, r => Assert.InRange(r.DetectorCounts[0], State.OpticsScatter[0] - 3, State.OpticsScatter[0] + 3));
             Assert.Contains(closing, line => line.StartsWith("C2"));
@@ -208,6 +211,9 @@ namespace L200X.Tests
             var stream = new MemoryStream(junk.Concat(Enumerable.Repeat((byte)9, 120)).Concat(record).ToArray());
 
             Assert.Equal(record, parser.FindRecordBytes(stream, RecordBuilder.DATA));
+            // A false match one byte before the real record, from a repeated ID byte.
+            var repeated = new MemoryStream(new byte[] { 0xDA }.Concat(record).Concat(DataRecord(8, 3000)).ToArray());
+            Assert.Equal(record, parser.FindRecordBytes(repeated, RecordBuilder.DATA));
 
             Assert.Null(parser.FindRecordBytes(new MemoryStream(record.Take(119).ToArray()), RecordBuilder.DATA));
             Assert.Throws<Exception>(() => parser.ParseDataRecord(record.Take(100).ToArray()));

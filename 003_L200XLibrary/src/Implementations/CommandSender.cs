@@ -67,6 +67,9 @@ namespace L200XLibrary.Implementations
         public byte[] SendBinaryResponseCommand(IInstrumentConnection connection, string command, int timeout_ms = 4000)
         {
             byte[] results;
+            // Any cancel requested before this command began is cleared here; one requested
+            // while its echo is awaited stops the read that follows.
+            _cancelBinaryResponseCommand = false;
 
             lock (connection)
             {
@@ -102,6 +105,7 @@ namespace L200XLibrary.Implementations
         {
             L200XBackgroundScatterModel record;
             string result = "";
+            _cancelBinaryResponseCommand = false;
 
             lock (connection)
             {
@@ -113,8 +117,8 @@ namespace L200XLibrary.Implementations
                 connection.Write($"zs {numMeasurements}{_lineEnding}");
                 connection.ReadLine(); //Read the command we just sent, should get echoed back in response
 
-                // The zs exchange always reads 20 records, whatever numMeasurements is.
-                for (int i = 0; i < 20; i++)
+                // The zs exchange reads the numMeasurements records it asked for.
+                for (int i = 0; i < numMeasurements; i++)
                 {
                     //First string ends in "Ring Values:{\r" which is annoying, read it until done
                     ReadStringsUntilToken(connection, "{", Int32.MaxValue);
@@ -219,9 +223,6 @@ namespace L200XLibrary.Implementations
             int i = 0;
             var waitTimer = Stopwatch.StartNew();
 
-            // Any cancel requested before this read began is cleared here.
-            _cancelBinaryResponseCommand = false;
-
             while (i < maxBytes)
             {
                 // Both the timeout and the cancel are checked only while idle. The timer runs from
@@ -279,6 +280,8 @@ namespace L200XLibrary.Implementations
                 }
 
                 connection.Read(currentByte, 0, 1);
+                bytesRead.Add(currentByte[0]);
+                i++;
 
                 //Check if we are at the end of the sequence
                 if (bytesRead.Count >= endSquence.Count)
@@ -288,14 +291,11 @@ namespace L200XLibrary.Implementations
                         break;
                     }
                 }
-
-                bytesRead.Add(currentByte[0]);
-                i++;
             }
 
             _cancelBinaryResponseCommand = false;
-            // The last endSquence.Count stored bytes are removed. The byte that ended the loop was
-            // never stored.
+            // The last endSquence.Count stored bytes, the end marker, are removed. Nothing after
+            // the marker is read.
             return bytesRead.Take(bytesRead.Count - endSquence.Count).ToArray(); //Dont include the end token
         }
     }

@@ -224,8 +224,8 @@ namespace L200XDesktopUI.ViewModels
                     }
                 }
 
-                // The header goes at the start of the .RBN file each time logging starts, so an
-                // appended file holds one header per session.
+                // The header is written over the start of the .RBN file each time logging starts,
+                // so an appended file keeps one header and the records already logged after it.
                 _rawBinaryFileWriter.WriteBytes(_filename + ".RBN", _headerBytes);
                 _logData = true;
                 DisplayedData.IsLogging = true;

@@ -15,6 +15,6 @@ namespace L200X.Tests
         }
 
         public static string FtdiLatencyToolExe =>
-            Path.Combine(RepoRoot, "001_FtdiLatencyTool", "bin", "Debug", "net48", "FtdiLatencyTool.exe");
+            Path.Combine(RepoRoot, "FtdiLatencyTool", "bin", "Debug", "net48", "FtdiLatencyTool.exe");
     }
 }

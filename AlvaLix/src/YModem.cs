@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
@@ -224,7 +223,7 @@ namespace AlvaLix
             byte[] initialPacketData = CreateFileMetaData(filepath);
             // Block 0 carries the file name and size; it is 128 bytes unless the metadata is
             // longer than that.
-            byte[] initialPacket = CreatePacket(initialPacketData, initialPacketData.Length, packetNumber, (byte)0x00);
+            byte[] initialPacket = CreatePacket(initialPacketData, initialPacketData.Length, packetNumber, 0x00);
             Port.Write(initialPacket, 0, initialPacket.Length);
 
             // After block 0 the receiver must send ACK and then C before any data is sent.
@@ -253,7 +252,7 @@ namespace AlvaLix
 
                     // A short last block is padded with SUB up to the 128-byte or 1024-byte block
                     // size; the real length comes from the size in block 0.
-                    packet = CreatePacket(bytes, bytesRead, packetNumber, (byte)0x1a);
+                    packet = CreatePacket(bytes, bytesRead, packetNumber, SUB);
                     Port.Write(packet, 0, packet.Length);
                     //Get response
                     if (ReadData(checkByte, 1) == false)
@@ -339,24 +338,24 @@ namespace AlvaLix
         private byte[] CreateFileMetaData(string filepath)
         {
             List<byte> fileMeta = new List<byte>();
-            string fn = Path.GetFileName(filepath);
+            string fileName = Path.GetFileName(filepath);
             // Spaces become underscores, and each character is cast to a single byte, so only
             // ASCII names keep their form.
-            fn = fn.Replace(' ', '_');
-            for (int i = 0; i < fn.Length; i++)
+            fileName = fileName.Replace(' ', '_');
+            for (int i = 0; i < fileName.Length; i++)
             {
-                fileMeta.Add((byte)fn[i]);
+                fileMeta.Add((byte)fileName[i]);
             }
             fileMeta.Add(0x00);
             FileInfo info = new FileInfo(filepath);
             fileSize = info.Length;
 
-            string fs = fileSize.ToString();
+            string fileSizeText = fileSize.ToString();
 
 
-            for (int i = 0; i < fs.Length; i++)
+            for (int i = 0; i < fileSizeText.Length; i++)
             {
-                fileMeta.Add((byte)fs[i]);
+                fileMeta.Add((byte)fileSizeText[i]);
             }
 
             return fileMeta.ToArray();
@@ -608,8 +607,6 @@ namespace AlvaLix
                 Port.WriteByte(ACK);
                 Port.WriteByte(C);
 
-                Stopwatch watch = Stopwatch.StartNew();
-
                 // Process next block
                 while (!cancel)
                 {
@@ -642,30 +639,24 @@ namespace AlvaLix
                             }
                             lastBlockNumber = blockNumber;
                             //write data
-                            int trnc;
+                            int bytesToWrite;
                             // The last block is cut to the size from block 0, so padding never reaches
                             // the file.
                             if (fileSize - filePosition > buffer.Length)
                             {
-                                trnc = buffer.Length;
+                                bytesToWrite = buffer.Length;
                             }
                             else
                             {
-                                trnc = (int)(fileSize - filePosition);
+                                bytesToWrite = (int)(fileSize - filePosition);
                             }
-                            fileWriter.Write(buffer, 0, trnc);
-                            filePosition += trnc;
+                            fileWriter.Write(buffer, 0, bytesToWrite);
+                            filePosition += bytesToWrite;
                             Port.WriteByte(ACK);
                             break;
                         case 2:
                             // First get end of transmission (EOT)
                             //Send ACK, C
-                            watch.Stop();
-                            double sec = watch.Elapsed.TotalSeconds;
-                            if (sec > 0)
-                            {
-                                double kbsec = (fileSize / 1024.0) / sec;
-                            }
                             fileWriter.Close();
                             // The EOT is ACKed, then C asks for the closing block 0 that ends the
                             // batch. That block is ACKed even if it never arrives.
@@ -732,7 +723,7 @@ namespace AlvaLix
                 WriteToLog("No First Byte");
                 return 0;
             }
-            int firstByte = Convert.ToInt32(firstByteArr[0]);
+            int firstByte = firstByteArr[0];
 
             byte[] rv = new byte[2];
             switch (firstByte)

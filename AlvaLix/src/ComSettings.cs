@@ -106,9 +106,9 @@ namespace AlvaLix
                 GridPos = 3;
             }
 
-            var layout2 = new Grid();
-            layout2.ColumnDefinitions.Add(new ColumnDefinition());
-            layout2.ColumnDefinitions.Add(new ColumnDefinition());
+            var ComLayout = new Grid();
+            ComLayout.ColumnDefinitions.Add(new ColumnDefinition());
+            ComLayout.ColumnDefinitions.Add(new ColumnDefinition());
 
 
             AutoSearch = new CheckBox();
@@ -118,7 +118,7 @@ namespace AlvaLix
             AutoSearch.Unchecked += AutoSearch_Unchecked;
             AutoSearch.Checked += AutoSearch_Checked;
 
-            layout2.Children.Add(AutoSearch);
+            ComLayout.Children.Add(AutoSearch);
             Grid.SetColumn(AutoSearch, 0);
 
             // This reuses the info field, so from here on info refers to this label. The checkbox
@@ -127,7 +127,7 @@ namespace AlvaLix
             info.Content = "OR, select from a list of available ports:";
             info.HorizontalAlignment = HorizontalAlignment.Right;
             info.VerticalAlignment = VerticalAlignment.Bottom;
-            layout2.Children.Add(info);
+            ComLayout.Children.Add(info);
             Grid.SetColumn(info, 0);
 
             Coms = new ComboBox();
@@ -149,11 +149,11 @@ namespace AlvaLix
                 }
             }
 
-            layout2.Children.Add(Coms);
+            ComLayout.Children.Add(Coms);
             Grid.SetColumn(Coms, 1);
 
-            layout.Children.Add(layout2);
-            Grid.SetRow(layout2, 1);
+            layout.Children.Add(ComLayout);
+            Grid.SetRow(ComLayout, 1);
 
             var buttons = new Grid();
             buttons.ColumnDefinitions.Add(new ColumnDefinition());

@@ -35,13 +35,13 @@ namespace AlvaLix
         /// </summary>
         public string FormatRemotePath(string remotePath, MicroprocessorType microprocessorType)
         {
-            char windowsPathSeparator = '/';
+            char devicePathSeparator = '/';
             if (microprocessorType == MicroprocessorType.PR1)
-                windowsPathSeparator = '/';
+                devicePathSeparator = '/';
             else if (microprocessorType == MicroprocessorType.CF2)
-                windowsPathSeparator = '\\';
+                devicePathSeparator = '\\';
 
-            return remotePath.Replace('/', windowsPathSeparator).Replace('\\', windowsPathSeparator).TrimEnd(windowsPathSeparator);
+            return remotePath.Replace('/', devicePathSeparator).Replace('\\', devicePathSeparator).TrimEnd(devicePathSeparator);
         }
 
         /// <summary>
@@ -241,7 +241,7 @@ namespace AlvaLix
                         {
                             currentOperationLabel.Content = "Deleting Files ...";
                             // Percentage of files removed. For example, 3 of 4 files gives 75.
-                            float deletingRatio = (float)num / (float)filesToDelete.Count * 100.0f;
+                            float deletingRatio = (float)num / filesToDelete.Count * 100.0f;
                             progressBar.Value = deletingRatio;
 
 
@@ -269,7 +269,7 @@ namespace AlvaLix
                         Application.Current.Dispatcher.Invoke(new Action(() =>
                         {
                             currentOperationLabel.Content = "Deleting Files ...";
-                            float deletingRatio = (float)numFileDeleted / (float)filesToDelete.Count * 100.0f;
+                            float deletingRatio = (float)numFileDeleted / filesToDelete.Count * 100.0f;
                             progressBar.Value = deletingRatio;
 
 
@@ -435,7 +435,7 @@ namespace AlvaLix
             // single file.
             EventHandler progress = (o, a) =>
             {
-                float overallRatio = (float)ymodem.filePosition / (float)ymodem.fileSize * 100.0f;
+                float overallRatio = (float)ymodem.filePosition / ymodem.fileSize * 100.0f;
 
                 string OverallProgressText = ((int)overallRatio).ToString() + " %";
 

@@ -286,15 +286,15 @@ namespace AlvaLix
             {
                 case SqDialogIcon.Information:
                     canvas.Children.Add(CreateCircle("#1976D2"));
-                    canvas.Children.Add(CreateTextPath("i", "#FFFFFF"));
+                    canvas.Children.Add(CreateSymbolText("i", "#FFFFFF"));
                     break;
                 case SqDialogIcon.Warning:
                     canvas.Children.Add(CreateTriangle("#ED6C02"));
-                    canvas.Children.Add(CreateTextPath("!", "#FFFFFF"));
+                    canvas.Children.Add(CreateSymbolText("!", "#FFFFFF"));
                     break;
                 case SqDialogIcon.Question:
                     canvas.Children.Add(CreateCircle("#1976D2"));
-                    canvas.Children.Add(CreateTextPath("?", "#FFFFFF"));
+                    canvas.Children.Add(CreateSymbolText("?", "#FFFFFF"));
                     break;
                 case SqDialogIcon.Error:
                     canvas.Children.Add(CreateCircle("#D32F2F"));
@@ -323,7 +323,7 @@ namespace AlvaLix
             return tri;
         }
 
-        private static TextBlock CreateTextPath(string symbol, string color)
+        private static TextBlock CreateSymbolText(string symbol, string color)
         {
             TextBlock tb = new TextBlock();
             tb.Text = symbol;

@@ -23,7 +23,7 @@ namespace AlvaLix
 
 		Grid layout;
 
-		StreamWriter fid;
+		StreamWriter logWriter;
 		bool logging;
 		MenuItem logMenuItem;
 		MenuItem wordWrapMenuItem;
@@ -45,7 +45,7 @@ namespace AlvaLix
         ComboBox ComPortSelectionComboBox;
         ComboBox BaudSelectionComboBox;
 
-        SerialPort port1;
+        SerialPort openedPort;
         Window progressBarPopup;
 
         public Terminal()
@@ -309,7 +309,7 @@ namespace AlvaLix
 			TermText.BorderThickness = new Thickness(0);
 			TermText.RequestBringIntoView += OnRequestBringIntoView;
 			TermText.PreviewKeyDown += TermText_PreviewKeyDown;
-			TermText.PreviewTextInput += TermText_PreivewTextInput;
+			TermText.PreviewTextInput += TermText_PreviewTextInput;
 			DataObject.AddPastingHandler(TermText, OnPaste);
 
 			TerminalScrollViewer = new ScrollViewer();
@@ -476,14 +476,14 @@ namespace AlvaLix
 			if (readOnly)
 			{
 				TermText.PreviewKeyDown -= TermText_PreviewKeyDown;
-				TermText.PreviewTextInput -= TermText_PreivewTextInput; 
+				TermText.PreviewTextInput -= TermText_PreviewTextInput; 
 			}
 			else
 			{
 				TermText.PreviewKeyDown -= TermText_PreviewKeyDown;
-				TermText.PreviewTextInput -= TermText_PreivewTextInput;
+				TermText.PreviewTextInput -= TermText_PreviewTextInput;
 				TermText.PreviewKeyDown += TermText_PreviewKeyDown;
-				TermText.PreviewTextInput += TermText_PreivewTextInput;
+				TermText.PreviewTextInput += TermText_PreviewTextInput;
 			}
 		}
 
@@ -562,7 +562,7 @@ namespace AlvaLix
         // Opens the selected port in a new terminal window
         private void Open_Clicked(object sender, EventArgs e)
         {
-            // The setup dialog hides rather than closes. It stays alive to own port1 and is closed
+            // The setup dialog hides rather than closes. It stays alive to own openedPort and is closed
             // when the terminal it opened closes; when no terminal opens, it shows again.
             Hide();
 			if (ComPortSelectionComboBox.SelectedItem != null)
@@ -578,23 +578,23 @@ namespace AlvaLix
 				{
                     // The port is opened with 8 data bits, no parity and one stop bit. Reads and
                     // writes time out after 100 ms.
-                    port1 = new SerialPort(COM, BaudRate, Parity.None, 8, StopBits.One);
-					port1.ReadTimeout = 100;
-					port1.WriteTimeout = 100;
-                    port1.Open();
+                    openedPort = new SerialPort(COM, BaudRate, Parity.None, 8, StopBits.One);
+					openedPort.ReadTimeout = 100;
+					openedPort.WriteTimeout = 100;
+                    openedPort.Open();
                     // Half a second passes after opening before the terminal window is created and
                     // any opening command is sent.
                     System.Threading.Thread.Sleep(500);
-                    Terminal terminal = new Terminal(port1, OpeningCommand, "", SuppressCarriageReturn);
+                    Terminal terminal = new Terminal(openedPort, OpeningCommand, "", SuppressCarriageReturn);
 					terminal.Closing += ManualTerminalWindowClosing;
                     terminal.Show();
 				}
 				catch
 				{
-					// If the SerialPort constructor itself throws, port1 still holds the previous
+					// If the SerialPort constructor itself throws, openedPort still holds the previous
 					// value, or null on the first attempt.
-					port1.Close();
-					port1.Dispose();
+					openedPort.Close();
+					openedPort.Dispose();
 					MessageBox.Show(COM + " could not be opened. It may be in use by another program.", "Could Not Open COM Port", MessageBoxButton.OK, MessageBoxImage.Exclamation);
 					Show();
 				}
@@ -609,8 +609,8 @@ namespace AlvaLix
 		/// </summary>
 		private void ManualTerminalWindowClosing(object sender, EventArgs e)
 		{
-			port1.Close();
-			port1.Dispose();
+			openedPort.Close();
+			openedPort.Dispose();
 			Close();
 		}
 
@@ -678,7 +678,7 @@ namespace AlvaLix
 				// Subscribers and the log file get every chunk as read, including chunks that are
 				// not shown below.
 				SerialDataReceived?.Invoke(this, newData);
-				if (logging) { fid.Write(newData); }
+				if (logging) { logWriter.Write(newData); }
                 // A chunk containing a backspace or DEL is left out of the display as a whole, not
                 // just those characters. It is still logged and still raised through
                 // SerialDataReceived.
@@ -702,7 +702,7 @@ namespace AlvaLix
 
 			//Special Keys
 			if (key.Key == Key.Back) { port.Write("\b"); }
-			if (key.Key == Key.Return || key.Key ==Key.Return)
+			if (key.Key == Key.Return)
 			{ port.Write("\r"); key.Handled = true; }
 			// Ctrl+C sends the single byte 3 to the device rather than copying text from the box.
 			if (key.Key == Key.C && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
@@ -729,7 +729,7 @@ namespace AlvaLix
 		/// Typed characters go straight to the port and are marked handled, so the box shows only
 		/// what the device sends back. Write failures are ignored.
 		/// </summary>
-		private void TermText_PreivewTextInput(object sender, TextCompositionEventArgs e)
+		private void TermText_PreviewTextInput(object sender, TextCompositionEventArgs e)
 		{
 			try { port.Write(e.Text); e.Handled = true; }
 			catch { }
@@ -742,7 +742,7 @@ namespace AlvaLix
 		private void windowClosing(object sender, EventArgs e)
 		{
 			WriteOutSerialBuffer.Stop();
-			if(fid != null) { fid.Close(); }
+			if(logWriter != null) { logWriter.Close(); }
         }
 
 		private void Save_Click(object sender, EventArgs e)
@@ -794,7 +794,7 @@ namespace AlvaLix
 				logMenuItem.Header = "Log Buffer...";
 				Title = "LISST Terminal - " + port.PortName + " " + AdditionalTitle;
 				logging = false;
-				fid.Close();
+				logWriter.Close();
 				return;
 			}
 			//Otherwise, ask where to save the log file
@@ -807,10 +807,10 @@ namespace AlvaLix
 			{
 				// The log file is overwritten, not appended to. Polled data is written to it from
 				// the timer thread while logging is true.
-				fid = new StreamWriter(dialog.FileName, false);
+				logWriter = new StreamWriter(dialog.FileName, false);
 				//Ask if we should copy what is currently in the buffer
 				if (MessageBox.Show("Would you like to add what is currently in the buffer to the log file?","Include Buffer?",MessageBoxButton.YesNo,MessageBoxImage.Question) == MessageBoxResult.Yes)
-				{ fid.Write(TermText.Text); }
+				{ logWriter.Write(TermText.Text); }
 				//Indicate on the frame text that we are logging to a file
 				Title = "LISST Terminal - " + port.PortName + " " + AdditionalTitle + "  (Logging to file: " + dialog.FileName + ")";
 				logMenuItem.Header = "Stop Logging";
@@ -837,10 +837,10 @@ namespace AlvaLix
                 progressBar.HorizontalAlignment = HorizontalAlignment.Center;
                 progressBar.Margin = new Thickness(5);
 
-                Label tranferCompletionStatus = new Label();
-                tranferCompletionStatus.FontSize = 18;
-                tranferCompletionStatus.HorizontalAlignment = HorizontalAlignment.Center;
-                tranferCompletionStatus.Visibility = Visibility.Hidden;
+                Label transferCompletionStatus = new Label();
+                transferCompletionStatus.FontSize = 18;
+                transferCompletionStatus.HorizontalAlignment = HorizontalAlignment.Center;
+                transferCompletionStatus.Visibility = Visibility.Hidden;
 
                 Button cancelButton = new Button();
                 cancelButton.Width = 50;
@@ -852,7 +852,7 @@ namespace AlvaLix
                 {
                     // The same button cancels while the transfer runs. Once the status label is
                     // visible, it closes the popup instead.
-                    if (tranferCompletionStatus.Visibility == Visibility.Visible) { progressBarPopup.Close(); }
+                    if (transferCompletionStatus.Visibility == Visibility.Visible) { progressBarPopup.Close(); }
                     else { ymodem.CancelOffload(); }
                 };
 
@@ -874,8 +874,8 @@ namespace AlvaLix
                 Grid.SetRow(stackpanel, 0);
                 progressgrid.Children.Add(cancelButton);
                 Grid.SetRow(cancelButton, 1);
-                progressgrid.Children.Add(tranferCompletionStatus);
-                Grid.SetRow(tranferCompletionStatus, 0);
+                progressgrid.Children.Add(transferCompletionStatus);
+                Grid.SetRow(transferCompletionStatus, 0);
 
                 progressBarPopup = new Window();
                 progressBarPopup.Height = 125;
@@ -896,7 +896,7 @@ namespace AlvaLix
                         // Progress is filePosition as a percentage of fileSize. For example, 512
                         // of 2048 bytes gives 25, which is shown as "25 %" after truncation to an
                         // int.
-                        float overallRatio = ((float)ymodem.filePosition) / (float)ymodem.fileSize * 100;
+                        float overallRatio = (float)ymodem.filePosition / ymodem.fileSize * 100;
                         string OverallProgressText = ((int)overallRatio).ToString() + " %";
                         this.Dispatcher.Invoke(() =>
                         {
@@ -919,11 +919,11 @@ namespace AlvaLix
                     this.Dispatcher.Invoke(() =>
                     {
                         stackpanel.Visibility = Visibility.Hidden;
-                        tranferCompletionStatus.Visibility = Visibility.Visible;
+                        transferCompletionStatus.Visibility = Visibility.Visible;
                         cancelButton.Content = "Close";
-                        if (transferSuccessful) { tranferCompletionStatus.Content = "File Transfer Completed"; }
-                        else if (ymodem.IsCanceled) {tranferCompletionStatus.Content = "File Transfer Canceled";}
-                        else { tranferCompletionStatus.Content = "File Transfer Failed"; }
+                        if (transferSuccessful) { transferCompletionStatus.Content = "File Transfer Completed"; }
+                        else if (ymodem.IsCanceled) {transferCompletionStatus.Content = "File Transfer Canceled";}
+                        else { transferCompletionStatus.Content = "File Transfer Failed"; }
                     });
                 }); //End of transfer task
 
@@ -950,10 +950,10 @@ namespace AlvaLix
                 progressBar.HorizontalAlignment = HorizontalAlignment.Center;
                 progressBar.Margin = new Thickness(5);
 
-                Label tranferCompletionStatus = new Label();
-                tranferCompletionStatus.FontSize = 18;
-                tranferCompletionStatus.HorizontalAlignment = HorizontalAlignment.Center;
-                tranferCompletionStatus.Visibility = Visibility.Hidden;
+                Label transferCompletionStatus = new Label();
+                transferCompletionStatus.FontSize = 18;
+                transferCompletionStatus.HorizontalAlignment = HorizontalAlignment.Center;
+                transferCompletionStatus.Visibility = Visibility.Hidden;
 
                 Button cancelButton = new Button();
                 cancelButton.Width = 50;
@@ -964,7 +964,7 @@ namespace AlvaLix
                 cancelButton.Click += (s, args) => {
                     // While sending, the button cancels the transmission. After the status is
                     // shown, it closes the popup.
-                    if (tranferCompletionStatus.Visibility == Visibility.Visible) { progressBarPopup.Close(); }
+                    if (transferCompletionStatus.Visibility == Visibility.Visible) { progressBarPopup.Close(); }
                     else {ymodem.CancelTransmit();}
                 };
            
@@ -986,8 +986,8 @@ namespace AlvaLix
                 Grid.SetRow(stackpanel, 0);
                 progressgrid.Children.Add(cancelButton);
                 Grid.SetRow(cancelButton, 1);
-                progressgrid.Children.Add(tranferCompletionStatus);
-                Grid.SetRow(tranferCompletionStatus, 0);
+                progressgrid.Children.Add(transferCompletionStatus);
+                Grid.SetRow(transferCompletionStatus, 0);
 
                 progressBarPopup = new Window();
                 progressBarPopup.Height = 125;
@@ -1005,7 +1005,7 @@ namespace AlvaLix
                     ymodem.BytesTransfered += (o, a) => {
                         // The percentage is filePosition over fileSize times 100. For example,
                         // 3000 of 12000 bytes shows "25 %".
-                        float overallRatio = ((float)ymodem.filePosition) / (float)ymodem.fileSize * 100;
+                        float overallRatio = (float)ymodem.filePosition / ymodem.fileSize * 100;
                         string OverallProgressText = ((int)overallRatio).ToString() + " %";
                         this.Dispatcher.Invoke(() => {
                             progressBar.Value = overallRatio;
@@ -1022,11 +1022,11 @@ namespace AlvaLix
                     ResumeListeningToSerialPort();
                     this.Dispatcher.Invoke(() => {
                         stackpanel.Visibility = Visibility.Hidden;
-                        tranferCompletionStatus.Visibility = Visibility.Visible;
+                        transferCompletionStatus.Visibility = Visibility.Visible;
                         cancelButton.Content = "Close";
-                        if (transferSuccessful) { tranferCompletionStatus.Content = "File Transfer Completed"; }
-                        else if (ymodem.IsCanceled) { tranferCompletionStatus.Content = "File Transfer Canceled"; }
-                        else {tranferCompletionStatus.Content = "File Transfer Failed";}
+                        if (transferSuccessful) { transferCompletionStatus.Content = "File Transfer Completed"; }
+                        else if (ymodem.IsCanceled) { transferCompletionStatus.Content = "File Transfer Canceled"; }
+                        else {transferCompletionStatus.Content = "File Transfer Failed";}
                     });
                 }); //End of transfer task
 

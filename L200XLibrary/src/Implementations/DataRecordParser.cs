@@ -24,7 +24,7 @@ namespace L200XLibrary.Implementations
             // Records are 120 bytes: a 2-byte big-endian ID followed by 118 bytes of payload. The
             // search starts at the stream's current position, not at zero, and leaves the stream
             // just past the matched record.
-            byte[] recordBytes = await FindRecordBytesAsync(stream, 0xDADA);
+            byte[] recordBytes = await FindRecordBytesAsync(stream, L200XFirmwareConstants.DATA_RecordID);
 
             if (recordBytes != null)
             {
@@ -46,7 +46,7 @@ namespace L200XLibrary.Implementations
         {
             // The synchronous search blocks the calling thread on a thread-pool task until the
             // scan of the stream is finished.
-            byte[] recordBytes = FindRecordBytes(stream, 0x4C49);
+            byte[] recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.CONFIG_RecordID);
 
             if (recordBytes != null)
             {
@@ -68,7 +68,7 @@ namespace L200XLibrary.Implementations
             // When no coefficients record is found, this returns a default-constructed model
             // rather than null, unlike the other Get methods.
             L200XCoeffModel result = new L200XCoeffModel();
-            byte[] recordBytes = FindRecordBytes(stream, 0xCEC0);
+            byte[] recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.HOUSEK_RecordID);
 
             if (recordBytes != null)
             {
@@ -85,7 +85,7 @@ namespace L200XLibrary.Implementations
         /// <returns></returns>
         public L200XBackgroundScatterModel GetUserBackgroundRecord(Stream stream)
         {
-            byte[] recordBytes = FindRecordBytes(stream, 0xBACC);
+            byte[] recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.ZSCAT_RecordID);
 
             if (recordBytes != null)
             {
@@ -104,7 +104,7 @@ namespace L200XLibrary.Implementations
         /// <returns></returns>
         public L200XBackgroundScatterModel GetFactoryBackgroundRecord(Stream stream)
         {
-            byte[] recordBytes = FindRecordBytes(stream, 0xFBAC);
+            byte[] recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.FZSCAT_RecordID);
 
             if (recordBytes != null)
             {
@@ -123,7 +123,7 @@ namespace L200XLibrary.Implementations
         /// <returns></returns>
         public double[] GetTARecord(Stream stream)
         {
-            byte[] recordBytes = FindRecordBytes(stream, 0xAC0F);
+            byte[] recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.TA1_RecordID);
 
             if (recordBytes != null)
             {
@@ -133,7 +133,7 @@ namespace L200XLibrary.Implementations
                 double[] result = new double[L200XConfigurationSettings.NumberOfRings];
                 ParseTATVRecord(recordBytes, result, firstRecord: true);
 
-                recordBytes = FindRecordBytes(stream, 0xACF2);
+                recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.TA2_RecordID);
 
                 if (recordBytes != null)
                 {
@@ -156,14 +156,14 @@ namespace L200XLibrary.Implementations
         /// <returns></returns>
         public double[] GetTVRecord(Stream stream)
         {
-            byte[] recordBytes = FindRecordBytes(stream, 0xC0EF);
+            byte[] recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.TV1_RecordID);
 
             if (recordBytes != null)
             {
                 double[] result = new double[L200XConfigurationSettings.NumberOfRings];
                 ParseTATVRecord(recordBytes, result, firstRecord: true);
 
-                recordBytes = FindRecordBytes(stream, 0xC0F2);
+                recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.TV2_RecordID);
 
                 if (recordBytes != null)
                 {
@@ -182,7 +182,7 @@ namespace L200XLibrary.Implementations
         /// <returns></returns>
         public double[] GetDCALRecord(Stream stream)
         {
-            byte[] recordBytes = FindRecordBytes(stream, 0xAEEA);
+            byte[] recordBytes = FindRecordBytes(stream, L200XFirmwareConstants.DCAL_RecordID);
 
             if (recordBytes != null)
             {
@@ -202,11 +202,11 @@ namespace L200XLibrary.Implementations
         {
             // The 120 bytes cover the 2-byte ID plus 118 data bytes. This first allocation is
             // replaced whenever a record is read.
-            byte[] byteRecord = new byte[120];
-            int numRecordBytesMinusID = 118;
+            byte[] byteRecord = new byte[L200XFirmwareConstants.RecordLength_bytes];
+            int numRecordBytesMinusID = L200XFirmwareConstants.RecordLength_bytes - L200XFirmwareConstants.RecordIDLength_bytes;
 
             //while availible bytes >= 120
-            while (BytesAvailible(stream) >= 120)
+            while (BytesAvailable(stream) >= L200XFirmwareConstants.RecordLength_bytes)
             {
                 // Reading the ID moves the position back to where it was, so every branch below
                 // decides the next position itself.
@@ -276,7 +276,7 @@ namespace L200XLibrary.Implementations
                     return true;
                 }
 
-                stream.Seek(118, SeekOrigin.Current);
+                stream.Seek(L200XFirmwareConstants.RecordLength_bytes - L200XFirmwareConstants.RecordIDLength_bytes, SeekOrigin.Current);
             }
 
             return false;
@@ -289,7 +289,7 @@ namespace L200XLibrary.Implementations
         /// <returns></returns>
         public L200XRawDataModel ParseDataRecord(byte[] byteRecord)
         {
-            if (byteRecord.Length < 120)
+            if (byteRecord.Length < L200XFirmwareConstants.RecordLength_bytes)
             {
                 throw new Exception("Cannot parse incomplete L200X data record");
             }
@@ -297,7 +297,7 @@ namespace L200XLibrary.Implementations
 
             // The 2-byte record ID is skipped. A 120-byte record gives 59 data words. The field
             // order below must match the instrument's record layout.
-            ushort[] datawords = ConvertByteArrayToUshort(byteRecord, startIndex: 2);
+            ushort[] datawords = ConvertByteArrayToUshort(byteRecord, startIndex: L200XFirmwareConstants.RecordIDLength_bytes);
 
 
             L200XRawDataModel result = new L200XRawDataModel();
@@ -391,7 +391,7 @@ namespace L200XLibrary.Implementations
         /// <returns></returns>
         public L200XBackgroundScatterModel ParseBackgroundRecord(byte[] byteRecord)
         {
-            if (byteRecord.Length < 120)
+            if (byteRecord.Length < L200XFirmwareConstants.RecordLength_bytes)
             {
                 throw new Exception("Cannot parse incomplete L200X data record");
             }
@@ -399,7 +399,7 @@ namespace L200XLibrary.Implementations
 
             // This layout is the same as the raw data record, except that the word holding
             // concentration in a data record holds EffectivePathlength here.
-            ushort[] datawords = ConvertByteArrayToUshort(byteRecord, startIndex: 2);
+            ushort[] datawords = ConvertByteArrayToUshort(byteRecord, startIndex: L200XFirmwareConstants.RecordIDLength_bytes);
 
 
             L200XBackgroundScatterModel result = new L200XBackgroundScatterModel();
@@ -492,14 +492,14 @@ namespace L200XLibrary.Implementations
         /// <returns></returns>
         public L200XCoeffModel ParseCoeffRecord(byte[] byteRecord)
         {
-            if (byteRecord.Length < 120)
+            if (byteRecord.Length < L200XFirmwareConstants.RecordLength_bytes)
             {
                 throw new Exception("Cannot parse incomplete L200X coefficients record");
             }
 
             // After the ID, 118 bytes become 30 floats, because the last 2 bytes fill half of a
             // float that is rounded up. Only the first 17 floats are used.
-            float[] datawords = ConvertByteArrayToSingle(byteRecord, startIndex: 2);
+            float[] datawords = ConvertByteArrayToSingle(byteRecord, startIndex: L200XFirmwareConstants.RecordIDLength_bytes);
 
             L200XCoeffModel result = new L200XCoeffModel();
 
@@ -535,7 +535,7 @@ namespace L200XLibrary.Implementations
         {
             L200XConfigModel result = new L200XConfigModel();
 
-            if (byteRecord.Length < 120)
+            if (byteRecord.Length < L200XFirmwareConstants.RecordLength_bytes)
             {
                 throw new Exception("Cannot parse incomplete L200X configuration record");
             }
@@ -601,7 +601,7 @@ namespace L200XLibrary.Implementations
         {
             // Word 0 is the divisor for every ring value. For example, with a scale of 1000, a raw
             // word of 2500 gives 2.5.
-            ushort[] dataWords = ConvertByteArrayToUshort(byteRecord, startIndex: 2);
+            ushort[] dataWords = ConvertByteArrayToUshort(byteRecord, startIndex: L200XFirmwareConstants.RecordIDLength_bytes);
             ushort DCALScaleFactor = dataWords[0];
 
             return dataWords.Skip(1)
@@ -618,7 +618,7 @@ namespace L200XLibrary.Implementations
         /// <param name="firstRecord">Indicates whether the record is the first or second one in the set</param>
         public void ParseTATVRecord(byte[] byteRecord, double[] destination, bool firstRecord)
         {
-            float[] recordValues = ConvertByteArrayToSingle(byteRecord, startIndex: 2);
+            float[] recordValues = ConvertByteArrayToSingle(byteRecord, startIndex: L200XFirmwareConstants.RecordIDLength_bytes);
             int destStart, dataLength;
 
             if (firstRecord)
@@ -626,14 +626,14 @@ namespace L200XLibrary.Implementations
                 destStart = 0;
                 // 29 ring values fit in the first record. 118 payload bytes hold 29 whole floats,
                 // with 2 bytes left over.
-                dataLength = 29;
+                dataLength = L200XFirmwareConstants.NumTATVCoeffInFirstRecord;
             }
             else
             {
-                destStart = 29;
+                destStart = L200XFirmwareConstants.NumTATVCoeffInFirstRecord;
                 // The second record supplies the remaining rings. The destination must be at least
                 // 29 long, and this record must hold at least Length - 29 floats.
-                dataLength = destination.Length - 29;
+                dataLength = destination.Length - L200XFirmwareConstants.NumTATVCoeffInFirstRecord;
             }
 
             Array.Copy(recordValues, 0, destination, destStart, dataLength);
@@ -731,9 +731,9 @@ namespace L200XLibrary.Implementations
         {
             // Words above 0x9FF6 are treated as negative two's-complement 16-bit values. For
             // example, 0xFFFF becomes -1, while 0x9FF6 stays 40950.
-            if (value > 0x9FF6)
+            if (value > L200XFirmwareConstants.SemiSignedMax)
             {
-                value -= 0x10000;
+                value -= L200XFirmwareConstants.SemiSignedSubtract;
             }
 
             return value;
@@ -747,16 +747,16 @@ namespace L200XLibrary.Implementations
         {
             switch (recordID)
             {
-                case 0xAEEA: return true;
-                case 0xC0EF: return true;
-                case 0xC0F2: return true;
-                case 0xAC0F: return true;
-                case 0xACF2: return true;
-                case 0xBACC: return true;
-                case 0xFBAC: return true;
-                case 0x4C49: return true;
-                case 0xCEC0: return true;
-                case 0xDADA: return true;
+                case L200XFirmwareConstants.DCAL_RecordID: return true;
+                case L200XFirmwareConstants.TV1_RecordID: return true;
+                case L200XFirmwareConstants.TV2_RecordID: return true;
+                case L200XFirmwareConstants.TA1_RecordID: return true;
+                case L200XFirmwareConstants.TA2_RecordID: return true;
+                case L200XFirmwareConstants.ZSCAT_RecordID: return true;
+                case L200XFirmwareConstants.FZSCAT_RecordID: return true;
+                case L200XFirmwareConstants.CONFIG_RecordID: return true;
+                case L200XFirmwareConstants.HOUSEK_RecordID: return true;
+                case L200XFirmwareConstants.DATA_RecordID: return true;
                 default: return false;
             }
         }
@@ -773,8 +773,8 @@ namespace L200XLibrary.Implementations
 
         private async Task<byte[]> ReadRecordAtCurrentPosition(Stream stream)
         {
-            byte[] buffer = new byte[120];
-            await stream.ReadAsync(buffer, 0, 120);
+            byte[] buffer = new byte[L200XFirmwareConstants.RecordLength_bytes];
+            await stream.ReadAsync(buffer, 0, L200XFirmwareConstants.RecordLength_bytes);
             return buffer;
         }
 
@@ -783,7 +783,7 @@ namespace L200XLibrary.Implementations
         {
             // Fewer than 2 remaining bytes counts as end of stream. This lets a record that ends
             // with 1 stray byte after it be accepted.
-            bool atEof = BytesAvailible(stream) < 2;
+            bool atEof = BytesAvailable(stream) < L200XFirmwareConstants.RecordIDLength_bytes;
 
             if (!atEof)
             {
@@ -793,7 +793,7 @@ namespace L200XLibrary.Implementations
             return atEof;
         }
 
-        private long BytesAvailible(Stream stream)
+        private long BytesAvailable(Stream stream)
         {
             return stream.Length - stream.Position;
         }

@@ -13,9 +13,6 @@ namespace L200XLibrary.Implementations
     /// </summary>
     public class RawBinaryFileReader : IRawBinaryFileReader
     {
-        // The 2-byte record ID plus the 118-byte payload.
-        private const int RecordLength = 120;
-
         private IDataRecordParser _dataRecordParser;
 
         public RawBinaryFileReader(IDataRecordParser dataRecordParser)
@@ -67,7 +64,7 @@ namespace L200XLibrary.Implementations
             using (FileStream stream = File.OpenRead(filename))
             {
                 long first = FindFirstDataRecord(stream);
-                return first < 0 ? 0 : (int)((stream.Length - first) / RecordLength);
+                return first < 0 ? 0 : (int)((stream.Length - first) / L200XFirmwareConstants.RecordLength_bytes);
             }
         }
 
@@ -84,7 +81,7 @@ namespace L200XLibrary.Implementations
 
                 // The parser searches on from this position, so a stray byte does not lose the
                 // records after it; a missing record ends the read early.
-                stream.Seek(first + offset * RecordLength, SeekOrigin.Begin);
+                stream.Seek(first + offset * L200XFirmwareConstants.RecordLength_bytes, SeekOrigin.Begin);
                 for (long i = 0; i < numberOfRecords; i++)
                 {
                     L200XRawDataModel record = await _dataRecordParser.GetRawDataRecord(stream);
@@ -112,7 +109,7 @@ namespace L200XLibrary.Implementations
         /// </summary>
         private long FindFirstDataRecord(Stream stream)
         {
-            return _dataRecordParser.FindRecordBytes(stream, L200XFirmwareConstants.DATA_RecordID) == null ? -1 : stream.Position - RecordLength;
+            return _dataRecordParser.FindRecordBytes(stream, L200XFirmwareConstants.DATA_RecordID) == null ? -1 : stream.Position - L200XFirmwareConstants.RecordLength_bytes;
         }
     }
 }

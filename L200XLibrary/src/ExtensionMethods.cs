@@ -12,7 +12,7 @@ namespace L200XLibrary {
         public static DateTime ToDateTime(this L200XBackgroundScatterModel record) {
             DateTime dateTime = new DateTime();
             try {
-                dateTime = new DateTime((int)record.Year, (int)record.Month, (int)record.Day, (int)record.Hour, (int)record.Minute, (int)record.Second);
+                dateTime = new DateTime(record.Year, record.Month, record.Day, record.Hour, record.Minute, record.Second);
             } catch { }
 
             return dateTime;
@@ -25,7 +25,7 @@ namespace L200XLibrary {
         public static DateTime ToDateTime(this L200XRawDataModel record) {
             DateTime dateTime = new DateTime();
             try {
-                dateTime = new DateTime((int)record.Year, (int)record.Month, (int)record.Day, (int)record.Hour, (int)record.Minute, (int)record.Second);
+                dateTime = new DateTime(record.Year, record.Month, record.Day, record.Hour, record.Minute, record.Second);
             } catch { }
 
             return dateTime;
@@ -38,7 +38,7 @@ namespace L200XLibrary {
         public static DateTime ToDateTime(this L200XProcessedDataModel record) {
             DateTime dateTime = new DateTime();
             try {
-                dateTime = new DateTime((int)record.Year, (int)record.Month, (int)record.Day, (int)record.Hour, (int)record.Minute, (int)record.Second);
+                dateTime = new DateTime(record.Year, record.Month, record.Day, record.Hour, record.Minute, record.Second);
             } catch { }
 
             return dateTime;
@@ -109,11 +109,11 @@ namespace L200XLibrary {
         /// averaging takes longer than the interval.
         /// </summary>
         public static double GetSecondsBetweenSamples(this L200XSamplingConfigurationModel config) {
-            double accumationTime_sec = L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(config.MeasurementsPerAverage,
+            double accumulationTime_sec = L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(config.MeasurementsPerAverage,
                                                                                 config.PSDModel,
                                                                                 config.TransmitData,
                                                                                 config.SavePSDFiles);
-            return config.SampleInterval - accumationTime_sec;
+            return config.SampleInterval - accumulationTime_sec;
         }
 
         /// <summary>
@@ -122,9 +122,9 @@ namespace L200XLibrary {
         /// helpers keep using the same inputs.
         /// </summary>
         public static bool Will200XSleepBetweenSamples(this L200XSamplingConfigurationModel config) {
-            double executionTime_sec = config.GetSecondsBetweenSamples();
+            double idleTime_sec = config.GetSecondsBetweenSamples();
             double warmupTime_sec = config.GetRequiredWarmupTimeBeforeSamples();
-            double sleepTime_sec = executionTime_sec - warmupTime_sec;
+            double sleepTime_sec = idleTime_sec - warmupTime_sec;
 
             if (config.WillBioBlockRunBetweenSamples()) {
                 sleepTime_sec -= L200XFirmwareConstants.BioBlockActualOperatingSeconds;
@@ -200,9 +200,9 @@ namespace L200XLibrary {
         }
 
         public static bool Will200XSleepBetweenBursts(this L200XSamplingConfigurationModel config) {
-            double executionTime_sec = config.GetSecondsBetweenBurstSamples();
+            double idleTime_sec = config.GetSecondsBetweenBurstSamples();
             double warmupTime_sec = config.GetRequiredWarmupTimeBeforeBursts();
-            double sleepTime_sec = executionTime_sec - warmupTime_sec;
+            double sleepTime_sec = idleTime_sec - warmupTime_sec;
 
             if (config.WillBioBlockRunBetweenBursts()) {
                 sleepTime_sec -= L200XFirmwareConstants.BioBlockActualOperatingSeconds;

@@ -185,9 +185,9 @@ namespace L200XLibrary {
         }
 
         public static int GetMaxMASetting(double firmwareVersion) {
-            // 65535 is the largest value a 16-bit unsigned field can hold; firmware without the
-            // xbdata argument is capped at 1000.
-            return DoesFirmwareSupportXbdataMAArgument(firmwareVersion) ? 65535 : 1000;
+            // The largest value a 16-bit unsigned field can hold; firmware without the xbdata
+            // argument is capped at 1000.
+            return DoesFirmwareSupportXbdataMAArgument(firmwareVersion) ? ushort.MaxValue : 1000;
         }
 
         public static bool DoesHardwareSupportConfigurableEndcapIO(EndcapConfigurationType endcapConfig) {

@@ -216,7 +216,7 @@ namespace L200XLibrary.Implementations
             _cancelBinaryResponseCommand = true;
         }
 
-        private byte[] ReadBytesUntilToken(IInstrumentConnection connection, List<byte> endSquence, int maxBytes, int timeout_ms)
+        private byte[] ReadBytesUntilToken(IInstrumentConnection connection, List<byte> endSequence, int maxBytes, int timeout_ms)
         {
             List<byte> bytesRead = new List<byte>();
             byte[] currentByte = new byte[1];
@@ -284,9 +284,9 @@ namespace L200XLibrary.Implementations
                 i++;
 
                 //Check if we are at the end of the sequence
-                if (bytesRead.Count >= endSquence.Count)
+                if (bytesRead.Count >= endSequence.Count)
                 {
-                    if (bytesRead.Skip(bytesRead.Count - endSquence.Count).ToArray().SequenceEqual(endSquence))
+                    if (bytesRead.Skip(bytesRead.Count - endSequence.Count).ToArray().SequenceEqual(endSequence))
                     {
                         break;
                     }
@@ -294,9 +294,9 @@ namespace L200XLibrary.Implementations
             }
 
             _cancelBinaryResponseCommand = false;
-            // The last endSquence.Count stored bytes, the end marker, are removed. Nothing after
+            // The last endSequence.Count stored bytes, the end marker, are removed. Nothing after
             // the marker is read.
-            return bytesRead.Take(bytesRead.Count - endSquence.Count).ToArray(); //Dont include the end token
+            return bytesRead.Take(bytesRead.Count - endSequence.Count).ToArray(); //Dont include the end token
         }
     }
 }

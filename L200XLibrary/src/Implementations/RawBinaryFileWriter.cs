@@ -74,7 +74,7 @@ namespace L200XLibrary.Implementations {
         }
 
         private byte[] GetBigEndianBytes(ushort value) {
-            byte[] byteValue = BitConverter.GetBytes((ushort)value);
+            byte[] byteValue = BitConverter.GetBytes(value);
             // The file format is big-endian whatever byte order the host uses.
             if (BitConverter.IsLittleEndian) Array.Reverse(byteValue);
             return byteValue;

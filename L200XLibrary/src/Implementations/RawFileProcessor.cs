@@ -48,14 +48,14 @@ namespace L200XLibrary.Implementations
             L200XCoeffModel coeff = _rawBinaryFileReader.GetCoefficientRecord(options.SourceFilePath);
             double[] dcal = _rawBinaryFileReader.GetDCALRecord(options.SourceFilePath);
 
-            string irrgularShapeModelFilepath = $"{options.OutputFilePathAndBaseName}_rs.csv";
+            string irregularShapeModelFilepath = $"{options.OutputFilePathAndBaseName}_rs.csv";
             string sphericalModelFilepath = $"{options.OutputFilePathAndBaseName}.csv";
             string rawRTXFilepath = $"{options.OutputFilePathAndBaseName}.rtx";
             string vsfFilepath = $"{options.OutputFilePathAndBaseName}_vsf.csv";
 
             // Delete earlier outputs first, because the writers are called once per batch and each
             // batch is added to the same files. File.Delete does nothing if the file is absent.
-            if (options.IrregularShapeInversion) { File.Delete(irrgularShapeModelFilepath); }
+            if (options.IrregularShapeInversion) { File.Delete(irregularShapeModelFilepath); }
             if (options.SphericalInversion) { File.Delete(sphericalModelFilepath); }
             if (options.ComputeVSF) { File.Delete(vsfFilepath); }
             File.Delete(rawRTXFilepath);
@@ -142,7 +142,7 @@ namespace L200XLibrary.Implementations
 
                 if (options.IrregularShapeInversion)
                 {
-                    _textFileWriter.WriteProcessedRecordCSV(irrgularShapeModelFilepath, randomShapeModelRecords);
+                    _textFileWriter.WriteProcessedRecordCSV(irregularShapeModelFilepath, randomShapeModelRecords);
                 }
 
                 // The raw records are written for every batch, whichever inversions are enabled.

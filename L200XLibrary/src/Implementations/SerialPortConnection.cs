@@ -73,8 +73,8 @@ namespace L200XLibrary.Implementations
                         this.Port.Open();
                     }
 
-                    // Reads that get no data within 4000 ms throw TimeoutException.
-                    this.Port.ReadTimeout = 4000;
+                    // Reads that get no data within the default timeout throw TimeoutException.
+                    this.Port.ReadTimeout = L200XConfigurationSettings.DefaultPortReadTimeout_ms;
                     L200XConfigurationSettings.LastComPort = lastPortName;
                     this.Status = ConnectionStatus.Open;
                 }

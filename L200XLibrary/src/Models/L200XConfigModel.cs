@@ -15,8 +15,8 @@ namespace L200XLibrary.Models
         /// </summary>
         public double FirmwareVersionDouble 
         {
-            get { return FirmwareVersion/1000.0; }
-            set { FirmwareVersion = (ushort)(value * 1000.0); }
+            get { return FirmwareVersion / L200XFirmwareConstants.FirmwareVersionMultiplier; }
+            set { FirmwareVersion = (ushort)(value * L200XFirmwareConstants.FirmwareVersionMultiplier); }
         }
         public UInt32 VCC { get; set; }
         public ushort AnalogConcentrationScale { get; set; }

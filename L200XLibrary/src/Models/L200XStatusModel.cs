@@ -21,8 +21,8 @@ namespace L200XLibrary.Models
         /// </summary>
         public double SupplyVoltage_volts
         {
-            get { return SupplyVoltage / 100.0; }
-            set { SupplyVoltage = (ushort)(value * 100.0); }
+            get { return SupplyVoltage / L200XFirmwareConstants.SupplyVoltgeMultiplier; }
+            set { SupplyVoltage = (ushort)(value * L200XFirmwareConstants.SupplyVoltgeMultiplier); }
         }
     }
 }

@@ -150,8 +150,8 @@ namespace L200XDesktopUI.ViewModels
             };
             DisplayedData.BackgroundPlot.Series.Add(DisplayedData.RingColumnSeries);
 
-            var axis2 = new LinearAxis() { Title = Global.GetString("CollectBackground_DetectorSignal"), FontSize = 16, IsPanEnabled = false, IsZoomEnabled = false };
-            DisplayedData.BackgroundPlot.Axes.Add(axis2);
+            var signalAxis = new LinearAxis() { Title = Global.GetString("CollectBackground_DetectorSignal"), FontSize = 16, IsPanEnabled = false, IsZoomEnabled = false };
+            DisplayedData.BackgroundPlot.Axes.Add(signalAxis);
 
             var factoryStairStepSeries = new StairStepSeries
             {
@@ -291,11 +291,7 @@ namespace L200XDesktopUI.ViewModels
 
             try
             {
-                await Task.Run(() =>
-                {
-                    var res = _commandSender.SendBackgroundCommand(_instrumentConnection, _numRecordsInBackground, OnNewBackgroundRecord, AcceptDiscardBackground);
-                    return res;
-                });
+                await Task.Run(() => _commandSender.SendBackgroundCommand(_instrumentConnection, _numRecordsInBackground, OnNewBackgroundRecord, AcceptDiscardBackground));
             }
             catch
             {
@@ -412,7 +408,7 @@ namespace L200XDesktopUI.ViewModels
 
         public void SaveBGTFileButton()
         {
-            var openDialog = new System.Windows.Forms.SaveFileDialog
+            var saveDialog = new System.Windows.Forms.SaveFileDialog
             {
                 Filter = "BGT File|*.bgt",
                 Title = Global.GetString("CollectBackground_SaveBackgroundFile"),
@@ -422,11 +418,11 @@ namespace L200XDesktopUI.ViewModels
                 AutoUpgradeEnabled = true,
                 ValidateNames = true,
             };
-            if (openDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (saveDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // Exports currentBackground, which is the stored user background last loaded from
                 // the instrument, not the candidate being collected.
-                _textFileWriter.WriteBGTFile(openDialog.FileName, currentBackground);
+                _textFileWriter.WriteBGTFile(saveDialog.FileName, currentBackground);
                 System.Windows.Application.Current.Dispatcher.Invoke(delegate { System.Windows.MessageBox.Show(System.Windows.Application.Current.MainWindow, Global.GetString("CollectBackground_BGTSaved"), Global.GetString("CollectBackground_BGTSavedTitle"), MessageBoxButton.OK, MessageBoxImage.Asterisk); });
             }
         }

@@ -13,7 +13,7 @@ namespace L200XDesktopUI.ViewModels
     /// </summary>
     class ConfigureEndcapIOViewModel : Screen
     {
-        private IInstrumentProgrammer _instrumentProgramer;
+        private IInstrumentProgrammer _instrumentProgrammer;
         private IInstrumentConnection _instrumentConnection;
         private IEventAggregator _events;
         private List<L200XFirmwareConstants.PinoutTableRow> _pinoutTable;
@@ -94,7 +94,7 @@ namespace L200XDesktopUI.ViewModels
 
         public ConfigureEndcapIOViewModel(IInstrumentProgrammer instrumentProgrammer, IEventAggregator events)
         {
-            _instrumentProgramer = instrumentProgrammer;
+            _instrumentProgrammer = instrumentProgrammer;
             _events = events;
         }
 
@@ -116,7 +116,7 @@ namespace L200XDesktopUI.ViewModels
             if (System.Windows.MessageBox.Show("Changing the endcap configuration will change the pinout of the 6-pin connector. Damage may occur if the pins are improperly connected to an external voltage source. It is recommended that nothing be connected to the 6-pin connector when changing the configuration. Would you like to continue?", "Confirm Endcap Selection", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Exclamation) == System.Windows.MessageBoxResult.No)
                 return;
 
-            if (_instrumentProgramer.SetEndcapConfiguration(_instrumentConnection, SelectedEndcapConfig))
+            if (_instrumentProgrammer.SetEndcapConfiguration(_instrumentConnection, SelectedEndcapConfig))
             {
                 // Updates the shown current configuration before the dialog closes, so it reflects
                 // what the instrument accepted.

@@ -321,13 +321,13 @@ namespace L200XDesktopUI.ViewModels
             // These values must be set before a configuration is applied. UpdateAccessories
             // compares against _fullPathlength_mm, and the battery header depends on
             // _instrumentType.
-            _fullPathlength_mm = ((L200XSamplingConfigurationModel)status).FullPathlength_mm;
+            _fullPathlength_mm = status.FullPathlength_mm;
             _endcapConfiguration = status.EndcapConfiguration;
-            _instrumentType = ((L200XSamplingConfigurationModel)status).InstrumentType;
+            _instrumentType = status.InstrumentType;
 
             // Only the LISST200X has accessories and a small battery pack. Other types are forced
             // to no accessory and are labelled with the deep battery pack.
-            if (((L200XSamplingConfigurationModel)status).InstrumentType == LISSTInstrumentType.L200X)
+            if (status.InstrumentType == LISSTInstrumentType.L200X)
             {
                 DisplayedData.ShowInstrumentAccessories = true;
                 DisplayedData.ShowSmallBatteryPackEndurance = true;
@@ -649,11 +649,10 @@ namespace L200XDesktopUI.ViewModels
             }
             else
             {
-                // Setting TransmitPSD to false writes None, so any other transmit mode is saved
-                // first and restored afterwards.
-                var temp = transmittedData;
+                // Setting TransmitPSD to false writes None, so any other transmit mode is written
+                // back afterwards.
                 TransmitPSD = false;
-                TransmittedData.CurrentValue = temp;
+                TransmittedData.CurrentValue = transmittedData;
             }
         }
 

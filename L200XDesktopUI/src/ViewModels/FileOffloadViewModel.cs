@@ -33,7 +33,7 @@ namespace L200XDesktopUI.ViewModels
     public class FileOffloadViewModel : Screen
     {
         L200XLibrary.Interfaces.IInstrumentConnection _instrumentConnection;
-        Models.FileOffloadDisplayModel _displayedData = new Models.FileOffloadDisplayModel(); //This can be bound directly to the cs.html
+        Models.FileOffloadDisplayModel _displayedData = new Models.FileOffloadDisplayModel();
         IEventAggregator _events;
 
         L200XLibrary.Interfaces.IInstrumentStatusReader _instrumentStatusReader;
@@ -99,10 +99,9 @@ namespace L200XDesktopUI.ViewModels
 
             string lastDir = Properties.Settings.Default.DefaultOffloadDir;
             // A saved folder that no longer exists falls back to Personal.
-            string sanitizedPath = lastDir;
-            if (!string.IsNullOrEmpty(sanitizedPath) && Directory.Exists(sanitizedPath))
+            if (!string.IsNullOrEmpty(lastDir) && Directory.Exists(lastDir))
             {
-                updateDir(sanitizedPath);
+                updateDir(lastDir);
             }
             else
             {
@@ -293,8 +292,8 @@ namespace L200XDesktopUI.ViewModels
                             previousTransfer = YM.filePosition;
                             // totalSize is the sum of all parsed sizes. For 1000 + 3000 bytes,
                             // 2000 bytes moved gives 50 %.
-                            float overallProgress = (float)totalTransfered / (float)totalSize * 100;
-                            float fileProgress = (float)YM.filePosition / (float)fileSizeArray[fileIndex] * 100;
+                            float overallProgress = (float)totalTransfered / totalSize * 100;
+                            float fileProgress = (float)YM.filePosition / fileSizeArray[fileIndex] * 100;
                             _displayedData.OverallProgressBar = overallProgress;
                             _displayedData.OverallProgressText = ((int)overallProgress).ToString() + " %";
                             _displayedData.FileProgressBar = fileProgress;
@@ -435,9 +434,9 @@ namespace L200XDesktopUI.ViewModels
             AlvaLix.SQComms.numFilesDeleted = (num) =>
             {
                 int totalProgress = deletedBase + num;
-                float firmProgress = ((float)totalProgress / (float)_selectedLisstFiles.Count) * 100;
-                _displayedData.OverallProgressBar = firmProgress;
-                _displayedData.OverallProgressText = ((int)firmProgress).ToString() + " %";
+                float deleteProgress = ((float)totalProgress / _selectedLisstFiles.Count) * 100;
+                _displayedData.OverallProgressBar = deleteProgress;
+                _displayedData.OverallProgressText = ((int)deleteProgress).ToString() + " %";
 
                 if (totalProgress < _selectedLisstFiles.Count)
                     _displayedData.CurrentFileOffloadName = Global.GetString("FileOffload_DeletingFile") + " '" + _selectedLisstFiles[totalProgress].Name + "'";

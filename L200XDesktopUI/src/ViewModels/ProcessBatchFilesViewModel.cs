@@ -23,7 +23,7 @@ namespace L200XDesktopUI.ViewModels
         private string[] _filenames;
         private int _currentProcessingDataFile = 0;
 
-        private CancellationTokenSource cancellationToken = new CancellationTokenSource();
+        private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
 
         public ProcessBatchFileDisplayModel DisplayedData { get; set; } = new ProcessBatchFileDisplayModel();
 
@@ -84,7 +84,7 @@ namespace L200XDesktopUI.ViewModels
                 // A second press while a batch runs becomes the cancel request. If ProcessFile
                 // then throws OperationCanceledException, it leaves the loop below, and the
                 // remaining files are skipped.
-                cancellationToken.Cancel();
+                cancellationTokenSource.Cancel();
             }
             else
             {
@@ -136,7 +136,7 @@ namespace L200XDesktopUI.ViewModels
 
             // A fresh token source is made for every file, so the Cancel in ProcessDataButton
             // reaches only the file currently running.
-            cancellationToken = new CancellationTokenSource();
+            cancellationTokenSource = new CancellationTokenSource();
 
             return new FileProcConfig
             {
@@ -149,7 +149,7 @@ namespace L200XDesktopUI.ViewModels
                 EndingIndex = -1,
                 DataRecordBufferLength = 20,
                 PercentageComplete = progress,
-                CancelToken = cancellationToken.Token,
+                CancelToken = cancellationTokenSource.Token,
                 AlternateBackground = AlternateBackgroundSelection
             };
         }

@@ -27,7 +27,7 @@ namespace L200XDesktopUI.ViewModels {
         private IDataRecordProcessor _dataRecordProcessor;
         private string _filepath;
         public TearableTabsViewModel TabController { get; set; }
-        private CancellationTokenSource cancellationToken = new CancellationTokenSource();
+        private CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         private SelectBackgroundViewModel _selectBackgroundViewModel;
         private IWindowManager _windowManager;
         public L200XBackgroundScatterModel AlternateBackgroundSelection;
@@ -278,7 +278,7 @@ namespace L200XDesktopUI.ViewModels {
         /// </summary>
         public async void ProcessDataButton() {
             if (DisplayedData.WaitingOnProcessing) {
-                this.cancellationToken.Cancel();
+                this.cancellationTokenSource.Cancel();
                 return;
             }
 
@@ -326,7 +326,7 @@ namespace L200XDesktopUI.ViewModels {
             fileProcProgress.ProgressChanged += FileProcessingProgressChanged;
             // A fresh source for every run, because a CancellationTokenSource cannot be reset once
             // cancelled. The button handler cancels whichever source is current.
-            cancellationToken = new CancellationTokenSource();
+            cancellationTokenSource = new CancellationTokenSource();
 
             return new FileProcConfig {
                 SourceFilePath = this._filepath,
@@ -338,7 +338,7 @@ namespace L200XDesktopUI.ViewModels {
                 EndingIndex = DisplayedData.SelectedMax,
                 DataRecordBufferLength = 20,
                 PercentageComplete = fileProcProgress,
-                CancelToken = cancellationToken.Token,
+                CancelToken = cancellationTokenSource.Token,
                 AlternateBackground = AlternateBackgroundSelection
             };
         }
@@ -358,12 +358,12 @@ namespace L200XDesktopUI.ViewModels {
             filesInDir.AddRange(Directory.GetFiles(DisplayedData.OutputDirectory, DisplayedData.BaseFileName + "_vsf.csv"));
 
             if (filesInDir.Count > 0) {
-                string filesSring = "";
+                string filesString = "";
                 foreach (string filepath in filesInDir) {
-                    filesSring += "\n" + Path.GetFileName(filepath);
+                    filesString += "\n" + Path.GetFileName(filepath);
                 }
 
-                MessageBoxResult result = MessageBox.Show(Global.GetString("FileOffload_OverwriteText") + "\n" + filesSring,
+                MessageBoxResult result = MessageBox.Show(Global.GetString("FileOffload_OverwriteText") + "\n" + filesString,
                                                             Global.GetString("FileOffload_OverwriteTitle"),
                                                             MessageBoxButton.YesNo,
                                                             MessageBoxImage.Question);

@@ -354,17 +354,17 @@ namespace L200XDesktopUI.ViewModels
                 case ViewType.Background:
                     {
                         // Show the background collection control panel
-                        var BKViewModel = IoC.Get<CollectBackgroundViewModel>();
+                        var backgroundViewModel = IoC.Get<CollectBackgroundViewModel>();
                         // The screen gets the callback before AttachConnection and activation, so
                         // it can disable Home as soon as work starts.
-                        BKViewModel.EnableHomeButton = EnableHomeButton;
-                        BKViewModel.AttachConnection(_connectionRepository.Get());
-                        ActivateItem(BKViewModel);
+                        backgroundViewModel.EnableHomeButton = EnableHomeButton;
+                        backgroundViewModel.AttachConnection(_connectionRepository.Get());
+                        ActivateItem(backgroundViewModel);
                         BackButtonIsVisible = true;
 
                         // Records are loaded only after the view is active and the connection
                         // attached.
-                        BKViewModel.LoadBackgroundRecords();
+                        backgroundViewModel.LoadBackgroundRecords();
                         break;
                     }
                 case ViewType.LiveData:
@@ -567,10 +567,10 @@ namespace L200XDesktopUI.ViewModels
 
         public void OnClose(CancelEventArgs e)
         {
-            var openWindow = Application.Current.Windows;
+            var openWindows = Application.Current.Windows;
             // Closes every application window, including the ownerless data windows. A failure
             // closing one window does not stop the others from closing.
-            foreach (Window window in openWindow)
+            foreach (Window window in openWindows)
             {
                 try
                 {

@@ -48,10 +48,10 @@ namespace L200XDesktopUI.ViewModels
             _events.Subscribe(this);
 
             // Create a timer to cause UI clock to tick
-            System.Timers.Timer aTimer = new System.Timers.Timer();
-            aTimer.Elapsed += new ElapsedEventHandler(ClockTick);
-            aTimer.Interval = 1000;
-            aTimer.Start();
+            System.Timers.Timer clockTimer = new System.Timers.Timer();
+            clockTimer.Elapsed += new ElapsedEventHandler(ClockTick);
+            clockTimer.Interval = 1000;
+            clockTimer.Start();
 
             supplyVoltageTimer = new System.Timers.Timer();
             supplyVoltageTimer.Interval = 30000; // 30 seconds
@@ -367,13 +367,13 @@ namespace L200XDesktopUI.ViewModels
         public async void RunSampleProgramButton()
         {
             L200XStatusModel status;
-            L200XBackgroundScatterModel BG;
+            L200XBackgroundScatterModel background;
             try
             {
                 // The status and background are read fresh, not taken from the display, so the
                 // confirmation dialog reflects the instrument as it is now.
                 status = await Task.Run(() => { return _instrumentStatusReader.GetStatus(InstrumentConnection); });
-                BG = _instrumentStatusReader.GetUserBackground(InstrumentConnection);
+                background = _instrumentStatusReader.GetUserBackground(InstrumentConnection);
             }
             catch
             {
@@ -381,7 +381,7 @@ namespace L200XDesktopUI.ViewModels
                 return;
             }
 
-            StartSamplingProgramConfirmation startupConfirmationWin = new StartSamplingProgramConfirmation(status, BG);
+            StartSamplingProgramConfirmation startupConfirmationWin = new StartSamplingProgramConfirmation(status, background);
             startupConfirmationWin.Owner = System.Windows.Application.Current.MainWindow;
             startupConfirmationWin.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner;
             startupConfirmationWin.ShowDialog();
@@ -595,7 +595,7 @@ namespace L200XDesktopUI.ViewModels
             }
         }
 
-        public async void LoadNewFirwmare(object sender, System.Windows.RoutedEventArgs e)
+        public async void LoadNewFirmware(object sender, System.Windows.RoutedEventArgs e)
         {
             Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
             openFileDialog.Title = Global.GetString("InstrOptions_FirmwareDialogTitle");
@@ -662,7 +662,7 @@ namespace L200XDesktopUI.ViewModels
                 // Load Firmware
                 menuItem = new System.Windows.Controls.MenuItem();
                 menuItem.Header = Global.GetString("InstrOptions_LoadNewFirmwareButton");
-                menuItem.Click += this.LoadNewFirwmare;
+                menuItem.Click += this.LoadNewFirmware;
                 contextMenu.Items.Add(menuItem);
 
                 contextMenu.Items.Add(new System.Windows.Controls.Separator()); // Seperator

@@ -51,9 +51,9 @@ namespace L200XDesktopUI.ViewModels
             // The current settings preload the dialog, so cancelling leaves both values and the
             // library untouched.
             bool preloadAutoSearch = Properties.Settings.Default.AutoSearch;
-            string preES = Properties.Settings.Default.UserSetCom;
+            string preloadUserSetCom = Properties.Settings.Default.UserSetCom;
 
-            ComSettings settings = new(preloadAutoSearch, preES) { Owner = Application.Current.MainWindow, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            ComSettings settings = new(preloadAutoSearch, preloadUserSetCom) { Owner = Application.Current.MainWindow, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             // ShowDialog returns bool?. The cast assumes a value is set, which holds once a modal
             // dialog has closed.
             bool isValidInput = (bool)settings.ShowDialog();
@@ -62,9 +62,9 @@ namespace L200XDesktopUI.ViewModels
                 // The dialog writes the user's choice back through these ref locals. They are then
                 // saved and copied into the library before the new search, so the search sees the
                 // new port.
-                settings.getComSelection(ref preloadAutoSearch, ref preES);
+                settings.getComSelection(ref preloadAutoSearch, ref preloadUserSetCom);
                 Properties.Settings.Default.AutoSearch = preloadAutoSearch;
-                Properties.Settings.Default.UserSetCom = preES;
+                Properties.Settings.Default.UserSetCom = preloadUserSetCom;
                 Properties.Settings.Default.Save();
                 //Set these values in the library.
                 L200XConfigurationSettings.UserSetCom = Properties.Settings.Default.UserSetCom;
@@ -143,7 +143,7 @@ namespace L200XDesktopUI.ViewModels
             }
 
             //Open the users manual declared in the build target files. If there is no document then display an error.
-            string[] fileNames = Directory.GetFiles((string)AppDomain.CurrentDomain.BaseDirectory, target);
+            string[] fileNames = Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, target);
             // The same lookup rules as the communication guide apply: application folder only, and
             // the first match wins.
             if (fileNames.Length == 0)

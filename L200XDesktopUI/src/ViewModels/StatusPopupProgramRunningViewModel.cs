@@ -30,19 +30,19 @@ namespace L200XDesktopUI.ViewModels
         {
             bool isWokenUp = false;
             // The pattern match already excludes null, so the inner null check never fails.
-            if (InstrumentConnection is SerialPortConnection port)
+            if (InstrumentConnection is SerialPortConnection connection)
             {
-                if (port != null)
+                if (connection != null)
                 {
                     try
                     {
                         // Locking the connection object while the modal dialog is open holds the
                         // lock for the whole dialog. Other code locking the same object waits
                         // until it closes.
-                        lock (port)
+                        lock (connection)
                         {
                             //Display the wake screen that will attempt to wake the instrument
-                            WakeFromSleep wakeInstrument = new(L200XConfigurationSettings.CompatableInstrumentCommandPrompts, port.Port)
+                            WakeFromSleep wakeInstrument = new(L200XConfigurationSettings.CompatableInstrumentCommandPrompts, connection.Port)
                             { Owner = Application.Current.MainWindow, WindowStartupLocation = WindowStartupLocation.CenterOwner };
                             var wakeWindowResult = wakeInstrument.ShowDialog();  //Open the wake window and check the result.
                             if ((bool)wakeWindowResult)

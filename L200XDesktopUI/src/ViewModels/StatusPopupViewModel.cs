@@ -112,7 +112,7 @@ namespace L200XDesktopUI.ViewModels
                         // FirstOrDefault on a dictionary with no match returns a default pair, so
                         // the key is the enum's default value. If that value is neither type,
                         // status remains an empty string.
-                        var kvp = L200XConfigurationSettings.LISSTInstrumentData.FirstOrDefault(x => (string)x.Value.CommandPrompt == (string)_instrumentConnection.CommandPrompt);
+                        var kvp = L200XConfigurationSettings.LISSTInstrumentData.FirstOrDefault(x => x.Value.CommandPrompt == _instrumentConnection.CommandPrompt);
                         var instrumentType = kvp.Key;
 
                         if (instrumentType == LISSTInstrumentType.L200X)
@@ -166,7 +166,7 @@ namespace L200XDesktopUI.ViewModels
         {
             get
             {
-                return StatusPopupContent != null ? true : false;
+                return StatusPopupContent != null;
             }
         }
         public int StatusPopupArrowRotation
@@ -197,28 +197,28 @@ namespace L200XDesktopUI.ViewModels
             {
                 // Every getter here reads _instrumentConnection, so AttachConnection must run
                 // before the view binds them, or they throw NullReferenceException.
-                return _instrumentConnection.Status == ConnectionStatus.Initializing ? true : false;
+                return _instrumentConnection.Status == ConnectionStatus.Initializing;
             }
         }
         public bool NoConnectionIconIsVisible
         {
             get
             {
-                return _instrumentConnection.Status == ConnectionStatus.Closed ? true : false;
+                return _instrumentConnection.Status == ConnectionStatus.Closed;
             }
         }
         public bool ConnectedIconIsVisible
         {
             get
             {
-                return _instrumentConnection.Status == ConnectionStatus.Open ? true : false;
+                return _instrumentConnection.Status == ConnectionStatus.Open;
             }
         }
         public bool RunningIconIsVisible
         {
             get
             {
-                return _instrumentConnection.Status == ConnectionStatus.SampleProgramRunning ? true : false;
+                return _instrumentConnection.Status == ConnectionStatus.SampleProgramRunning;
             }
         }
 

@@ -448,8 +448,8 @@ namespace L200XDesktopUI.ViewModels
                         // The timeout is the firmware's time to acquire the requested average plus
                         // one extra second. For example, if 32 measurements take 2.5 s, the
                         // timeout is 3500 ms.
-                        int milisecondsToAverageForDataInputPeriod = (int)(L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(DisplayedData.MeasurementAverage, ParticleInversionType.Undefined, TransmittedDataType.PSD, false) * 1000) + 1000;
-                        byte[] rawRecordBytes = _commandSender.SendBinaryResponseCommand(_instrumentConnection, string.Format("xbdata {0}", DisplayedData.MeasurementAverage), milisecondsToAverageForDataInputPeriod);
+                        int timeout_ms = (int)(L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(DisplayedData.MeasurementAverage, ParticleInversionType.Undefined, TransmittedDataType.PSD, false) * 1000) + 1000;
+                        byte[] rawRecordBytes = _commandSender.SendBinaryResponseCommand(_instrumentConnection, string.Format("xbdata {0}", DisplayedData.MeasurementAverage), timeout_ms);
                         sampleRecord = _dataRecordParser.ParseDataRecord(rawRecordBytes);
                     }
                     catch (TaskCanceledException)

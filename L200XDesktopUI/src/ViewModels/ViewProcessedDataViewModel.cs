@@ -135,8 +135,8 @@ namespace L200XDesktopUI.ViewModels
             (GetDockableViewModel(DockableWindowTag.PSD) as DockableBarChartViewModel).XTrackerLabels = binRange;
 
             // Converts detector angles from radians to degrees, so pi/2 becomes 90.
-            var angulo = _scatterProcessor.GetDetectorCenterScatteringAngles_Radians().Select(x => x * 180 / Math.PI).ToArray();
-            (GetDockableViewModel(DockableWindowTag.VSF) as DockableLineChartViewModel).XAxisValues = angulo;
+            var xValues = _scatterProcessor.GetDetectorCenterScatteringAngles_Radians().Select(x => x * 180 / Math.PI).ToArray();
+            (GetDockableViewModel(DockableWindowTag.VSF) as DockableLineChartViewModel).XAxisValues = xValues;
 
             // Replaces the default first axis of the VSF chart with a logarithmic axis that cannot
             // be panned or zoomed.
@@ -346,13 +346,13 @@ namespace L200XDesktopUI.ViewModels
         /// </summary>
         public override void OnUpdateDockLayout(object sender, Xceed.Wpf.AvalonDock.Layout.Serialization.LayoutSerializationCallbackEventArgs args)
         {
-            if (!Enum.TryParse(args.Model.ContentId, out DockableWindowTag res))
+            if (!Enum.TryParse(args.Model.ContentId, out DockableWindowTag tag))
             {
                 args.Cancel = true;
                 return;
             }
 
-            var window = DockableWindows.Where(x => x.Tag == res).FirstOrDefault();
+            var window = DockableWindows.Where(x => x.Tag == tag).FirstOrDefault();
             if (window == null)
             {
                 args.Cancel = true;

@@ -168,15 +168,15 @@ namespace L200XDesktopUI.ViewModels.DockableViewModels
         /// </summary>
         private void ChangeAxisScale(PlotModel pModel, int axisNum, string txt, Boolean Max, double minRange, Double defaultMinimum = Double.NaN)
         {
-            if (Double.TryParse(txt, out Double range))
+            if (Double.TryParse(txt, out Double value))
             {
                 if (Max)
                 {
-                    pModel.Axes[axisNum].Maximum = range;
+                    pModel.Axes[axisNum].Maximum = value;
                 }
                 else
                 {
-                    pModel.Axes[axisNum].Minimum = range;
+                    pModel.Axes[axisNum].Minimum = value;
                 }
                 // Clears range limits so that a user-chosen span of any width, including near
                 // zero, is honoured.

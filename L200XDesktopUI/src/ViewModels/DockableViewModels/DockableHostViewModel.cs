@@ -30,7 +30,7 @@ namespace L200XDesktopUI.ViewModels.DockableViewModels
                 {
                     // Parameters that are not a DockingManager are ignored, so a wrong binding
                     // does nothing instead of throwing.
-                    _loadLayoutCommand = new RelayCommand((p) => { if(p is DockingManager DM) { LoadDockingManagerLayout(DM); } });
+                    _loadLayoutCommand = new RelayCommand((p) => { if(p is DockingManager dockingManager) { LoadDockingManagerLayout(dockingManager); } });
                 }
                 return _loadLayoutCommand;
             }
@@ -75,8 +75,8 @@ namespace L200XDesktopUI.ViewModels.DockableViewModels
         /// Function to take in a DockingManager from the Reference passed in via bindng from the main window.
         /// Loads the layout settings from the windows default settings.
         /// </summary>
-        /// <param name="DM"></param>
-        private void LoadDockingManagerLayout(DockingManager DM)
+        /// <param name="dockingManager"></param>
+        private void LoadDockingManagerLayout(DockingManager dockingManager)
         {
             // An empty or missing saved layout leaves the docking manager with its default
             // arrangement.
@@ -85,10 +85,10 @@ namespace L200XDesktopUI.ViewModels.DockableViewModels
             try
             {
                 StringReader theReader = new StringReader(Settings.Default[SavedLayoutSettingName] as string);
-                XmlLayoutSerializer layoutSerializer = new XmlLayoutSerializer(DM);
+                XmlLayoutSerializer layoutSerializer = new XmlLayoutSerializer(dockingManager);
                 // The callback must be attached before Deserialize so each restored panel can be
                 // matched to a view model by the subclass.
-                layoutSerializer.LayoutSerializationCallback += new System.EventHandler<LayoutSerializationCallbackEventArgs>(OnUpdateDockLayout);
+                layoutSerializer.LayoutSerializationCallback += OnUpdateDockLayout;
                 // Any failure while reading the stored XML is swallowed, so a bad saved layout
                 // leaves whatever the deserializer had applied so far.
                 layoutSerializer.Deserialize(theReader);

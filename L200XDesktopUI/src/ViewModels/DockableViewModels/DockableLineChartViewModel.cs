@@ -216,7 +216,7 @@ namespace L200XDesktopUI.ViewModels.DockableViewModels
                 MajorGridlineThickness = 1
             };
 
-            Plotmodel.Axes.Add(XAxis as Axis);
+            Plotmodel.Axes.Add(XAxis);
 
             YAxis = new LinearAxis()
             {
@@ -228,7 +228,7 @@ namespace L200XDesktopUI.ViewModels.DockableViewModels
                 MajorGridlineThickness = 1
             };
 
-            Plotmodel.Axes.Add(YAxis as Axis);
+            Plotmodel.Axes.Add(YAxis);
 
             //Create a line series to add to the plot.
             LineSeries lin = new LineSeries()

@@ -52,7 +52,7 @@ namespace L200XDesktopUI.Helpers
 			// This series is always Series[0]. The index handlers cast it to
 			// CustomTwoColorLineSeries, so another series type added first would make those casts
 			// null.
-			var ser1 = new CustomTwoColorLineSeries
+			var series = new CustomTwoColorLineSeries
 			{
 				Color = OxyColors.Black,
 				StrokeThickness = 1.5,
@@ -60,7 +60,7 @@ namespace L200XDesktopUI.Helpers
                 CanTrackerInterpolatePoints = false
 			};
 
-			AccordionPlot.Series.Add(ser1);
+			AccordionPlot.Series.Add(series);
 		}
 		#endregion
 		#region Public Properties
@@ -201,8 +201,8 @@ namespace L200XDesktopUI.Helpers
 				sparkline.Axes[0].Minimum = LowerIndex;
 			}
 
-			((AccordionPlot.Series[0] as CustomTwoColorLineSeries)).MinLimit = LowerIndex;
-			((sparkline.Series[0] as CustomTwoColorLineSeries)).MinLimit = LowerIndex;
+			(AccordionPlot.Series[0] as CustomTwoColorLineSeries).MinLimit = LowerIndex;
+			(sparkline.Series[0] as CustomTwoColorLineSeries).MinLimit = LowerIndex;
 
 			// Redraw the plots
 			AccordionPlot.InvalidatePlot(true);
@@ -222,8 +222,8 @@ namespace L200XDesktopUI.Helpers
 				sparkline.Axes[0].Maximum = UpperIndex;
 			}
 
-			((AccordionPlot.Series[0] as CustomTwoColorLineSeries)).MaxLimit = UpperIndex;
-			((sparkline.Series[0] as CustomTwoColorLineSeries)).MaxLimit = UpperIndex;
+			(AccordionPlot.Series[0] as CustomTwoColorLineSeries).MaxLimit = UpperIndex;
+			(sparkline.Series[0] as CustomTwoColorLineSeries).MaxLimit = UpperIndex;
 
 			// Redraw the plots
 			AccordionPlot.InvalidatePlot(true);

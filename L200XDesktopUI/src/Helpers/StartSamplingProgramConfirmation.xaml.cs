@@ -62,17 +62,17 @@ namespace L200XDesktopUI.Helpers
         /// </summary>
         private string GenerateSampleScheduleString(L200XStatusModel status)
         {
-            var SamplingTypeString = "";
+            var sampleScheduleString = "";
             switch (status.SampleMode)
             {
                 case SamplingModeType.FixedRate:
-                    SamplingTypeString = string.Format(Global.GetString("StatusBarConnected_FixedRate"), status.SampleInterval);
+                    sampleScheduleString = string.Format(Global.GetString("StatusBarConnected_FixedRate"), status.SampleInterval);
                     break;
                 case SamplingModeType.Burst:
-                    SamplingTypeString = string.Format(Global.GetString("StatusBarConnected_Burst"), status.SamplesPerBurst, status.BurstInterval);
+                    sampleScheduleString = string.Format(Global.GetString("StatusBarConnected_Burst"), status.SamplesPerBurst, status.BurstInterval);
                     break;
             }
-            return SamplingTypeString;
+            return sampleScheduleString;
         }
 
         /// <summary>

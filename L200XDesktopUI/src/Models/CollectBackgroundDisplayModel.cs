@@ -147,7 +147,7 @@ namespace L200XDesktopUI.Models
                     pModel.Axes[axisNum].Minimum = num;
                 }
                 pModel.Axes[axisNum].MinimumRange = 0;
-                pModel.Axes[axisNum].AbsoluteMinimum = (double.NaN);
+                pModel.Axes[axisNum].AbsoluteMinimum = double.NaN;
             }
             else
             {

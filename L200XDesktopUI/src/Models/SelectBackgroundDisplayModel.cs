@@ -216,14 +216,13 @@ namespace L200XDesktopUI.Models
         /// </summary>
         private void ChangeAxisScale(OxyPlot.PlotModel pModel, int axisNum, string txt, bool Max, double minRange, double defaultMinimum=double.NaN)
         {
-            double minV;
-            bool valid = Double.TryParse(txt, out minV);
-            if (valid)
+            double value;
+            if (Double.TryParse(txt, out value))
             {
                 if (Max)
-                    pModel.Axes[axisNum].Maximum = minV;
+                    pModel.Axes[axisNum].Maximum = value;
                 else
-                    pModel.Axes[axisNum].Minimum = minV;
+                    pModel.Axes[axisNum].Minimum = value;
                 pModel.Axes[axisNum].MinimumRange = 0;
                 pModel.Axes[axisNum].AbsoluteMinimum = Double.NaN;
             }

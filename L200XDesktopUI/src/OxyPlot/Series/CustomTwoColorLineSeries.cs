@@ -37,33 +37,32 @@ namespace OxyPlot.Series
             OxyRect clippingRect,
             IList<ScreenPoint> pointsToRender)
         {
-            // The names are swapped: minX holds the right edge and maxX the left edge, so the
-            // checks below clamp both limits into the plot's horizontal extent.
-            double minX = clippingRect.Right;
-            double maxX = clippingRect.Left;
+            // The checks below clamp both limits into the plot's horizontal extent.
+            double rightX = clippingRect.Right;
+            double leftX = clippingRect.Left;
             // Transformed screen positions; infinite limits fall back to the plot edges through
             // the clamps below.
             double min = XAxis.Transform(MinLimit);
             double max = XAxis.Transform(MaxLimit);
 
-            if (min < maxX)
+            if (min < leftX)
             {
-                min = maxX;
+                min = leftX;
             }
 
-            if (min > minX)
+            if (min > rightX)
             {
-                min = minX;
+                min = rightX;
             }
 
-            if (max < maxX)
+            if (max < leftX)
             {
-                max = maxX;
+                max = leftX;
             }
 
-            if (max > minX)
+            if (max > rightX)
             {
-                max = minX;
+                max = rightX;
             }
 
             // Keeps the middle band's width non-negative; with reversed limits it collapses to

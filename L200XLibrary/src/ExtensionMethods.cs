@@ -52,23 +52,23 @@ namespace L200XLibrary {
         public static double GetSecondsExecutingSample(
                 this L200XSamplingConfigurationModel config) {
 
-            double sampleInterval_sec;
+            double secondsExecuting;
 
             // When the instrument sleeps, the busy time is measurement averaging plus optional
             // bio-block operation plus shutdown; otherwise it stays powered for the whole sample
             // interval.
             if (config.Will200XSleepBetweenSamples()) {
-                sampleInterval_sec = L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(config.MeasurementsPerAverage,
-                                                                                                 config.PSDModel,
-                                                                                                 config.TransmitData,
-                                                                                                 config.SavePSDFiles);
-                sampleInterval_sec += config.WillBioBlockRunBetweenSamples() ? L200XFirmwareConstants.BioBlockActualOperatingSeconds : 0;
-                sampleInterval_sec += L200XFirmwareConstants.ShutDownTime_sec;
+                secondsExecuting = L200XFirmwareConstants.GetSecondsToAquireMeasurementAverage(config.MeasurementsPerAverage,
+                                                                                               config.PSDModel,
+                                                                                               config.TransmitData,
+                                                                                               config.SavePSDFiles);
+                secondsExecuting += config.WillBioBlockRunBetweenSamples() ? L200XFirmwareConstants.BioBlockActualOperatingSeconds : 0;
+                secondsExecuting += L200XFirmwareConstants.ShutDownTime_sec;
             } else {
-                sampleInterval_sec = config.SampleInterval;
+                secondsExecuting = config.SampleInterval;
             }
 
-            return sampleInterval_sec;
+            return secondsExecuting;
         }
 
         public static double GetSecondsWarmingUpBeforeSamples(this L200XSamplingConfigurationModel config) {
